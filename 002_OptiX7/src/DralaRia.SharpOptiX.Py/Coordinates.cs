@@ -1,0 +1,7 @@
+namespace DralaRia.SharpOptiX.Py
+{
+    enum Coordinates
+    {
+        Hidden, Box, Axes
+    };
+}

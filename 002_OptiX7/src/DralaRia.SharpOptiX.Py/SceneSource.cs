@@ -1,0 +1,8 @@
+namespace DralaRia.SharpOptiX.Py
+{
+    enum SceneSource
+    {
+        JsonFile,
+        JsonString
+    };
+}

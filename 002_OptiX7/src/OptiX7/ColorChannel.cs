@@ -1,0 +1,7 @@
+namespace DralaRia.SharpOptiX
+{
+    public enum ColorChannel
+    {
+        Gray, Red, Green, Blue, Alpha 
+    };
+}

@@ -1,0 +1,8 @@
+namespace DralaRia.SharpOptiX 
+{
+    public enum DisplacementMapping
+    {
+        NormalTilt = 1,
+        DisplacedSurface,
+    };
+}

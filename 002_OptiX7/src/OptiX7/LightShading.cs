@@ -1,0 +1,4 @@
+namespace DralaRia.SharpOptiX
+{
+    public enum LightShading { Soft = 0, Hard }
+}

@@ -1,0 +1,8 @@
+namespace DralaRia.SharpOptiX
+{
+    public enum LightType
+    {
+        Parallelogram = 0,
+        Spherical
+    }
+}

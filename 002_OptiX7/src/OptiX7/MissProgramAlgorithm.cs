@@ -1,0 +1,11 @@
+namespace DralaRia.SharpOptiX 
+{
+    public enum MissProgramAlgorithm
+    {
+        Default,
+        AmbientLight,
+        AmbientAndVolume,
+        TextureFixed,
+        TextureEnvironment
+    };
+}

@@ -1,0 +1,11 @@
+namespace DralaRia.SharpOptiX
+{
+    public enum ObjectType : byte
+    {
+        Unknown,
+        Camera,
+        Geometry,
+        ParallelogramLight,
+        SphericalLight
+    }
+}

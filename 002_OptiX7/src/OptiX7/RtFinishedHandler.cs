@@ -1,0 +1,4 @@
+namespace DralaRia.SharpOptiX
+{
+    public delegate void RtFinishedHandler(object sender, RTResultEventArgs e);
+}

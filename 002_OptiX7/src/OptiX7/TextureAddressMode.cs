@@ -1,0 +1,10 @@
+namespace DralaRia.SharpOptiX 
+{
+    public enum TextureAddressMode
+    {
+        Wrap,
+        Clamp,
+        Mirror,
+        Border      // not implemented
+    }
+}

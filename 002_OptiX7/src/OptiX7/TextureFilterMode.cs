@@ -1,0 +1,8 @@
+namespace DralaRia.SharpOptiX 
+{
+    public enum TextureFilterMode
+    {
+        Nearest,
+        Trilinear
+    }
+}

@@ -1,0 +1,8 @@
+namespace DralaRia.SharpOptiX 
+{
+    public enum TextureMapping
+    {
+        Flat = 1,
+        Spherical = 2
+    }
+}
