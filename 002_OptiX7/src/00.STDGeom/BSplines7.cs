@@ -628,6 +628,21 @@ namespace DralaRia.SharpOptiX
         }
 
         /// <summary>
+        /// Sends control points, radii and colors to the renderer.
+        /// </summary>
+        public override bool Upload() => UploadAll(SendBuffers);
+
+        /// <summary>
+        /// Sends the buffers the <see cref="Buffers"/> mask names to the renderer.
+        /// </summary>
+        public override bool Update(uint mask, bool updateAccel) => UpdateMasked(mask, SendBuffers);
+
+        private bool SendBuffers(Buffers mask)
+        {
+            return UploadPointSet(mask, (Buffers.Positions, Positions), (Buffers.Radii, Radii));
+        }
+
+        /// <summary>
         /// 
         /// </summary>
         /// <param name="op"></param>

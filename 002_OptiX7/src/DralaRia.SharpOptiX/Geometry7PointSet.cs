@@ -78,6 +78,20 @@ namespace DralaRia.SharpOptiX {
       IsUpToDate = false;
     }
 
+    // Sends the given per-primitive arrays and the colors (or the constant color) to the renderer, those the mask names.
+    protected bool UploadPointSet(Buffers mask, params (Buffers kind, Array data)[] buffers) {
+      bool success = UploadBuffers(mask, (uint)Size, buffers);
+      if(mask.HasAnyFlag(Buffers.Colors)) {
+        if(IsConstantColor) {
+          success &= Dll7.ApiSetupConstColor(Context, Handle, ConstantColor) == 1;
+        } else {
+          success &= UploadBuffers(Buffers.Colors, (uint)Size, (Buffers.Colors, Colors));
+          success &= Dll7.ApiSetupConstColor(Context, Handle, new Vector3(-1)) == 1;
+        }
+      }
+      return success;
+    }
+
     protected override bool ApplyTransformation() {
       if (base.ApplyTransformation()) {
         if (_positionsTransformed == null || _positionsTransformed.Length != Positions.Length || _positionsTransformed == Positions) {

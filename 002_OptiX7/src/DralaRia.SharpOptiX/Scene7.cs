@@ -911,6 +911,81 @@ public unsafe bool GetGeoIdBufferPtr(out long addr, out uint size)
         public bool GetFloat(string name, out Vector2 xy) => VarFloat2.TryGetValue(name, out xy);
         public bool GetFloat(string name, out Vector3 xyz) => VarFloat3.TryGetValue(name, out xyz);
 
+        // Variables are passed to the renderer at its creation; later changes go to the running context.
+        public bool SetInt(string name, int x)
+        {
+            lock (_padlock)
+            {
+                if (IsInitialized && Dll7.ApiSetInt(_context, name, x) != 1)
+                    return false;
+
+                VarInt[name] = x;
+            }
+            return true;
+        }
+
+        public bool SetUInt(string name, uint x)
+        {
+            lock (_padlock)
+            {
+                if (IsInitialized && Dll7.ApiSetUInt(_context, name, x) != 1)
+                    return false;
+
+                VarUInt[name] = x;
+            }
+            return true;
+        }
+
+        public bool SetUInt(string name, uint x, uint y)
+        {
+            lock (_padlock)
+            {
+                if (IsInitialized && Dll7.ApiSetUInt2(_context, name, x, y) != 1)
+                    return false;
+
+                VarUInt2[name] = new UIntVector2(x, y);
+            }
+            return true;
+        }
+
+        public bool SetFloat(string name, float x)
+        {
+            lock (_padlock)
+            {
+                if (IsInitialized && Dll7.ApiSetFloat(_context, name, x) != 1)
+                    return false;
+
+                VarFloat[name] = x;
+            }
+            return true;
+        }
+
+        public bool SetFloat(string name, float x, float y)
+        {
+            lock (_padlock)
+            {
+                if (IsInitialized && Dll7.ApiSetFloat2(_context, name, x, y) != 1)
+                    return false;
+
+                VarFloat2[name] = new Vector2(x, y);
+            }
+            return true;
+        }
+
+        public bool SetFloat(string name, float x, float y, float z) => SetFloat(name, new Vector3(x, y, z));
+
+        public bool SetFloat(string name, Vector3 xyz)
+        {
+            lock (_padlock)
+            {
+                if (IsInitialized && Dll7.ApiSetFloat3(_context, name, xyz.X, xyz.Y, xyz.Z) != 1)
+                    return false;
+
+                VarFloat3[name] = xyz;
+            }
+            return true;
+        }
+
         public bool SetTexture(string name, Texture7 tex)
         {
             bool ok;

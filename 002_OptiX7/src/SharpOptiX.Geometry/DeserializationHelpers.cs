@@ -117,6 +117,7 @@ namespace DralaRia.SharpOptiX
                     case GeometryType.CatmullRomRocaps: return new BSplines7(name, 14, size, material);
                     case GeometryType.OptixBezier: return new BSplines7(name, 5, size, material);
                     case GeometryType.OptixBezierRocaps: return new BSplines7(name, 15, size, material);
+                    case GeometryType.Ribbon: return new BSplines7(name, 6, size, material);
 
                     case GeometryType.Parallelograms: return new Parallelograms7(name, size, material, displacement, isecProgram);
                     case GeometryType.ParallelogramsConstSize: return new ParallelogramsConstSize7(name, size, material, displacement, isecProgram);

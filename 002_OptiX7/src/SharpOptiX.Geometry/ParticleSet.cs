@@ -214,6 +214,21 @@ namespace DralaRia.SharpOptiX
             return base.PinDataInternal(kind);
         }
 
+        /// <summary>
+        /// Sends positions, radii and colors to the renderer.
+        /// </summary>
+        public override bool Upload() => UploadAll(SendBuffers);
+
+        /// <summary>
+        /// Sends the buffers the <see cref="Buffers"/> mask names to the renderer.
+        /// </summary>
+        public override bool Update(uint mask, bool updateAccel) => UpdateMasked(mask, SendBuffers);
+
+        private bool SendBuffers(Buffers mask)
+        {
+            return UploadPointSet(mask, (Buffers.Positions, Positions), (Buffers.Radii, Radii));
+        }
+
         public void ApplyOperator(Action<ParticleSet7, long, float> op, float dt)
         {
             unsafe

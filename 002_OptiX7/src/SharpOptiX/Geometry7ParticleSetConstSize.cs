@@ -190,6 +190,18 @@ namespace DralaRia.SharpOptiX
             return base.PinDataInternal(kind);
         }
 
+        public override bool Upload() => UploadAll(SendBuffers);
+
+        public override bool Update(uint mask, bool updateAccel) => UpdateMasked(mask, SendBuffers);
+
+        // One radius for all particles.
+        private bool SendBuffers(Buffers mask)
+        {
+            bool success = UploadPointSet(mask, (Buffers.Positions, Positions));
+            success &= UploadBuffers(mask, 1, (Buffers.Radii, Radii));
+            return success;
+        }
+
 
         public unsafe void ApplyOperator(Action<ParticleSetConstSize7, long, float> op, float dt)
         {

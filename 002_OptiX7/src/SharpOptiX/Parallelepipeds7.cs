@@ -301,6 +301,23 @@ namespace DralaRia.SharpOptiX
         }
 
         /// <summary>
+        /// Sends positions, U, V, W and colors to the renderer
+        /// </summary>
+        /// <returns>success code</returns>
+        public override bool Upload() => UploadAll(SendBuffers);
+
+        /// <summary>
+        /// Sends the buffers the <see cref="Buffers"/> mask names to the renderer
+        /// </summary>
+        /// <returns>success code</returns>
+        public override bool Update(uint mask, bool updateAccel) => UpdateMasked(mask, SendBuffers);
+
+        private bool SendBuffers(Buffers mask)
+        {
+            return UploadPointSet(mask, (Buffers.Positions, Positions), (Buffers.U, U), (Buffers.V, V), (Buffers.W, W));
+        }
+
+        /// <summary>
         /// Applies an operator to every primitive in parallel.
         /// </summary>
         /// <param name="op">operator taking the collection, primitive index and time step</param>

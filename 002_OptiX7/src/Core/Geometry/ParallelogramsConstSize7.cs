@@ -199,6 +199,18 @@ namespace DralaRia.SharpOptiX
             }
         }
 
+        public override bool Upload() => UploadAll(SendBuffers);
+
+        public override bool Update(uint mask, bool updateAccel) => UpdateMasked(mask, SendBuffers);
+
+        // U and V are one for all parallelograms.
+        private bool SendBuffers(Buffers mask)
+        {
+            bool success = UploadPointSet(mask, (Buffers.Positions, Positions));
+            success &= UploadBuffers(mask, 1, (Buffers.U, U), (Buffers.V, V));
+            return success;
+        }
+
         public void ApplyOperator(Action<ParallelogramsConstSize7, long, float> op, float dt)
         {
             Parallel.For(0, Size, i => { op(this, i, dt); });

@@ -15,6 +15,18 @@ namespace DralaRia.SharpOptiX
         private const uint bufferCount = 5;
         private static readonly uint[] bufferTypes = { 0u, 2u, 4u, 1u, 3u };
         private static readonly uint[] bufferSizes = { 12u, 4u, 4u, 12u, 8u };
+        private static readonly Dictionary<Buffers, GeometryBufferIndex> bufferIndexMap = new Dictionary<Buffers, GeometryBufferIndex>
+        {
+            { Buffers.Positions, GeometryBufferIndex.Positions },
+            { Buffers.Radii, GeometryBufferIndex.R },
+            { Buffers.Colors, GeometryBufferIndex.Colors },
+            { Buffers.Edges, GeometryBufferIndex.Edges }
+        };
+
+        public override GeometryBufferIndex BufferIndex(Buffers b)
+        {
+            return bufferIndexMap[b];
+        }
 
         [JsonIgnore]
         public SurfaceProperties Surface { get; private set; } = new SurfaceProperties();
@@ -295,6 +307,18 @@ namespace DralaRia.SharpOptiX
 
             GpuDataModified = 0;
 
+            return r;
+        }
+
+        public override bool Upload() => UploadAll(SendBuffers);
+
+        public override bool Update(uint mask, bool updateAccel) => UpdateMasked(mask, SendBuffers);
+
+        // Vertex data has Size elements, the edges their own count.
+        private bool SendBuffers(Buffers mask)
+        {
+            bool r = UploadPointSet(mask, (Buffers.Positions, Positions), (Buffers.Radii, Radii));
+            r &= UploadBuffers(mask, (uint)Edges.Length, (Buffers.Edges, Edges));
             return r;
         }
 

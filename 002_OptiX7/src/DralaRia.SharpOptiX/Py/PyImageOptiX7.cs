@@ -167,7 +167,7 @@ namespace DralaRia.SharpOptiX.Py
 
             switch (src)
             {
-                case SceneSource.File:
+                case SceneSource.JsonFile:
                     Scene = SceneRaytracer7.CreateFromFile(str, width, height, ReadbackMode.RGBA8, devices);
                     break;
 
@@ -259,7 +259,7 @@ namespace DralaRia.SharpOptiX.Py
                     RadianceClosestHitProgram7.PriDiffuse,
                     ShadowClosestHitProgram7.PriDefault,
                     new Dictionary<string, uint> { { "flags", 2u } },
-                    default, default, default, default, default, default, default, default
+                    default, default, default, default, default, default, default
                     ) == null)
                 {
                     throw new ApplicationException("Default material not initialized");
@@ -271,7 +271,7 @@ namespace DralaRia.SharpOptiX.Py
                     RadianceClosestHitProgram7.MeshDiffuse,
                     ShadowClosestHitProgram7.MeshDefault,
                     new Dictionary<string, uint> { { "flags", 2u } },
-                    default, default, default, default, default, default, default, default
+                    default, default, default, default, default, default, default
                     ) == null)
                 {
                     throw new ApplicationException("Default mesh material not initialized");
@@ -283,7 +283,7 @@ namespace DralaRia.SharpOptiX.Py
                     RadianceClosestHitProgram7.CurveDiffuse,
                     ShadowClosestHitProgram7.CurveDefault,
                     new Dictionary<string, uint> { { "flags", 2u } },
-                    default, default, default, default, default, default, default, default
+                    default, default, default, default, default, default, default
                     ) == null)
                 {
                     throw new ApplicationException("Default bspline material not initialized");
@@ -405,7 +405,7 @@ namespace DralaRia.SharpOptiX.Py
                 _minAccumulationStep = Scene.MinAccumulationStep;
                 _maxAccumulationFrames = Scene.MaxAccumulationFrames;
                 PredefineVariables();
-                if (_coordinates != DralaRia.SharpOptiX.Coordinates.Hidden)
+                if (_coordinates != DralaRia.SharpOptiX.Py.Coordinates.Hidden)
                 {
                     UpdateCoordinatesGeometry();
                 }
@@ -1693,12 +1693,12 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), pos, 3L * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VerticesFlag;
+                        mask |= (uint)Buffers.Positions;
                     }
                     if (cConst.HasValue)
                     {
                         ps.SetColor(cConst.Value);
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (c != IntPtr.Zero)
                     {
@@ -1706,7 +1706,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), c, 3L * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (r != IntPtr.Zero)
                     {
@@ -1714,7 +1714,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), r, nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.RadiiFlag;
+                        mask |= (uint)Buffers.Radii;
                     }
                     ps.TagOutdated();
                     if (Scene.UpdateGeometry(ps.Name, mask))
@@ -1742,12 +1742,12 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), pos, 3L * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VerticesFlag;
+                        mask |= (uint)Buffers.Positions;
                     }
                     if (cConst.HasValue)
                     {
                         pst.SetColor(cConst.Value);
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (c != IntPtr.Zero)
                     {
@@ -1755,7 +1755,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), c, 3L * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (r != IntPtr.Zero)
                     {
@@ -1763,7 +1763,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), r, nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.RadiiFlag;
+                        mask |= (uint)Buffers.Radii;
                     }
                     bool completeU = false;
                     if (u != IntPtr.Zero)
@@ -1772,7 +1772,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), u, 3L * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.UVectorsFlag;
+                        mask |= (uint)Buffers.U;
                     }
                     else
                     {
@@ -1785,7 +1785,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), v, 3L * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VVectorsFlag;
+                        mask |= (uint)Buffers.V;
                     }
                     else
                     {
@@ -1816,7 +1816,7 @@ namespace DralaRia.SharpOptiX.Py
                             if (r != IntPtr.Zero)
                             {
                                 pst.RescaleTo(r);
-                                mask |= GeometryType.UVVvectorsFlag;
+                                mask |= (uint)(Buffers.U | Buffers.V);
                             }
                         }
                     }
@@ -1846,12 +1846,12 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), pos, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VerticesFlag;
+                        mask |= (uint)Buffers.Positions;
                     }
                     if (cConst.HasValue)
                     {
                         pscs.SetColor(cConst.Value);
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (c != IntPtr.Zero)
                     {
@@ -1859,7 +1859,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), c, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (r != IntPtr.Zero)
                     {
@@ -1867,7 +1867,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), r, sizeof(float));
                         }
-                        mask |= GeometryType.RadiiFlag;
+                        mask |= (uint)Buffers.Radii;
                     }
                     pscs.TagOutdated();
                     if (Scene.UpdateGeometry(pscs.Name, mask))
@@ -1895,12 +1895,12 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), pos, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VerticesFlag;
+                        mask |= (uint)Buffers.Positions;
                     }
                     if (cConst.HasValue)
                     {
                         pars.SetColor(cConst.Value);
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (c != IntPtr.Zero)
                     {
@@ -1908,7 +1908,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), c, 3 * nPrimitives  * sizeof(float));
                         }
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     bool completeU = false;
                     if (u != IntPtr.Zero)
@@ -1917,7 +1917,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), u, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.UVectorsFlag;
+                        mask |= (uint)Buffers.U;
                     }
                     else
                     {
@@ -1930,7 +1930,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), v, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VVectorsFlag;
+                        mask |= (uint)Buffers.V;
                     }
                     else
                     {
@@ -1961,7 +1961,7 @@ namespace DralaRia.SharpOptiX.Py
                             if (r != IntPtr.Zero)
                             {
                                 pars.RescaleTo(r);
-                                mask |= GeometryType.UVVvectorsFlag;
+                                mask |= (uint)(Buffers.U | Buffers.V);
                             }
                         }
                     }
@@ -1991,12 +1991,12 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), pos, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VerticesFlag;
+                        mask |= (uint)Buffers.Positions;
                     }
                     if (cConst.HasValue)
                     {
                         parscs.SetColor(cConst.Value);
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (c != IntPtr.Zero)
                     {
@@ -2004,7 +2004,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), c, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (u != IntPtr.Zero)
                     {
@@ -2012,7 +2012,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), u, 3 * sizeof(float));
                         }
-                        mask |= GeometryType.UVectorsFlag;
+                        mask |= (uint)Buffers.U;
                     }
                     if (v != IntPtr.Zero)
                     {
@@ -2020,12 +2020,12 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), v, 3 * sizeof(float));
                         }
-                        mask |= GeometryType.VVectorsFlag;
+                        mask |= (uint)Buffers.V;
                     }
                     if (r != IntPtr.Zero)
                     {
                         parscs.RescaleTo(*(float*)r.ToPointer());
-                        mask |= GeometryType.UVVvectorsFlag;
+                        mask |= (uint)(Buffers.U | Buffers.V);
                     }
                     parscs.TagOutdated();
                     if (Scene.UpdateGeometry(parscs.Name, mask))
@@ -2053,12 +2053,12 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), pos, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VerticesFlag;
+                        mask |= (uint)Buffers.Positions;
                     }
                     if (cConst.HasValue)
                     {
                         pzs.SetColor(cConst.Value);
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (c != IntPtr.Zero)
                     {
@@ -2066,7 +2066,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), c, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     bool completeU = false;
                     if (u != IntPtr.Zero)
@@ -2075,7 +2075,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), u, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.UVectorsFlag;
+                        mask |= (uint)Buffers.U;
                     }
                     else
                     {
@@ -2088,7 +2088,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), v, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VVectorsFlag;
+                        mask |= (uint)Buffers.V;
                     }
                     else
                     {
@@ -2101,7 +2101,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), w, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.WVectorsFlag;
+                        mask |= (uint)Buffers.W;
                     }
                     else
                     {
@@ -2132,7 +2132,7 @@ namespace DralaRia.SharpOptiX.Py
                             if (r != IntPtr.Zero)
                             {
                                 pzs.RescaleTo(r);
-                                mask |= GeometryType.UVVvectorsFlag;
+                                mask |= (uint)(Buffers.U | Buffers.V);
                             }
                         }
                     }
@@ -2162,12 +2162,12 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), pos, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VerticesFlag;
+                        mask |= (uint)Buffers.Positions;
                     }
                     if (cConst.HasValue)
                     {
                         pzscs.SetColor(cConst.Value);
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (c != IntPtr.Zero)
                     {
@@ -2175,7 +2175,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), c, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (u != IntPtr.Zero)
                     {
@@ -2183,7 +2183,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), u, 3*sizeof(float));
                         }
-                        mask |= GeometryType.UVectorsFlag;
+                        mask |= (uint)Buffers.U;
                     }
                     if (v != IntPtr.Zero)
                     {
@@ -2191,7 +2191,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), v, 3 * sizeof(float));
                         }
-                        mask |= GeometryType.VVectorsFlag;
+                        mask |= (uint)Buffers.V;
                     }
                     if (w != IntPtr.Zero)
                     {
@@ -2199,12 +2199,12 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), w, 3 * sizeof(float));
                         }
-                        mask |= GeometryType.WVectorsFlag;
+                        mask |= (uint)Buffers.W;
                     }
                     if (r != IntPtr.Zero)
                     {
                         pzscs.RescaleTo(*(float*)r.ToPointer());
-                        mask |= GeometryType.UVVvectorsFlag;
+                        mask |= (uint)(Buffers.U | Buffers.V);
                     }
                     pzscs.TagOutdated();
                     if (Scene.UpdateGeometry(pzscs.Name, mask))
@@ -2232,12 +2232,12 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), pos, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VerticesFlag;
+                        mask |= (uint)Buffers.Positions;
                     }
                     if (cConst.HasValue)
                     {
                         ts.SetColor(cConst.Value);
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (c != IntPtr.Zero)
                     {
@@ -2245,7 +2245,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), c, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     bool completeU = false;
                     if (u != IntPtr.Zero)
@@ -2254,7 +2254,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), u, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.UVectorsFlag;
+                        mask |= (uint)Buffers.U;
                     }
                     else
                     {
@@ -2267,7 +2267,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), v, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VVectorsFlag;
+                        mask |= (uint)Buffers.V;
                     }
                     else
                     {
@@ -2280,7 +2280,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), w, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.WVectorsFlag;
+                        mask |= (uint)Buffers.W;
                     }
                     else
                     {
@@ -2311,7 +2311,7 @@ namespace DralaRia.SharpOptiX.Py
                             if (r != IntPtr.Zero)
                             {
                                 ts.RescaleTo(r);
-                                mask |= GeometryType.UVVvectorsFlag;
+                                mask |= (uint)(Buffers.U | Buffers.V);
                             }
                         }
                     }
@@ -2344,17 +2344,17 @@ namespace DralaRia.SharpOptiX.Py
                     if (cConst.HasValue)
                     {
                         bc.SetColor(cConst.Value, cConst.Value);
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (c != IntPtr.Zero)
                     {
                         bc.SetColors((Vector3*)c.ToPointer(), (long)nPrimitives);
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (r != IntPtr.Zero)
                     {
                         bc.SetRadii((Single*)r.ToPointer(), (long)nPrimitives);
-                        mask |= GeometryType.RadiiFlag;
+                        mask |= (uint)Buffers.Radii;
                     }
                     bc.TagOutdated();
                     if (Scene.UpdateGeometry(bc.Name, mask))
@@ -2390,12 +2390,12 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), pos, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.VerticesFlag;
+                        mask |= (uint)Buffers.Positions;
                     }
                     if (cConst.HasValue)
                     {
                         bs.SetColor(cConst.Value);
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (c != IntPtr.Zero)
                     {
@@ -2403,7 +2403,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), c, 3 * nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.ColorFlag;
+                        mask |= (uint)Buffers.Colors;
                     }
                     if (r != IntPtr.Zero)
                     {
@@ -2411,7 +2411,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             OS.MemCpy(new IntPtr(arr), r, nPrimitives * sizeof(float));
                         }
-                        mask |= GeometryType.RadiiFlag;
+                        mask |= (uint)Buffers.Radii;
                     }
                     bs.TagOutdated();
                     if (Scene.UpdateGeometry(bs.Name, mask))
@@ -3282,6 +3282,295 @@ namespace DralaRia.SharpOptiX.Py
             return 0;
         }
 
+        // Grid indexes along the x/z surface border, side by side (z = zMin, x = xMax, z = zMax, x = xMin),
+        // each side from its first to its last corner.
+        private static long[][] SurfaceBorder(int xSize, int zSize)
+        {
+            long last = (long)xSize * zSize - 1;
+            long[][] sides = { new long[xSize], new long[zSize], new long[xSize], new long[zSize] };
+            for (long i = 0; i < xSize; i++)
+            {
+                sides[0][i] = i;
+                sides[2][i] = last - i;
+            }
+            for (long i = 0; i < zSize; i++)
+            {
+                sides[1][i] = (i + 1) * xSize - 1;
+                sides[3][i] = last + 1 - (i + 1) * xSize;
+            }
+            return sides;
+        }
+
+        // Grid vertices: heights (y) from vPos, x and z from the ranges; a NaN range keeps the previous one.
+        // Returns true if the grid was changed.
+        private static unsafe bool PrepareSurfaceGrid(Vector3[] positions, SurfaceProperties surface,
+            int xSize, int zSize, IntPtr vPos, float xMin, float xMax, float zMin, float zMax, bool update)
+        {
+            Vector2 xRange = (Single.IsNaN(xMin) || Single.IsNaN(xMax)) ? surface.XRange : new Vector2(xMin, xMax);
+            Vector2 zRange = (Single.IsNaN(zMin) || Single.IsNaN(zMax)) ? surface.ZRange : new Vector2(zMin, zMax);
+            bool changed = update || (vPos != IntPtr.Zero) || (xRange != surface.XRange) || (zRange != surface.ZRange);
+            surface.XRange = xRange;
+            surface.ZRange = zRange;
+            if (!changed)
+            {
+                return false;
+            }
+            float dx = (xRange.Y - xRange.X) / (xSize - 1);
+            float dz = (zRange.Y - zRange.X) / (zSize - 1);
+            float* y = (float*)vPos.ToPointer();
+            fixed (Vector3* p = positions)
+            {
+                for (long iz = 0; iz < zSize; iz++)
+                {
+                    for (long ix = 0; ix < xSize; ix++)
+                    {
+                        long i = iz * xSize + ix;
+                        p[i] = new Vector3(xRange.X + ix * dx, y != null ? y[i] : p[i].Y, zRange.X + iz * dz);
+                    }
+                }
+            }
+            return true;
+        }
+
+        private static unsafe UInt32 CopySurfaceColors(Geometry7PointSet geom, long sz, IntPtr vColor)
+        {
+            if (vColor == IntPtr.Zero)
+            {
+                return 0;
+            }
+            fixed (Vector3* arr = geom.Colors)
+            {
+                OS.MemCpy(new IntPtr(arr), vColor, 3 * sz * sizeof(float));
+            }
+            return (uint)Buffers.Colors;
+        }
+
+        // Floor vertices (those after the grid): fColor, or the constant color in new buffers.
+        private static unsafe UInt32 PrepareFloorColors(Geometry7PointSet geom, long sz, IntPtr fColor, bool update)
+        {
+            if ((fColor == IntPtr.Zero) && (!update || geom.IsConstantColor))
+            {
+                return 0;
+            }
+            if (geom.IsConstantColor)
+            {
+                Array.Fill(geom.Colors, geom.ConstantColor);
+            }
+            Vector3 c = (fColor != IntPtr.Zero) ? *(Vector3*)fColor.ToPointer() : geom.ConstantColor;
+            Array.Fill(geom.Colors, c, (int)sz, (int)(geom.Size - sz));
+            return (uint)Buffers.Colors;
+        }
+
+        private static unsafe UInt32 PrepareSurfaceNormals(Mesh7 mesh, long sz, IntPtr nVec, bool update, bool makeNormals)
+        {
+            UInt32 mask = 0;
+            if ((nVec != IntPtr.Zero) && (update || !mesh.HasNormals))
+            {
+                mesh.ResizeNormals(mesh.Size);
+                mesh.Indexes.CopyTo(mesh.NormalsIndexes, 0);
+            }
+            else if (makeNormals)
+            {
+                mesh.MakeNormals();
+                mask |= (uint)Buffers.Vectors;
+            }
+
+            if (nVec != IntPtr.Zero)
+            {
+                fixed (Vector3* arr = mesh.Normals)
+                {
+                    OS.MemCpy(new IntPtr(arr), nVec, 3 * sz * sizeof(float));
+                }
+                mask |= (uint)Buffers.Vectors;
+            }
+            return mask;
+        }
+
+        // Surface y(x, z) on the x/z grid; with a floor level, the walls from the border down to the floor
+        // (each side: its border vertices, then the same at the floor level) and the base (four corners)
+        // follow the grid vertices.
+        private static unsafe UInt32 PrepareSurfaceGeometry(
+            Mesh7 mesh, int xSize, int zSize,
+            IntPtr vPos, IntPtr nVec, IntPtr vColor, IntPtr fColor,
+            float xMin, float xMax, float zMin, float zMax, float floorLevel, bool makeNormals)
+        {
+            UInt32 mask = 0;
+            bool update = (xSize != mesh.Surface.Size.X) || (zSize != mesh.Surface.Size.Y);
+            if (update && (vPos == IntPtr.Zero))
+            {
+                throw new ArgumentNullException("Vertex positions are required on mesh size changes.");
+            }
+            mesh.Surface.Size = new UIntVector2((uint)xSize, (uint)zSize);
+            bool floorChanged = floorLevel != mesh.Surface.FloorLevel;
+            mesh.Surface.FloorLevel = floorLevel;
+            long[][] border = mesh.Surface.HasFloor ? SurfaceBorder(xSize, zSize) : null;
+            long sz = (long)xSize * (long)zSize;
+            if (update)
+            {
+                mesh.Resize(border != null ? sz + 4L * (xSize + zSize) + 4 : sz);
+            }
+            if (PrepareSurfaceGrid(mesh.Positions, mesh.Surface, xSize, zSize, vPos, xMin, xMax, zMin, zMax, update) || floorChanged)
+            {
+                if (border != null)
+                {
+                    fixed (Vector3* p = mesh.Positions)
+                    {
+                        long v = sz;
+                        foreach (long[] side in border)
+                        {
+                            foreach (long i in side)
+                            {
+                                p[v] = p[i];
+                                p[v + side.Length] = new Vector3(p[i].X, floorLevel, p[i].Z);
+                                v++;
+                            }
+                            v += side.Length;
+                        }
+                        foreach (long[] side in border)
+                        {
+                            p[v++] = new Vector3(p[side[0]].X, floorLevel, p[side[0]].Z);
+                        }
+                    }
+                }
+                mask |= (uint)Buffers.Positions;
+            }
+            if (update)
+            {
+                long m = mesh.InitIdxFromPlane(xSize, zSize, border != null ? 3 * (4L * (xSize + zSize) - 6) : 0);
+                if (border != null)
+                {
+                    fixed (uint* idx = mesh.Indexes)
+                    {
+                        uint v = (uint)sz;
+                        foreach (long[] side in border)
+                        {
+                            uint n = (uint)side.Length;
+                            for (uint j = v; j < v + n - 1; j++)
+                            {
+                                idx[m++] = j; idx[m++] = j + 1; idx[m++] = j + n + 1;
+                                idx[m++] = j; idx[m++] = j + n + 1; idx[m++] = j + n;
+                            }
+                            v += 2 * n;
+                        }
+                        idx[m++] = v; idx[m++] = v + 1; idx[m++] = v + 2;
+                        idx[m++] = v; idx[m++] = v + 2; idx[m++] = v + 3;
+                    }
+                }
+                mask |= (uint)Buffers.VertexIdx;
+            }
+            mask |= CopySurfaceColors(mesh, sz, vColor);
+            if (border != null)
+            {
+                mask |= PrepareFloorColors(mesh, sz, fColor, update);
+            }
+            mask |= PrepareSurfaceNormals(mesh, sz, nVec, update, makeNormals);
+            if ((nVec != IntPtr.Zero) && (border != null))
+            {
+                // walls and base take the normals of their faces
+                fixed (Vector3* p = mesh.Positions, nrm = mesh.Normals)
+                fixed (uint* idx = mesh.Indexes)
+                {
+                    for (long t = 6L * (xSize - 1) * (zSize - 1); t < mesh.Indexes.Length; t += 3)
+                    {
+                        Vector3 f = Vector3.Cross(p[idx[t + 1]] - p[idx[t]], p[idx[t + 2]] - p[idx[t]]);
+                        if (f.LengthSquared() > Single.Epsilon)
+                        {
+                            f = Vector3.Normalize(f);
+                            nrm[idx[t]] = f; nrm[idx[t + 1]] = f; nrm[idx[t + 2]] = f;
+                        }
+                    }
+                }
+            }
+            return mask;
+        }
+
+        // Wireframe of y(x, z) on the x/z grid; with a floor level, a vertex below each border vertex
+        // follows the grid vertices, linked to the border vertex and to the next floor vertex.
+        private static unsafe UInt32 PrepareWireframeGeometry(
+            Graph7 graph, int xSize, int zSize,
+            IntPtr vPos, IntPtr vRadii, IntPtr vColor, IntPtr fColor,
+            float xMin, float xMax, float zMin, float zMax, float floorLevel)
+        {
+            UInt32 mask = 0;
+            bool update = (xSize != graph.Surface.Size.X) || (zSize != graph.Surface.Size.Y);
+            if (update)
+            {
+                if ((vPos == IntPtr.Zero) || (vRadii == IntPtr.Zero))
+                {
+                    throw new ArgumentNullException("Vertex and radii positions are required on graph size changes.");
+                }
+            }
+            graph.Surface.Size = new UIntVector2((uint)xSize, (uint)zSize);
+            bool floorChanged = floorLevel != graph.Surface.FloorLevel;
+            graph.Surface.FloorLevel = floorLevel;
+            long[] ring = null;
+            if (graph.Surface.HasFloor)
+            {
+                ring = new long[2L * (xSize + zSize) - 4];
+                long k = 0;
+                foreach (long[] side in SurfaceBorder(xSize, zSize))
+                {
+                    for (long j = 0; j < side.Length - 1; j++)
+                    {
+                        ring[k++] = side[j];
+                    }
+                }
+            }
+            long sz = (long)xSize * (long)zSize;
+            if (update)
+            {
+                graph.Resize(ring != null ? sz + ring.Length : sz);
+            }
+            if (PrepareSurfaceGrid(graph.Positions, graph.Surface, xSize, zSize, vPos, xMin, xMax, zMin, zMax, update) || floorChanged)
+            {
+                if (ring != null)
+                {
+                    fixed (Vector3* p = graph.Positions)
+                    {
+                        for (long k = 0; k < ring.Length; k++)
+                        {
+                            p[sz + k] = new Vector3(p[ring[k]].X, floorLevel, p[ring[k]].Z);
+                        }
+                    }
+                }
+                mask |= (uint)Buffers.Positions;
+            }
+            if (vRadii != IntPtr.Zero)
+            {
+                fixed (Single* arr = graph.Radii)
+                {
+                    OS.MemCpy(new IntPtr(arr), vRadii, sz * sizeof(float));
+                    for (long k = 0; ring != null && k < ring.Length; k++)
+                    {
+                        arr[sz + k] = arr[ring[k]];
+                    }
+                }
+                mask |= (uint)Buffers.Radii;
+            }
+            if (update)
+            {
+                long c = graph.InitEdgesFromPlane(xSize, zSize, ring != null ? 2 * ring.Length : 0);
+                if (ring != null)
+                {
+                    fixed (UIntVector2* e = graph.Edges)
+                    {
+                        for (long k = 0; k < ring.Length; k++)
+                        {
+                            e[c++] = new UIntVector2((uint)ring[k], (uint)(sz + k));
+                            e[c++] = new UIntVector2((uint)(sz + k), (uint)(sz + (k + 1) % ring.Length));
+                        }
+                    }
+                }
+                mask |= (uint)Buffers.Edges;
+            }
+            mask |= CopySurfaceColors(graph, sz, vColor);
+            if (ring != null)
+            {
+                mask |= PrepareFloorColors(graph, sz, fColor, update);
+            }
+            return mask;
+        }
+
         private static unsafe UInt32 PrepareSurfaceGeometry(
             Mesh7 mesh, int uSize, int vSize,
             Vector3? cConst, IntPtr vPos, IntPtr nVec, IntPtr vColor, bool makeNormals)
@@ -3304,45 +3593,20 @@ namespace DralaRia.SharpOptiX.Py
                 {
                     OS.MemCpy(new IntPtr(arr), vPos, 3 * sz * sizeof(float));
                 }
-                mask |= GeometryType.VerticesFlag;
+                mask |= (uint)Buffers.Positions;
             }
             if (update)
             {
                 mesh.InitIdxFromParamSurface(uSize, vSize, mesh.Surface.WrapU, mesh.Surface.WrapV);
-                mask |= GeometryType.TrianglesFlag;
+                mask |= (uint)Buffers.VertexIdx;
             }
             if (cConst.HasValue)
             {
                 mesh.SetColor(cConst.Value);
-                mask |= GeometryType.ColorFlag;
+                mask |= (uint)Buffers.Colors;
             }
-            if (vColor != IntPtr.Zero)
-            {
-                fixed (Vector3* arr = mesh.Colors)
-                {
-                    OS.MemCpy(new IntPtr(arr), vColor, 3 * sz * sizeof(float));
-                }
-                mask |= GeometryType.ColorFlag;
-            }
-            if ((nVec != IntPtr.Zero) && (update || !mesh.HasNormals))
-            {
-                mesh.ResizeNormals(sz);
-                mesh.Indexes.CopyTo(mesh.NormalsIndexes, 0);
-            }
-            else if (makeNormals)
-            {
-                mesh.MakeNormals();
-                mask |= GeometryType.NormalsFlag;
-            }
-
-            if (nVec != IntPtr.Zero)
-            {
-                fixed (Vector3* arr = mesh.Normals)
-                {
-                    OS.MemCpy(new IntPtr(arr), nVec, 3 * sz * sizeof(float));
-                }
-                mask |= GeometryType.NormalsFlag;
-            }
+            mask |= CopySurfaceColors(mesh, sz, vColor);
+            mask |= PrepareSurfaceNormals(mesh, sz, nVec, update, makeNormals);
             return mask;
         }
 
@@ -3423,7 +3687,7 @@ namespace DralaRia.SharpOptiX.Py
                 {
                     OS.MemCpy(new IntPtr(arr), vPos, 3 * sz * sizeof(float));
                 }
-                mask |= GeometryType.VerticesFlag;
+                mask |= (uint)Buffers.Positions;
             }
             if (vRadii != IntPtr.Zero)
             {
@@ -3431,26 +3695,19 @@ namespace DralaRia.SharpOptiX.Py
                 {
                     OS.MemCpy(new IntPtr(arr), vRadii, sz * sizeof(float));
                 }
-                mask |= GeometryType.RadiiFlag;
+                mask |= (uint)Buffers.Radii;
             }
             if (update)
             {
                 graph.InitIdxFromParamSurface(uSize, vSize, graph.Surface.WrapU, graph.Surface.WrapV);
-                mask |= GeometryType.EdgesFlag; //because wireframe
+                mask |= (uint)Buffers.Edges; //because wireframe
             }
             if (cConst.HasValue)
             {
                 graph.SetColor(cConst.Value);
-                mask |= GeometryType.ColorFlag;
+                mask |= (uint)Buffers.Colors;
             }
-            if (vColor != IntPtr.Zero)
-            {
-                fixed (Vector3* arr = graph.Colors)
-                {
-                    OS.MemCpy(new IntPtr(arr), vColor, 3 * sz * sizeof(float));
-                }
-                mask |= GeometryType.ColorFlag;
-            }
+            mask |= CopySurfaceColors(graph, sz, vColor);
             return mask;
         }
 
@@ -3530,7 +3787,7 @@ namespace DralaRia.SharpOptiX.Py
                 {
                     OS.MemCpy(new IntPtr(arr), vPos, 3L * nVertices * sizeof(float));
                 }
-                mask |= GeometryType.VerticesFlag;
+                mask |= (uint)Buffers.Positions;
             }
             if (vRadii != IntPtr.Zero)
             {
@@ -3538,7 +3795,7 @@ namespace DralaRia.SharpOptiX.Py
                 {
                     OS.MemCpy(new IntPtr(arr), vRadii, nVertices * sizeof(float));
                 }
-                mask |= GeometryType.RadiiFlag;
+                mask |= (uint)Buffers.Radii;
             }
             if (vEdges != IntPtr.Zero)
             {
@@ -3550,12 +3807,12 @@ namespace DralaRia.SharpOptiX.Py
                 {
                     OS.MemCpy(new IntPtr(arr), vEdges, 2L * nEdges * sizeof(float));
                 }
-                mask |= GeometryType.EdgesFlag;
+                mask |= (uint)Buffers.Edges;
             }
             if (cConst.HasValue)
             {
                 graph.SetColor(cConst.Value);
-                mask |= GeometryType.ColorFlag;
+                mask |= (uint)Buffers.Colors;
             }
             if (vColor != IntPtr.Zero)
             {
@@ -3563,7 +3820,7 @@ namespace DralaRia.SharpOptiX.Py
                 {
                     OS.MemCpy(new IntPtr(arr), vColor, 3 * graph.Size * sizeof(float));
                 }
-                mask |= GeometryType.ColorFlag;
+                mask |= (uint)Buffers.Colors;
             }
             graph.TagOutdated();
             if (Scene.UpdateGeometry(graph.Name, mask))
@@ -3650,7 +3907,7 @@ namespace DralaRia.SharpOptiX.Py
                 {
                     OS.MemCpy(new IntPtr(arr), vPos, 3L * nVertices * sizeof(float));
                 }
-                mask |= GeometryType.VerticesFlag;
+                mask |= (uint)Buffers.Positions;
             }
             if (vIdx != IntPtr.Zero)
             {
@@ -3662,12 +3919,12 @@ namespace DralaRia.SharpOptiX.Py
                 {
                     OS.MemCpy(new IntPtr(arr), vIdx, 3L * nTriangles * sizeof(float));
                 }
-                mask |= GeometryType.TrianglesFlag;
+                mask |= (uint)Buffers.VertexIdx;
             }
             if (cConst.HasValue)
             {
                 mesh.SetColor(cConst.Value);
-                mask |= GeometryType.ColorFlag;
+                mask |= (uint)Buffers.Colors;
             }
             if ((vColor != IntPtr.Zero) && (nColors > 0))
             {
@@ -3675,7 +3932,7 @@ namespace DralaRia.SharpOptiX.Py
                 {
                     OS.MemCpy(new IntPtr(arr), vColor, 3L * nColors * sizeof(float));
                 }
-                mask |= GeometryType.ColorFlag;
+                mask |= (uint)Buffers.Colors;
             }
             if (nNormals > 0)
             {
@@ -3691,7 +3948,7 @@ namespace DralaRia.SharpOptiX.Py
                     {
                         OS.MemCpy(new IntPtr(arr), nVec, 3L * nNormals * sizeof(float));
                     }
-                    mask |= GeometryType.NormalsFlag;
+                    mask |= (uint)Buffers.Vectors;
                 }
                 if (nIdx != IntPtr.Zero)
                 {
@@ -3699,7 +3956,7 @@ namespace DralaRia.SharpOptiX.Py
                     {
                         OS.MemCpy(new IntPtr(arr1), nIdx, mesh.Indexes.Length * sizeof(uint));
                     }
-                    mask |= GeometryType.IndexesFlag;
+                    mask |= (uint)Buffers.NormalIdx;
                 }
                 else if (setNormalsIdx)
                 {
@@ -3707,7 +3964,7 @@ namespace DralaRia.SharpOptiX.Py
                     {
                         OS.MemCpy(new IntPtr(arr1), new IntPtr(arr2), mesh.Indexes.Length * sizeof(uint));
                     }
-                    mask |= GeometryType.IndexesFlag;
+                    mask |= (uint)Buffers.NormalIdx;
                 }
             }
             if (wantNormalize)
@@ -3727,7 +3984,7 @@ namespace DralaRia.SharpOptiX.Py
                 {
                     OS.MemCpy(new IntPtr(arr), uvMap, 2L * nUV * sizeof(float));
                 }
-                mask |= GeometryType.TextureMapFlag;
+                mask |= (uint)Buffers.TextureMap;
 
                 if (uvIdx != IntPtr.Zero)
                 {
@@ -4053,7 +4310,7 @@ namespace DralaRia.SharpOptiX.Py
             Vector3 min = new Vector3(float.MaxValue);
             Vector3 max = new Vector3(float.MinValue);
             UInt32 changeMask;
-            if (_coordinates != DralaRia.SharpOptiX.Coordinates.Hidden)
+            if (_coordinates != DralaRia.SharpOptiX.Py.Coordinates.Hidden)
             {
                 if (Vector3.Dot(Scene.VarFloat3["bg_color"], new Vector3(0.3f, 0.59f, 0.11f)) > 0.5f)
                 {
@@ -4079,13 +4336,13 @@ namespace DralaRia.SharpOptiX.Py
             }
             switch (_coordinates)
             {
-                case DralaRia.SharpOptiX.Coordinates.Axes:
+                case DralaRia.SharpOptiX.Py.Coordinates.Axes:
                     changeMask = UpdateCoordinatesAxesGeometry(min, max, c);   
                     break;
-                case DralaRia.SharpOptiX.Coordinates.Box:
+                case DralaRia.SharpOptiX.Py.Coordinates.Box:
                     changeMask = UpdateCoordinatesBoxGeometry(min, max, c);
                     break;
-                case DralaRia.SharpOptiX.Coordinates.Hidden:
+                case DralaRia.SharpOptiX.Py.Coordinates.Hidden:
                 default:
                     changeMask = ClearCoordinatesGeometry();
                     break;
@@ -4099,9 +4356,9 @@ namespace DralaRia.SharpOptiX.Py
 
         private UInt32 UpdateCoordinatesBoxGeometry(Vector3 min, Vector3 max, Vector3 c)
         {
-            UInt32 changeMask = GeometryType.VerticesFlag + //VerticesFlag | UVectorsFlag | VVectorsFlag
-                GeometryType.UVectorsFlag + GeometryType.VVectorsFlag 
-                + GeometryType.ColorFlag | GeometryType.UVVvectorsFlag;
+            UInt32 changeMask = (uint)Buffers.Positions + //VerticesFlag | UVectorsFlag | VVectorsFlag
+                (uint)Buffers.U + (uint)Buffers.V 
+                + (uint)Buffers.Colors | (uint)(Buffers.U | Buffers.V);
             if (_coordinatesGeometry.Size != 24)
             {
                 _coordinatesGeometry.Resize(24);

@@ -4,7 +4,7 @@ namespace DralaRia.SharpOptiX
 {
     public interface IOptixOutput
     {
-        SceneRaytracer Scene { get; }
+        SceneRaytracer7 Scene { get; }
         uint? RtPixelWidth { get; set; }
         uint? RtPixelHeight { get; set; }
 

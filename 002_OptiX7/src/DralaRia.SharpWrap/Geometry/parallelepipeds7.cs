@@ -301,6 +301,23 @@ namespace DralaRia.SharpOptiX
             return base.PinDataInternal(kind);                       
         }
 
+        /// <inheritdoc />
+        public override bool Upload() => UploadAll(SendBuffers);
+
+        /// <inheritdoc />
+        public override bool Update(uint mask, bool updateAccel) => UpdateMasked(mask, SendBuffers);
+
+        /// <summary>
+        /// Sends the buffers the mask names; U, V and W are one for all primitives.
+        /// </summary>
+        private bool SendBuffers(Buffers mask) {
+            // direction vectors go right handed to the GPU
+            if (mask.HasAnyFlag(Buffers.Vectors)) { ValidateUVW(); }
+            bool success = UploadPointSet(mask, (Buffers.Positions, Positions));
+            success &= UploadBuffers(mask, 1, (Buffers.U, U), (Buffers.V, V), (Buffers.W, W));
+            return success;
+        }
+
         /// <summary>
         /// Apply an external operator function to all primitives <see cref="Size"/> in parallel.
         /// </summary>

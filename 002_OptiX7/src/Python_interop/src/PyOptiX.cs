@@ -12,7 +12,7 @@ using DralaRia.SharpEncoder;
 
 namespace DralaRia.SharpOptiX.Py
 {
-    partial class PyOptiX7
+    public partial class PyOptiX7
     {
         private static readonly string _logStr = string.Concat(
             "[Py-C# interop]", Environment.NewLine);
@@ -469,8 +469,7 @@ namespace DralaRia.SharpOptiX.Py
             }
             try
             {
-                _image.GetImageData(buffer_ptr, buffer_size, mode, useAlpha);
-                return true;
+                return _image.GetImageData(buffer_ptr, buffer_size, mode, useAlpha);
             }
             catch (Exception ex)
             {
@@ -1256,7 +1255,7 @@ namespace DralaRia.SharpOptiX.Py
             }
             try
             {
-                PyScene7 sc = _image.Scene;
+                SceneRaytracer7 sc = _image.Scene;
                 return sc.VarInt.ContainsKey(name) || sc.VarUInt.ContainsKey(name) ||
                     sc.VarUInt2.ContainsKey(name) || sc.VarFloat.ContainsKey(name) ||
                     sc.VarFloat2.ContainsKey(name) || sc.VarFloat3.ContainsKey(name);
@@ -1276,7 +1275,7 @@ namespace DralaRia.SharpOptiX.Py
             }
             try
             {
-                PyScene7 sc = _image.Scene;
+                SceneRaytracer7 sc = _image.Scene;
                 return sc.Textures.ContainsKey(name);
             }
             catch (Exception ex)
@@ -1289,6 +1288,29 @@ namespace DralaRia.SharpOptiX.Py
         public static unsafe bool get_int([MarshalAs(UnmanagedType.LPWStr)] string name, int* x)
         {
             return get_int_ptr(name, new IntPtr(x));
+        }
+
+        public static unsafe bool get_int_ptr([MarshalAs(UnmanagedType.LPWStr)] string name, IntPtr x)
+        {
+            if (_image == null || x == IntPtr.Zero)
+            {
+                return false;
+            }
+            try
+            {
+                if (_image.Scene.GetInt(name, out int v))
+                {
+                    int* xPtr = (int*)x.ToPointer();
+                    *xPtr = v;
+                    return true;
+                }
+                return false;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(_logStr + ex.Message);
+                return false;
+            }
         }
 
         public static bool set_int([MarshalAs(UnmanagedType.LPWStr)] string name, int x, bool refresh)
@@ -1318,6 +1340,29 @@ namespace DralaRia.SharpOptiX.Py
         public static unsafe bool get_uint([MarshalAs(UnmanagedType.LPWStr)] string name, uint* x)
         {
             return get_uint_ptr(name, new IntPtr(x));
+        }
+
+        public static unsafe bool get_uint_ptr([MarshalAs(UnmanagedType.LPWStr)] string name, IntPtr x)
+        {
+            if (_image == null || x == IntPtr.Zero)
+            {
+                return false;
+            }
+            try
+            {
+                if (_image.Scene.GetUInt(name, out uint v))
+                {
+                    uint* xPtr = (uint*)x.ToPointer();
+                    *xPtr = v;
+                    return true;
+                }
+                return false;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(_logStr + ex.Message);
+                return false;
+            }
         }
 
         public static bool set_uint([MarshalAs(UnmanagedType.LPWStr)] string name, uint x, bool refresh)
@@ -1401,6 +1446,29 @@ namespace DralaRia.SharpOptiX.Py
         public static unsafe bool get_float([MarshalAs(UnmanagedType.LPWStr)] string name, float* x)
         {
             return get_float_ptr(name, new IntPtr(x));
+        }
+
+        public static unsafe bool get_float_ptr([MarshalAs(UnmanagedType.LPWStr)] string name, IntPtr x)
+        {
+            if (_image == null || x == IntPtr.Zero)
+            {
+                return false;
+            }
+            try
+            {
+                if (_image.Scene.GetFloat(name, out float v))
+                {
+                    float* xPtr = (float*)x.ToPointer();
+                    *xPtr = v;
+                    return true;
+                }
+                return false;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(_logStr + ex.Message);
+                return false;
+            }
         }
 
         public static bool set_float([MarshalAs(UnmanagedType.LPWStr)] string name, float x, bool refresh)

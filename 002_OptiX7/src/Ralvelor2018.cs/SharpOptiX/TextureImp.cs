@@ -1,5 +1,4 @@
 using System;
-using OptiX = RT.Net.Com;
 using RTcontext = System.IntPtr;
 using RTbuffer = System.IntPtr;
 using RTvariable = System.IntPtr;
@@ -12,8 +11,6 @@ using RTgeometrytriangles = System.IntPtr;
 using System.Numerics;
 using System.IO;
 
-using bravoto.M4;
-using bravoto.V4;
 using Newtonsoft.Json;
 using DralaRia.SharpEncoder;
 
@@ -507,8 +504,8 @@ namespace DralaRia.SharpOptiX
 
 		public override float[] DataArray
 		{
-			get { return bravoto.SerializeHelper.ToArray(Data, false); }
-			set { Data = bravoto.SerializeHelper.Vector2FromArray(value, 0); }
+			get { return SerializeHelper.ToArray(Data, false); }
+			set { Data = SerializeHelper.Vector2FromArray(value, 0); }
 		}
 
 		public override void ReleaseHostCopy()
@@ -706,8 +703,8 @@ namespace DralaRia.SharpOptiX
 
 		public override float[] DataArray
 		{
-			get { return bravoto.SerializeHelper.ToArray(Data, false); }
-			set { Data = bravoto.SerializeHelper.Vector4FromArray(value, 0); }
+			get { return SerializeHelper.ToArray(Data, false); }
+			set { Data = SerializeHelper.Vector4FromArray(value, 0); }
 		}
 
 		public override void ReleaseHostCopy()

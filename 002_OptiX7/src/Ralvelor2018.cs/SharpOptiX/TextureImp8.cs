@@ -1,5 +1,4 @@
 using System;
-using OptiX = RT.Net.Com;
 using RTcontext = System.IntPtr;
 using RTbuffer = System.IntPtr;
 using RTvariable = System.IntPtr;
@@ -11,7 +10,6 @@ using RTacceleration = System.IntPtr;
 using RTgeometrytriangles = System.IntPtr;
 using System.Numerics;
 using System.IO;
-using bravoto.V4;
 using Newtonsoft.Json;
 using DralaRia.SharpEncoder;
 
@@ -363,8 +361,8 @@ namespace DralaRia.SharpOptiX
 
 		public override byte[] BytesArray
 		{
-			get { return bravoto.SerializeHelper.ToArray(Data, false); }
-			set { Data = bravoto.SerializeHelper.UByteVector2FromArray(value, 0); }
+			get { return SerializeHelper.ToArray(Data, false); }
+			set { Data = SerializeHelper.UByteVector2FromArray(value, 0); }
 		}
 
 		public override void ReleaseHostCopy()
@@ -528,8 +526,8 @@ namespace DralaRia.SharpOptiX
 
 		public override byte[] BytesArray
 		{
-			get { return bravoto.SerializeHelper.ToArray(Data, false); }
-			set { Data = bravoto.SerializeHelper.UByteVector4FromArray(value, 0); }
+			get { return SerializeHelper.ToArray(Data, false); }
+			set { Data = SerializeHelper.UByteVector4FromArray(value, 0); }
 		}
 
 		public override void ReleaseHostCopy()

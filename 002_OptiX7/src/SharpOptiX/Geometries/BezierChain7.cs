@@ -89,6 +89,19 @@ namespace DralaRia.SharpOptiX
             }
             IsUpToDate = false;
         }
+        public unsafe void SetRadii(float* r, long length)
+        {
+            if (length != Size + 1) throw new ArgumentException("Need Size + 1 radii.", nameof(r));
+            fixed (Vector2* pr = Radii)
+            {
+                for (int i = 0; i < Size; i++)
+                {
+                    pr[i].X = r[i];
+                    pr[i].Y = r[i + 1];
+                }
+            }
+            IsUpToDate = false;
+        }
         public void SetColors(Vector3[] c)
         {
             if (c.Length != Size + 1) throw new ArgumentException("Need Size + 1 colors.", nameof(c));

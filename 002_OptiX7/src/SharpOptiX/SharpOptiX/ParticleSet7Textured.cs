@@ -74,7 +74,7 @@ namespace DralaRia.SharpOptiX
             {
                 fixed (uint* bufferEntries = bufferTypes, bufferEntrySizes = bufferSizes)
                 {
-                    int p = Dll7.ApiSetupPrimitivesGeometry(context, (uint)Geometry7PointSet.PrimType.TEXTURED_SPHERES, 0,
+                    int p = Dll7.ApiSetupPrimitivesGeometry(context, (uint)GeometryType.ParticleSetTextured, 0,
                                                             ISecProgram, bufferEntries, bufferEntrySizes, bufferCount, (uint)m, sb);
                     if (p > 0)
                     {
@@ -175,6 +175,15 @@ namespace DralaRia.SharpOptiX
             }
             GpuDataModified = 0;
             return success;
+        }
+
+        public override bool Upload() => UploadAll(SendBuffers);
+
+        public override bool Update(uint mask, bool updateAccel) => UpdateMasked(mask, SendBuffers);
+
+        private bool SendBuffers(Buffers mask)
+        {
+            return UploadPointSet(mask, (Buffers.Positions, Positions), (Buffers.Radii, Radii), (Buffers.U, U), (Buffers.V, V));
         }
 
         public void ApplyOperator(Action<ParticleSet7Textured, int, float> op, float dt)
@@ -288,15 +297,15 @@ namespace DralaRia.SharpOptiX
                     if (l == 0) // u and v are parallel
                     {
                         // try y-axis cross product
-                        tmp = Vector3.Cross(U[i], yaxis);
+                        tmp = Vector3.Cross(U[i], Vector3.UnitY);
                         l = tmp.Length();
                         if (l == 0) // u and v are both in y-Axis
                         {
-                            tmp = Vector3.Cross(U[i], xaxis);
+                            tmp = Vector3.Cross(U[i], Vector3.UnitX);
                             l = tmp.Length();
                             if (l == 0) //u and v are both in x-Axis: return the z-axis
                             {
-                                U[i] = zaxis;
+                                U[i] = Vector3.UnitZ;
                             }
                             else
                             {

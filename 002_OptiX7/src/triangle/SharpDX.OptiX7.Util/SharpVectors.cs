@@ -46,6 +46,12 @@ namespace DralaRia.SharpOptiX
         {
             return float.IsInfinity(v.X) || float.IsInfinity(v.Y) || float.IsInfinity(v.Z);
         }
+        public static void NormalizeSafe(ref this Vector3 v)
+        {
+            float l = v.Length();
+            if (l > 0.0f)
+                v /= l;
+        }
 
         public static float Max(this Vector4 v)
         {

@@ -140,6 +140,74 @@ namespace DralaRia.SharpOptiX
         public abstract bool Update(uint mask, bool updateAccel);
         public abstract bool Upload();
 
+        /// <summary>
+        /// Upload of a geometry whose send(mask) sends the buffers the mask names: sends all of them.
+        /// </summary>
+        protected bool UploadAll(Func<Buffers, bool> send)
+        {
+            if (!IsInitialized)
+                return false;
+
+            IsUploaded = send((Buffers)uint.MaxValue);
+            IsUpToDate = IsUploaded;
+            return IsUploaded;
+        }
+
+        /// <summary>
+        /// Update of a geometry whose send(mask) sends the buffers the mask names: sends those of the
+        /// <see cref="Buffers"/> mask, or all of them if the geometry was not uploaded yet. The renderer's
+        /// upload takes no acceleration flag: a buffer the primitives are built from (positions, radii,
+        /// vectors, control points, edges) is what tells it to rebuild the acceleration structure; colors alone do not.
+        /// </summary>
+        protected bool UpdateMasked(uint mask, Func<Buffers, bool> send)
+        {
+            if (!IsUploaded)
+                return Upload();
+
+            IsUpToDate = send((Buffers)mask);
+            return IsUpToDate;
+        }
+
+        /// <summary>
+        /// Sends to the renderer the arrays whose kind the mask names, each into the buffer
+        /// <see cref="BufferIndex"/> gives for its kind; each array holds count elements.
+        /// </summary>
+        protected unsafe bool UploadBuffers(Buffers mask, uint count, params (Buffers kind, Array data)[] buffers)
+        {
+            var sent = buffers.Where(b => mask.HasAnyFlag(b.kind)).ToArray();
+            if (sent.Length == 0)
+                return true;
+
+            var handles = new GCHandle[sent.Length];
+            var uses = new uint[sent.Length];
+            var sources = new void*[sent.Length];
+            var log = new StringBuilder(256);
+
+            try
+            {
+                for (int i = 0; i < sent.Length; i++)
+                {
+                    handles[i] = GCHandle.Alloc(sent[i].data, GCHandleType.Pinned);
+                    uses[i] = (uint)BufferIndex(sent[i].kind);
+                    sources[i] = handles[i].AddrOfPinnedObject().ToPointer();
+                }
+
+                fixed (uint* usesPtr = uses)
+                fixed (void** sourcesPtr = sources)
+                {
+                    return Dll7.ApiUploadGeometryBuffers(Context, Handle, count, usesPtr, sourcesPtr, (uint)sent.Length, log) == 1;
+                }
+            }
+            finally
+            {
+                foreach (var h in handles)
+                {
+                    if (h.IsAllocated)
+                        h.Free();
+                }
+            }
+        }
+
         public unsafe bool UpdateRawData(List<IntPtr> data, List<Buffers> type, List<bool> isGpu, int nPrimitives)
         {
             if (data == null || data.Count == 0)

@@ -17,8 +17,8 @@ namespace DralaRia.SharpOptiX
     {
         private const uint bufferCount = 4;
 
-        private static readonly uint[] bufferTypes = new uint[bufferCount] { 0, 2, 3, 1 };
-        private static readonly uint[] bufferSizes = new uint[bufferCount] { 12, 12, 12, 12 };
+        private static readonly uint[] bufferTypes = new uint[] { 0, 2, 3, 1 };
+        private static readonly uint[] bufferSizes = new uint[] { 12, 12, 12, 12 };
 
         private static readonly Dictionary<Buffers, GeometryBufferIndex> bufferIndexMap = new Dictionary<Buffers, GeometryBufferIndex>() { { Buffers.Positions, GeometryBufferIndex.Positions }, { Buffers.Colors, GeometryBufferIndex.Colors }, { Buffers.U, GeometryBufferIndex.Indices }, { Buffers.V, GeometryBufferIndex.Edges } };
 
@@ -234,6 +234,21 @@ namespace DralaRia.SharpOptiX
                 default:
                     return base.PinDataInternal(kind);
             }
+        }
+
+        /// <summary>
+        /// Sends positions, U, V and colors to the renderer.
+        /// </summary>
+        public override bool Upload() => UploadAll(SendBuffers);
+
+        /// <summary>
+        /// Sends the buffers the <see cref="Buffers"/> mask names to the renderer.
+        /// </summary>
+        public override bool Update(uint mask, bool updateAccel) => UpdateMasked(mask, SendBuffers);
+
+        private bool SendBuffers(Buffers mask)
+        {
+            return UploadPointSet(mask, (Buffers.Positions, Positions), (Buffers.U, U), (Buffers.V, V));
         }
 
         /// <summary>
@@ -516,7 +531,7 @@ namespace DralaRia.SharpOptiX
             {
                 for (long i = range.Item1; i < range.Item2; i++)
                 {
-                    Vector3 dir = RandomInDisk();
+                    Vector3 dir = RandomGen.NextUnit3D();
                     float t = 1f; ;
                     if (dir.X * dir.X < dir.Z * dir.Z)
                     {

@@ -18,8 +18,8 @@ namespace DralaRia.SharpOptiX
         const uint bufferCount = 7;
 
         #region geometry buffers and their types
-        readonly static uint[] bufferTypes = new uint[bufferCount] { 0, 3, 5, 6, 1, 2, 4 };   // order acc to CBufPosType
-        readonly static uint[] bufferSizes = new uint[bufferCount] { 12, 12, 12, 12, 12, 12, 8 };   // order acc to CBufPosType
+        readonly static uint[] bufferTypes = new uint[] { 0, 3, 5, 6, 1, 2, 4 };   // order acc to CBufPosType
+        readonly static uint[] bufferSizes = new uint[] { 12, 12, 12, 12, 12, 12, 8 };   // order acc to CBufPosType
 
         readonly static Dictionary<Buffers, GeometryBufferIndex> bufferIndexMap = new Dictionary<Buffers, GeometryBufferIndex>
         {
@@ -75,7 +75,7 @@ namespace DralaRia.SharpOptiX
             fixed (uint* pBufTypes = bufferTypes, pBufSizes = bufferSizes)
             {
                 int geomHandle = Dll7.ApiSetupPrimitivesGeometry(context,
-                    PrimitiveType7.BezierCurves,            // primitive type
+                    (uint)GeometryType.BezierCurves,          // primitive type
                     0,                                      // handle (0 : create new instance)
                     ISecProgram,                            // intersection program
                     pBufTypes,                              // buffer types
@@ -196,41 +196,41 @@ namespace DralaRia.SharpOptiX
             if (buffs.HasFlag(Buffers.V0))
             {
                 fixed (Vector3* pDevV0 = V0)
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)CBufPosT.BUFPOS_V0, pDevV0, fbComments) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.V0, pDevV0, fbComments) == 1;
             }
             if (buffs.HasFlag(Buffers.V1))
             {
                 fixed (Vector3* pDevV1 = V1)
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)CBufPosT.BUFPOS_V1, pDevV1, fbComments) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.V1, pDevV1, fbComments) == 1;
             }
 
             if (buffs.HasFlag(Buffers.V2))
             {
                 fixed (Vector3* pDevV2 = V2)
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)CBufPosT.BUFPOS_V2, pDevV2, fbComments) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.V2, pDevV2, fbComments) == 1;
             }
 
             if (buffs.HasFlag(Buffers.V3))
             {
                 fixed (Vector3* pDevV3 = V3)
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)CBufPosT.BUFPOS_V3, pDevV3, fbComments) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.V3, pDevV3, fbComments) == 1;
             }
 
             if (buffs.HasFlag(Buffers.Radii))
             {
                 fixed (Vector2* pDevRadii = Radii)
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)CBufPosT.BUFPOS_RADII, pDevRadii, fbComments) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.R, pDevRadii, fbComments) == 1;
             }
 
             if (buffs.HasFlag(Buffers.Colors0))
             {
                 fixed (Vector3* pDevColors0 = Colors0)
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)CBufPosT.BUFPOS_COLORS0, pDevColors0, fbComments) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Colors0, pDevColors0, fbComments) == 1;
             }
             if (buffs.HasFlag(Buffers.Colors1))
             {
                 fixed (Vector3* pDevColors1 = Colors1)
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)CBufPosT.BUFPOS_COLORS1, pDevColors1, fbComments) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Colors1, pDevColors1, fbComments) == 1;
             }
 
             GpuDataModified = 0;
@@ -295,6 +295,35 @@ namespace DralaRia.SharpOptiX
                     };
             }
             throw new ArgumentException(string.Format("Buffer {0} not available in this geometry.", kind.ToString()));
+        }
+        #endregion
+
+        #region upload
+        public override bool Upload() => UploadAll(SendBuffers);
+
+        public override bool Update(uint mask, bool updateAccel) => UpdateMasked(mask, SendBuffers);
+
+        /// <summary>
+        /// Send the control points, radii and colors (or the constant color) the mask names.
+        /// </summary>
+        private bool SendBuffers(Buffers mask)
+        {
+            bool success = UploadBuffers(mask, (uint)Size, (Buffers.V0, V0), (Buffers.V1, V1), (Buffers.V2, V2), (Buffers.V3, V3), (Buffers.Radii, Radii));
+
+            if (mask.HasAnyFlag(Buffers.Colors))
+            {
+                if (IsConstantColor)
+                {
+                    success &= Dll7.ApiSetupConstColor(Context, Handle, ConstantColor) == 1;
+                }
+                else
+                {
+                    success &= UploadBuffers(Buffers.Colors, (uint)Size, (Buffers.Colors0, Colors0), (Buffers.Colors1, Colors1));
+                    success &= Dll7.ApiSetupConstColor(Context, Handle, new Vector3(-1)) == 1;
+                }
+            }
+
+            return success;
         }
         #endregion
 

@@ -91,7 +91,7 @@ namespace DralaRia.SharpOptiX
 			Vector3 target,
 			Vector3 up,
 			float apertureRadius,
-			float apertureFrac,
+			float apertureFract,
 			float focalScale,
 			float swirl,
 			float bokehVignette,
@@ -112,7 +112,7 @@ namespace DralaRia.SharpOptiX
 			Target = target;
 			Up = up;
 			ApertureRadius = apertureRadius;
-			ApertureFract = apertureFrac;
+			ApertureFract = apertureFract;
 			FocalScale = focalScale;
 			Swirl = swirl;
 			BokehVignette = bokehVignette;

@@ -1,0 +1,137 @@
+using System;
+using System.Linq;
+using DralaRia.SharpOptiX.Py;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace DralaRia.SharpOptiX.Tests
+{
+    // Job 12 (primitive geometry), job 15 (geometry transforms) and the scene JSON of every geometry type
+    // setup_geometry creates, through PyOptiX7. What the renderer holds is read back with sync_geometry_data:
+    // a raw update marks buffers as changed on the GPU, and the sync downloads them into the host arrays.
+    public class GeometryTests
+    {
+        static JObject Geometry(string json, string name) => (JObject)JObject.Parse(json)["GeometryObjects"][name];
+
+        // The host array of a buffer, read through pin_geometry_buffer.
+        static unsafe float[] HostArray(string name, Buffers kind)
+        {
+            long addr, shapeAddr;
+            int shapeSize;
+            uint dataType;
+            Assert.True(PyOptiX7.pin_geometry_buffer(name, (int)kind, &addr, &shapeAddr, &shapeSize, &dataType));
+            try
+            {
+                int count = 1;
+                for (int i = 0; i < shapeSize; i++)
+                    count *= (int)((uint*)shapeAddr)[i];
+                return new Span<float>((void*)addr, count).ToArray();
+            }
+            finally
+            {
+                Assert.True(PyOptiX7.unpin_geometry_buffer(name, (int)kind));
+            }
+        }
+
+        [Fact]
+        public unsafe void ParticlesAreSetUpUpdatedAndDeleted()
+        {
+            Assert.True(PyOptiX7.create_empty_scene_ptr(32, 32, IntPtr.Zero, 0, 0));
+            try
+            {
+                float[] pos = { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, r = { 0.1f, 0.2f, 0.3f };
+                float[] moved = pos.Select(x => x + 2).ToArray();
+                fixed (float* p = pos, pr = r, pm = moved)
+                {
+                    Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.ParticleSet, 0, "p", "diffuse", false, 3, p, null, null, pr, null, null, null));
+                    Assert.NotEqual(0u, PyOptiX7.update_geometry_raw("p", 3, p, false, null, false, null, false, null, false, null, false, null, false));
+                    Assert.NotEqual(0u, PyOptiX7.update_geometry("p", null, 3, pm, null, null, null, null, null, null));
+                }
+                Assert.True(PyOptiX7.sync_geometry_data("p"));
+                Assert.Equal(moved, HostArray("p", Buffers.Positions));
+                Assert.Equal(3, PyOptiX7.get_geometry_size("p"));
+
+                Assert.True(PyOptiX7.delete_geometry("p"));
+                Assert.Equal(-1, PyOptiX7.get_geometry_size("p"));
+            }
+            finally
+            {
+                PyOptiX7.destroy_scene();
+            }
+        }
+
+        [Fact]
+        public unsafe void MovedRotatedAndScaledParallelogramsReachTheRenderer()
+        {
+            Assert.True(PyOptiX7.create_empty_scene_ptr(32, 32, IntPtr.Zero, 0, 0));
+            try
+            {
+                float[] pos = { 1, 0, 0, 0, 1, 0 }, u = { 1, 0, 0, 1, 0, 0 }, v = { 0, 0, 1, 0, 0, 1 };
+                fixed (float* p = pos, pu = u, pv = v)
+                {
+                    Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.Parallelograms, 0, "g", "diffuse", false, 2, p, null, null, null, pu, pv, null));
+                    Assert.NotEqual(0u, PyOptiX7.update_geometry_raw("g", 2, p, false, null, false, null, false, pu, false, null, false, null, false));
+                }
+                Assert.True(PyOptiX7.move_geometry("g", 1, 0, 0, true));
+                Assert.True(PyOptiX7.rotate_geometry_about("g", 0, 0, (float)Math.PI / 2, 0, 0, 0, true));
+                Assert.True(PyOptiX7.scale_geometry_c("g", 2, 0, 0, 0, true));
+                Assert.True(PyOptiX7.sync_geometry_data("g"));
+
+                float[] expectedPos = { 0, 4, 0, -2, 2, 0 }, expectedU = { 0, 2, 0, 0, 2, 0 };
+                Assert.Equal(expectedPos, HostArray("g", Buffers.Positions), new FloatComparer());
+                Assert.Equal(expectedU, HostArray("g", Buffers.U), new FloatComparer());
+            }
+            finally
+            {
+                PyOptiX7.destroy_scene();
+            }
+        }
+
+        public static TheoryData<GeometryType> SetupTypes() => new TheoryData<GeometryType>
+        {
+            GeometryType.ParticleSet, GeometryType.ParticleSetTextured, GeometryType.ParticleSetConstSize,
+            GeometryType.Parallelograms, GeometryType.ParallelogramsConstSize,
+            GeometryType.Parallelepipeds, GeometryType.ParallelepipedsConstSize, GeometryType.Tetrahedrons,
+            GeometryType.BezierChain, GeometryType.BSplineLin, GeometryType.BSplineQuad, GeometryType.BSplineQuadRocaps,
+            GeometryType.BSplineCube, GeometryType.BSplineCubeRocaps, GeometryType.CatmullRom, GeometryType.CatmullRomRocaps,
+            GeometryType.OptixBezier, GeometryType.OptixBezierRocaps, GeometryType.Ribbon,
+        };
+
+        [Theory]
+        [MemberData(nameof(SetupTypes))]
+        public unsafe void EveryGeometryTypeIsUpdatedSavedAndLoadedBack(GeometryType type)
+        {
+            Assert.True(PyOptiX7.create_empty_scene_ptr(32, 32, IntPtr.Zero, 0, 0));
+            try
+            {
+                const int n = 5;
+                float[] pos = Enumerable.Range(0, 3 * n).Select(i => (float)(i % 3 == 0 ? i : 0.1 * i)).ToArray();
+                float[] c = Enumerable.Range(0, 3 * n).Select(i => 0.05f * i).ToArray();
+                float[] r = Enumerable.Range(0, n).Select(i => 0.1f + 0.01f * i).ToArray();
+                float[] u = Enumerable.Repeat(new[] { 0.5f, 0, 0 }, n).SelectMany(x => x).ToArray();
+                float[] v = Enumerable.Repeat(new[] { 0, 0.5f, 0 }, n).SelectMany(x => x).ToArray();
+                float[] w = Enumerable.Repeat(new[] { 0, 0, 0.5f }, n).SelectMany(x => x).ToArray();
+                float[] moved = pos.Select(x => x + 1).ToArray();
+                fixed (float* pp = pos, pc = c, pr = r, pu = u, pv = v, pw = w, pm = moved)
+                {
+                    Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)type, 0, "g", "diffuse", false, n, pp, null, pc, pr, pu, pv, pw));
+                    Assert.NotEqual(0u, PyOptiX7.update_geometry("g", null, n, pm, null, null, null, null, null, null));
+                }
+                string saved = PyOptiX7.save_scene_to_json();
+
+                Assert.True(PyOptiX7.load_scene_from_json(saved));
+                Assert.True(JToken.DeepEquals(Geometry(saved, "g"), Geometry(PyOptiX7.save_scene_to_json(), "g")));
+            }
+            finally
+            {
+                PyOptiX7.destroy_scene();
+            }
+        }
+
+        class FloatComparer : System.Collections.Generic.IEqualityComparer<float>
+        {
+            public bool Equals(float a, float b) => Math.Abs(a - b) < 1e-5f;
+            public int GetHashCode(float f) => 0;
+        }
+    }
+}
