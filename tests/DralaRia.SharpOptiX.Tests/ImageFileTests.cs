@@ -60,22 +60,17 @@ namespace DralaRia.SharpOptiX.Tests
             finally { PyOptiX7.destroy_scene(); }
         }
 
-        delegate void NoArg();
-
         // One frame of the stand-in: pixel (x, y) = ((x + 0.5) / W, (y + 0.5) / H, 0.5, 1).
         static void RenderFrame()
         {
             Assert.NotEqual(0u, PyOptiX7.setup_camera_ptr("cam", 0, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
                 0.1f, 0.5f, 1.0f, 0.0f, 0.0f, 0.0f, 0.0f, 35.0f, 1.0f, 0.0f, 0.0f, 24.0f, 0.0f, false, "", true));
-            int done = 0;
-            NoArg onDone = () => Interlocked.Increment(ref done);
             Assert.True(PyOptiX7.set_max_accumulation_frames(1));
-            Assert.True(PyOptiX7.register_accum_done_callback_ptr(Marshal.GetFunctionPointerForDelegate(onDone)));
             Assert.True(PyOptiX7.start_rt());
-            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref done) > 0, 10000));
+            var rgba = new float[W * H * 4];
+            Assert.True(SpinWait.SpinUntil(() => WithData(rgba, p => PyOptiX7.get_output_ptr(p, rgba.Length * 4, 3, 3)) && rgba[0] > 0f, 10000));
             Assert.True(PyOptiX7.stop_rt());
             Thread.Sleep(100); // the launch loop under way ends
-            GC.KeepAlive(onDone);
         }
 
         [Fact]

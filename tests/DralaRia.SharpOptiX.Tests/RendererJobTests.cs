@@ -19,9 +19,8 @@ namespace DralaRia.SharpOptiX.Tests
     {
         const int W = 4, H = 2;
         const string Diffuse = "materials7_radiance__diffuse.cu::__closesthit__radiance__diffuse";
-        static readonly string MaterialJson = "{\"RadianceProgram\":\"" + Diffuse +
-            "\",\"OcclusionProgram\":\"chit7_occlusion.cu::__closesthit__occlusion\",\"VarUint\":{\"flags\":2}," +
-            "\"VarFloat3\":{\"base_color\":[0.5,0.25,0.125]}}";
+        static readonly string MaterialJson = "{\"RadianceProgram\":\"" + Diffuse + "\",\"OcclusionProgram\":\"" +
+            ShadowClosestHitProgram7.PriDefault + "\",\"VarUint\":{\"flags\":2},\"VarFloat3\":{\"base_color\":[0.5,0.25,0.125]}}";
 
         // Native callbacks, as the host hands them (a pointer made by GetFunctionPointerForDelegate would turn back
         // into its own managed delegate, which the product cannot cast to its delegate types).
@@ -44,23 +43,17 @@ namespace DralaRia.SharpOptiX.Tests
                 0.1f, apertureFract, 1f, 0f, 0f, 0f, 0f, 35f, 1f, 0.5f, 0.5f, 24f, 1f, false, "", current);
         }
 
-        static Vector3 Read3(Func<IntPtr, bool> get)
-        {
-            Vector3 v = new Vector3(float.NaN);
-            Assert.True(get(new IntPtr(&v)));
-            return v;
-        }
-
+        static Vector3 Read3(Func<IntPtr, bool> get) { var v = new Vector3(float.NaN); Assert.True(get(new IntPtr(&v))); return v; }
         static bool Call3(Vector3 v, Func<IntPtr, bool> call) => call(new IntPtr(&v));
 
-        static void Near(Vector3 expected, Vector3 actual) =>
-            Assert.True(Vector3.Distance(expected, actual) < 1e-4f, $"expected {expected}, got {actual}");
+        static int Sphere(string name, Vector3 pos = default, float r = 1f)
+        { var col = Vector3.One; return PyOptiX7.setup_spherical_light(name, &pos.X, &col.X, r, false); }
+        static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-4f, $"expected {expected}, got {actual}");
 
         // Sizes of the image, raw, hit, id, albedo and normal buffers (get_device_buffers).
         static int[] BufferSizes(bool expected = true)
         {
-            long* a = stackalloc long[6];
-            int* s = stackalloc int[6];
+            long* a = stackalloc long[6]; int* s = stackalloc int[6];
             Assert.Equal(expected, PyOptiX7.get_device_buffers(a, s, a + 1, s + 1, a + 2, s + 2, a + 3, s + 3, a + 4, s + 4, a + 5, s + 5));
             return new[] { s[0], s[1], s[2], s[3], s[4], s[5] };
         }
@@ -75,26 +68,21 @@ namespace DralaRia.SharpOptiX.Tests
             Assert.True(PyOptiX7.register_accum_done_callback((delegate* unmanaged<void>)&OnDone));
             Assert.True(PyOptiX7.start_rt());
             try { Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref _done) > 0, 10000), "accumulation not done"); }
-            finally
-            {
-                Assert.True(PyOptiX7.stop_rt());
-                Thread.Sleep(100); // the launch loop under way ends
-            }
+            finally { Assert.True(PyOptiX7.stop_rt()); Thread.Sleep(100); } // the launch loop under way ends
             return _launchesAtDone;
         }
 
         [Fact]
         public void Job01_LibraryCheckAndGpuSetup()
         {
-            Assert.True(PyOptiX7.test_library(123));
-            Assert.False(PyOptiX7.test_library(1));
+            Assert.True(PyOptiX7.test_library(123) && !PyOptiX7.test_library(1));
             Assert.Equal(86, PyOptiX7.get_gpu_architecture()); // the stand-in's one device is compute_86
             Assert.Equal((int)GpuArchitecture.compute_86, PyOptiX7.get_n_gpu_architecture(0));
             Assert.Equal(-1, PyOptiX7.get_n_gpu_architecture(1)); // no second device
             PyOptiX7.set_gpu_architecture((int)GpuArchitecture.compute_86);
             PyOptiX7.set_include_dir(Path.GetTempPath());
             PyOptiX7.set_library_dir(Path.GetTempPath());
-            InScene(() => Assert.Equal(new[] { W * H * 4 }, BufferSizes()[..1]));
+            InScene(() => { }); // a scene is still made
         }
 
         [Fact]
@@ -105,16 +93,13 @@ namespace DralaRia.SharpOptiX.Tests
             try
             {
                 Assert.Equal(new[] { 16 * 8 * 4, 16 * 8 * 16, 16 * 8 * 16, 16 * 8 * 16, 0, 0 }, BufferSizes());
-                long* a = stackalloc long[6];
-                int* s = stackalloc int[6];
+                long* a = stackalloc long[6]; int* s = stackalloc int[6];
                 Assert.True(PyOptiX7.resize_scene(32, 16, a, s, a + 1, s + 1, a + 2, s + 2, a + 3, s + 3, a + 4, s + 4, a + 5, s + 5));
-                Assert.Equal(32 * 16 * 4, s[0]);
-                Assert.NotEqual(0, a[0]);
+                Assert.True(s[0] == 32 * 16 * 4 && a[0] != 0);
                 Assert.Equal(32 * 16 * 16, BufferSizes()[1]);
                 PyOptiX7.refresh_scene();
                 var meta = JObject.Parse(PyOptiX7.get_scene_metadata());
-                Assert.Equal(32, (int)meta["Width"]);
-                Assert.Equal(16, (int)meta["Height"]);
+                Assert.Equal((32, 16), ((int)meta["Width"], (int)meta["Height"]));
                 Assert.Contains("diffuse_pri", meta["Materials"].Values<string>());
             }
             finally { PyOptiX7.destroy_scene(); }
@@ -132,7 +117,7 @@ namespace DralaRia.SharpOptiX.Tests
                 {
                     Camera("cam", apertureFract: 0.3f);
                     Vector3 pos = new Vector3(1, 2, 3), col = new Vector3(1), u = Vector3.UnitX, v = Vector3.UnitY;
-                    Assert.NotEqual(0, PyOptiX7.setup_spherical_light("s", &pos.X, &col.X, 0.5f, false));
+                    Assert.NotEqual(0, Sphere("s", pos, 0.5f));
                     Assert.NotEqual(0, PyOptiX7.setup_parallelogram_light("p", &pos.X, &col.X, &u.X, &v.X, true));
                     Assert.True(PyOptiX7.setup_material("m", MaterialJson));
                     json = PyOptiX7.save_scene_to_json();
@@ -142,8 +127,7 @@ namespace DralaRia.SharpOptiX.Tests
                     Assert.True(PyOptiX7.load_scene_from_file(file));
                     Assert.Equal(json, PyOptiX7.save_scene_to_json());
                 });
-                var scene = JObject.Parse(json);
-                Assert.Equal(0.3f, (float)scene["Cameras"]["cam"]["ApertureFract"]);
+                Assert.Equal(0.3f, (float)JObject.Parse(json)["Cameras"]["cam"]["ApertureFract"]);
                 Assert.DoesNotContain("sys_parallelogram_lights", json); // system geometry is not saved
 
                 int device = 0;
@@ -151,12 +135,7 @@ namespace DralaRia.SharpOptiX.Tests
                 try { Assert.Equal(json, PyOptiX7.save_scene_to_json()); }
                 finally { PyOptiX7.destroy_scene(); }
                 Assert.True(PyOptiX7.create_scene_from_file_ptr(file, W, H, IntPtr.Zero, 0));
-                try
-                {
-                    Assert.Equal(json, PyOptiX7.save_scene_to_json());
-                    Assert.NotEqual(0u, PyOptiX7.get_current_camera());
-                    Assert.Equal(0.5f, PyOptiX7.get_light_r("s"));
-                }
+                try { Assert.True(PyOptiX7.save_scene_to_json() == json && PyOptiX7.get_current_camera() != 0 && PyOptiX7.get_light_r("s") == 0.5f); }
                 finally { PyOptiX7.destroy_scene(); }
             }
             finally { File.Delete(file); }
@@ -166,16 +145,11 @@ namespace DralaRia.SharpOptiX.Tests
         public void Job04_RayTracingControl() => InScene(() =>
         {
             Camera("cam");
-            Assert.True(PyOptiX7.set_min_accumulation_step(2));
-            Assert.Equal(2, PyOptiX7.get_min_accumulation_step());
-            Assert.True(PyOptiX7.set_compute_timeout(5000));
-            Assert.Equal(5000, PyOptiX7.get_compute_timeout());
-            Assert.True(PyOptiX7.set_rt_timeout(8000));
-            Assert.Equal(8000, PyOptiX7.get_rt_timeout());
-            Assert.True(PyOptiX7.set_noise_threshold(0.05f));
-            Assert.Equal(0.05f, PyOptiX7.get_noise_threshold());
-            Assert.True(PyOptiX7.set_save_albedo(true) && PyOptiX7.get_save_albedo());
-            Assert.True(PyOptiX7.set_save_normals(true) && PyOptiX7.get_save_normals());
+            Assert.True(PyOptiX7.set_min_accumulation_step(2) && PyOptiX7.get_min_accumulation_step() == 2);
+            Assert.True(PyOptiX7.set_compute_timeout(5000) && PyOptiX7.get_compute_timeout() == 5000);
+            Assert.True(PyOptiX7.set_rt_timeout(8000) && PyOptiX7.get_rt_timeout() == 8000);
+            Assert.True(PyOptiX7.set_noise_threshold(0.05f) && PyOptiX7.get_noise_threshold() == 0.05f);
+            Assert.True(PyOptiX7.set_save_albedo(true) && PyOptiX7.get_save_albedo() && PyOptiX7.set_save_normals(true) && PyOptiX7.get_save_normals());
             Assert.Equal(new[] { W * H * 16, W * H * 16 }, BufferSizes()[4..]);
 
             Assert.Equal(3, Render(maxFrames: 6)); // 2 + 2 + 2 frames
@@ -186,9 +160,8 @@ namespace DralaRia.SharpOptiX.Tests
             Assert.True(PyOptiX7.set_camera_fov(50f)); // a change starts the accumulation again
             Assert.Equal(3, Render(maxFrames: 6));
             Assert.True(PyOptiX7.break_launch());
-            Assert.True(PyOptiX7.set_compute_paused(true));
-            Assert.False(PyOptiX7.set_compute_paused(true)); // no change
-            Assert.True(PyOptiX7.set_compute_paused(false));
+            Assert.Equal((true, false, true), (PyOptiX7.set_compute_paused(true), PyOptiX7.set_compute_paused(true), // no change
+                PyOptiX7.set_compute_paused(false)));
         });
 
         [Fact]
@@ -197,8 +170,7 @@ namespace DralaRia.SharpOptiX.Tests
             Camera("cam");
             Render();
             long addr; int size;
-            Assert.True(PyOptiX7.get_device_buf(&addr, &size));
-            Assert.NotEqual(0, addr);
+            Assert.True(PyOptiX7.get_device_buf(&addr, &size) && addr != 0 && size == W * H * 4);
             Assert.Equal(new[] { W * H * 4, W * H * 16, W * H * 16, W * H * 16, 0, 0 }, BufferSizes());
 
             // depth 1, 2, 3: 8, 16, 32 bits; channels 1, 2, 3, 4: RGB, BGR, RGBA, BGRA
@@ -228,8 +200,8 @@ namespace DralaRia.SharpOptiX.Tests
                 Assert.True(PyOptiX7.save_image_to_file(file), ext);
                 using var img = new Bitmap(file);
                 Assert.Equal((W, H), (img.Width, img.Height));
-                if (ext != "jpg")
-                    Assert.Equal(Color.FromArgb(255, 96, 191, 128).ToArgb(), img.GetPixel(1, 1).ToArgb());
+                if (ext != "jpg") // lossy
+                    Assert.Equal(Color.FromArgb(255, 96, 191, 128).ToArgb(), img.GetPixel(1, 1).ToArgb()); // pixel (1, 1)
             }
             Directory.Delete(dir, true);
         });
@@ -239,16 +211,14 @@ namespace DralaRia.SharpOptiX.Tests
         {
             Assert.True(PyOptiX7.setup_material("m", MaterialJson));
             var m = JObject.Parse(PyOptiX7.get_material("m"));
-            Assert.Equal(Diffuse, (string)m["RadianceProgram"]);
-            Assert.Equal(2u, (uint)m["VarUint"]["flags"]);
+            Assert.Equal((Diffuse, 2u), ((string)m["RadianceProgram"], (uint)m["VarUint"]["flags"]));
             Assert.Equal(new[] { 0.5f, 0.25f, 0.125f }, m["VarFloat3"]["base_color"].Values<float>());
             var all = JObject.Parse(PyOptiX7.save_scene_to_json())["Materials"];
             Assert.Equal(RadianceClosestHitProgram7.MeshDiffuse, (string)all["m_mesh"]["RadianceProgram"]);
             Assert.Equal(RadianceClosestHitProgram7.CurveDiffuse, (string)all["m_curve"]["RadianceProgram"]);
 
             Assert.True(PyOptiX7.setup_material("m", MaterialJson.Replace("0.5,0.25,0.125", "0.1,0.2,0.3"))); // update
-            m = JObject.Parse(PyOptiX7.get_material("m"));
-            Assert.Equal(new[] { 0.1f, 0.2f, 0.3f }, m["VarFloat3"]["base_color"].Values<float>());
+            Assert.Equal(new[] { 0.1f, 0.2f, 0.3f }, JObject.Parse(PyOptiX7.get_material("m"))["VarFloat3"]["base_color"].Values<float>());
         });
 
         [Fact]
@@ -285,10 +255,8 @@ namespace DralaRia.SharpOptiX.Tests
         public void Job18_Cameras() => InScene(() =>
         {
             uint c1 = Camera("c1"), c2 = Camera("c2", current: false);
-            Assert.True(c1 > 0 && c2 > 0 && c1 != c2);
-            Assert.Equal(c1, PyOptiX7.get_current_camera());
-            Assert.True(PyOptiX7.set_current_camera("c2"));
-            Assert.Equal(c2, PyOptiX7.get_current_camera());
+            Assert.True(c1 > 0 && c2 > 0 && c1 != c2 && PyOptiX7.get_current_camera() == c1);
+            Assert.True(PyOptiX7.set_current_camera("c2") && PyOptiX7.get_current_camera() == c2);
 
             Vector3 eye = new Vector3(0, 5, 5), target = new Vector3(1, 0, 0);
             Assert.True(PyOptiX7.update_camera("c1", &eye.X, &target.X, null, -1f, -1f, -1f, -1f, 50f, -1f, 0.5f, 0.5f, -1f));
@@ -303,8 +271,7 @@ namespace DralaRia.SharpOptiX.Tests
             Assert.True(PyOptiX7.set_camera_focal_scale(2f) && PyOptiX7.get_camera_focal_scale(0) == 2f);
             Assert.True(PyOptiX7.set_camera_focal_length(0.5f * (eye - target).Length()));
             Assert.Equal(0.5f, PyOptiX7.get_camera_focal_scale(c1), 5);
-            Assert.True(PyOptiX7.set_camera_glock(true) && PyOptiX7.get_camera_glock(c1));
-            Assert.False(PyOptiX7.get_camera_glock(c2));
+            Assert.True(PyOptiX7.set_camera_glock(true) && PyOptiX7.get_camera_glock(c1) && !PyOptiX7.get_camera_glock(c2));
             Assert.Equal(40f, (float)JObject.Parse(PyOptiX7.get_camera(c1))["FoV"]);
 
             eye = new Vector3(0, 0, 10); target = Vector3.Zero;
@@ -320,13 +287,11 @@ namespace DralaRia.SharpOptiX.Tests
             float dist = Read3(p => PyOptiX7.get_camera_eye_ptr(0, p)).Length();
             Assert.True(PyOptiX7.rotate_camera_eye(0, 0, W / 2, 0)); // mouse drag: a quarter turn
             Vector3 e = Read3(p => PyOptiX7.get_camera_eye_ptr(0, p));
-            Assert.Equal(dist, e.Length(), 3);
-            Assert.True(Math.Abs(e.Z) < 1e-3f * dist, $"eye {e}");
+            Assert.True(Math.Abs(e.Length() - dist) < 1e-3f && Math.Abs(e.Z) < 1e-3f, $"eye {e}");
             Assert.True(PyOptiX7.rotate_camera_eye_by(0.3f, 0.2f, 0f));
             Assert.Equal(dist, Read3(p => PyOptiX7.get_camera_eye_ptr(0, p)).Length(), 3);
             Assert.True(PyOptiX7.rotate_camera_tgt(0, 0, 1, 1));
-            e = Read3(p => PyOptiX7.get_camera_eye_ptr(0, p));
-            Assert.Equal(dist, (Read3(p => PyOptiX7.get_camera_target_ptr(0, p)) - e).Length(), 3);
+            Assert.Equal(dist, (Read3(p => PyOptiX7.get_camera_target_ptr(0, p)) - Read3(p => PyOptiX7.get_camera_eye_ptr(0, p))).Length(), 3);
         });
 
         [Fact]
@@ -341,7 +306,7 @@ namespace DralaRia.SharpOptiX.Tests
             Near(u, Read3(p => PyOptiX7.get_light_u_ptr("p", p)));
             Near(v, Read3(p => PyOptiX7.get_light_v_ptr("p", p)));
             Assert.Equal(0.5f, PyOptiX7.get_light_r("s"));
-            var json = JObject.Parse(PyOptiX7.get_light("p"));
+            var json = JObject.Parse(PyOptiX7.get_light("p")); // in geometry: primitive 0 of the light geometry
             Assert.Equal(((int)LightType.Parallelogram, 0), ((int)json["Type"], (int)json["GeomIdx"]));
             Assert.Equal(-1, (int)JObject.Parse(PyOptiX7.get_light("s"))["GeomIdx"]);
 
@@ -350,8 +315,7 @@ namespace DralaRia.SharpOptiX.Tests
             Near(pos2, Read3(p => PyOptiX7.get_light_pos_ptr("s", p)));
             Near(col, Read3(p => PyOptiX7.get_light_color_ptr("s", p)));
             Assert.Equal(2f, PyOptiX7.get_light_r("s"));
-            Assert.True(PyOptiX7.scale_light("s", 0.5f));
-            Assert.Equal(1f, PyOptiX7.get_light_r("s"));
+            Assert.True(PyOptiX7.scale_light("s", 0.5f) && PyOptiX7.get_light_r("s") == 1f);
             Assert.True(PyOptiX7.fit_light("s", 0, 0f, 0f, 1f)); // no turn, at the camera distance: at the eye
             Near(new Vector3(0, 0, 10), Read3(p => PyOptiX7.get_light_pos_ptr("s", p)));
 
@@ -362,14 +326,13 @@ namespace DralaRia.SharpOptiX.Tests
             Vector3 moved = Read3(p => PyOptiX7.get_light_pos_ptr("p", p));
             Assert.True(moved.X > 0.5f && Math.Abs(moved.Y - 1.5f) < 1e-4f && Math.Abs(moved.Z - 3) < 1e-4f, $"{moved}");
             Assert.True(PyOptiX7.dolly_light("p", 0.1f)); // along its normal, z
-            Vector3 dollied = Read3(p => PyOptiX7.get_light_pos_ptr("p", p));
-            Assert.True(dollied.Z != moved.Z && Vector3.Distance(new Vector3(moved.X, moved.Y, dollied.Z), dollied) < 1e-4f, $"{dollied}");
+            Vector3 dolly = Read3(p => PyOptiX7.get_light_pos_ptr("p", p)) - moved;
+            Assert.True(dolly.Z != 0 && dolly.X == 0 && dolly.Y == 0, $"{dolly}");
             Assert.True(PyOptiX7.rotate_light_in_view("p", 0f, 0f, MathF.PI / 2));
             Assert.Equal(2f, Read3(p => PyOptiX7.get_light_u_ptr("p", p)).Length(), 4);
 
             Assert.Equal((int)LightShading.Soft, PyOptiX7.get_light_shading());
-            Assert.True(PyOptiX7.set_light_shading((int)LightShading.Hard));
-            Assert.Equal((int)LightShading.Hard, PyOptiX7.get_light_shading());
+            Assert.True(PyOptiX7.set_light_shading((int)LightShading.Hard) && PyOptiX7.get_light_shading() == (int)LightShading.Hard);
             Assert.Equal(0, PyOptiX7.get_light_handle(12345, 0)); // no light geometry with this handle
         });
 
@@ -392,17 +355,12 @@ namespace DralaRia.SharpOptiX.Tests
                 !PyOptiX7.create_scene_from_file_ptr("scene.txt", W, H, IntPtr.Zero, 0),
             ["load bad json keeps an empty scene"] = () => Camera("cam") > 0 && !PyOptiX7.load_scene_from_json("{") &&
                 PyOptiX7.get_current_camera() == 0 && PyOptiX7.get_miss_program() >= 0,
-            ["unknown camera"] = () => !PyOptiX7.set_current_camera("none") &&
-                !PyOptiX7.update_camera("none", null, null, null, -1f, -1f, -1f, -1f, -1f, -1f, 0.5f, 0.5f, -1f),
-            ["camera name taken"] = () => Camera("cam") > 0 && Camera("cam") == 0,
-            ["unknown light"] = () => PyOptiX7.get_light_r("none") == -1f && PyOptiX7.get_light("none") == "" &&
-                !PyOptiX7.update_light("none", null, null, 1f, null, null) && !PyOptiX7.scale_light("none", 2f),
-            ["light name taken"] = () =>
-            {
-                Vector3 pos = Vector3.Zero, col = Vector3.One;
-                return PyOptiX7.setup_spherical_light("s", &pos.X, &col.X, 1f, false) != 0 &&
-                    PyOptiX7.setup_spherical_light("s", &pos.X, &col.X, 1f, false) == 0;
-            },
+            ["camera name unknown or taken"] = () => !PyOptiX7.set_current_camera("none") &&
+                !PyOptiX7.update_camera("none", null, null, null, -1f, -1f, -1f, -1f, -1f, -1f, 0.5f, 0.5f, -1f) &&
+                Camera("cam") > 0 && Camera("cam") == 0,
+            ["light name unknown or taken"] = () => PyOptiX7.get_light_r("none") == -1f && PyOptiX7.get_light("none") == "" &&
+                !PyOptiX7.update_light("none", null, null, 1f, null, null) && !PyOptiX7.scale_light("none", 2f) &&
+                Sphere("s") != 0 && Sphere("s") == 0,
             ["unknown material"] = () => PyOptiX7.get_material("none") == "" && !PyOptiX7.setup_material("m", "{"),
             ["unknown miss program"] = () => !PyOptiX7.set_miss_program(7, true) && PyOptiX7.get_miss_program() == 1,
             ["unknown image format"] = () => !PyOptiX7.save_image_to_file(Path.Combine(Path.GetTempPath(), "image.xyz")),

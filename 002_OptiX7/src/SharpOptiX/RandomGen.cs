@@ -48,7 +48,7 @@ namespace DralaRia.SharpOptiX
                 if (_simplexNoise == null)
                 {
                     _seed = GetNextSeed();
-                    _simplexNoise = new OpenSimplexNoise(_seed);
+                    System.Threading.Interlocked.CompareExchange(ref _simplexNoise, new OpenSimplexNoise(_seed), null);
                 }
                 return _simplexNoise;
             }

@@ -114,6 +114,7 @@ namespace DralaRia.SharpOptiX
 
         #region Properties
 
+        [JsonProperty]
         public UIntVector2[] Edges { get; private set; }
 
         public float[] Radii { get; set; }
