@@ -115,6 +115,11 @@ namespace DralaRia.SharpOptiX.Tests
                 Assert.NotEqual(0u, PyOptiX7.setup_graph_ptr("g", "diffuse", 3, 2, P(pos), P(r), P(edges), P(cc), IntPtr.Zero));
                 Assert.NotEqual(0u, PyOptiX7.update_graph_ptr("g", "", 3, 2, P(pos), IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, P(c)));
                 Assert.Equal(3, PyOptiX7.get_geometry_size("g"));
+
+                // surfaces and graphs, edges included, load back from the scene JSON
+                string json = PyOptiX7.save_scene_to_json();
+                Assert.True(PyOptiX7.load_scene_from_json(json));
+                Assert.Equal(json, PyOptiX7.save_scene_to_json());
             });
         }
 
