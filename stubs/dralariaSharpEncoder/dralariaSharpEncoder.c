@@ -45,6 +45,18 @@ static encoder *get(uint32_t hcontext, char *err)
     return encoders[hcontext - 1];
 }
 
+/* the encoder of a handle whose output file is open, else NULL */
+static encoder *started(uint32_t hcontext, char *err)
+{
+    encoder *e = get(hcontext, err);
+    if (e && !e->file)
+    {
+        set_err(err, "Encoder not started.");
+        return NULL;
+    }
+    return e;
+}
+
 /* Bytes of one frame in the NVENC buffer format. */
 static size_t frame_bytes(uint32_t format, size_t width, size_t height)
 {
@@ -147,28 +159,18 @@ int StopEncoder(uint32_t hcontext, char *err)
 
 int CopyFrame(uint32_t hcontext, char *err)
 {
-    encoder *e = get(hcontext, err);
+    encoder *e = started(hcontext, err);
     if (!e)
         return -1;
-    if (!e->file)
-    {
-        set_err(err, "Encoder not started.");
-        return -1;
-    }
     memcpy(e->frame, e->buffer, e->frame_size);
     return 0;
 }
 
 int EncodeFrame(uint32_t hcontext, char *err)
 {
-    encoder *e = get(hcontext, err);
+    encoder *e = started(hcontext, err);
     if (!e)
         return -1;
-    if (!e->file)
-    {
-        set_err(err, "Encoder not started.");
-        return -1;
-    }
     if (fwrite(e->frame, 1, e->frame_size, e->file) != e->frame_size)
     {
         set_err(err, "Cannot write the output file.");
