@@ -14,7 +14,7 @@ namespace DralaRia.SharpOptiX.Tests
         static JObject Geometry(string json, string name) => (JObject)JObject.Parse(json)["GeometryObjects"][name];
 
         // The host array of a buffer, read through pin_geometry_buffer.
-        static unsafe float[] HostArray(string name, Buffers kind)
+        internal static unsafe float[] HostArray(string name, Buffers kind)
         {
             long addr, shapeAddr;
             int shapeSize;
@@ -34,7 +34,7 @@ namespace DralaRia.SharpOptiX.Tests
         }
 
         [Fact]
-        public unsafe void ParticlesAreSetUpUpdatedAndDeleted()
+        public unsafe void PrimitivesAreSetUpUpdatedAndDeleted()
         {
             Assert.True(PyOptiX7.create_empty_scene_ptr(32, 32, IntPtr.Zero, 0, 0));
             try
@@ -53,6 +53,28 @@ namespace DralaRia.SharpOptiX.Tests
 
                 Assert.True(PyOptiX7.delete_geometry("p"));
                 Assert.Equal(-1, PyOptiX7.get_geometry_size("p"));
+
+                // textured particles pin their own arrays
+                fixed (float* p = pos, pr = r)
+                    Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.ParticleSetTextured, 0, "t", "diffuse", false, 3, p, null, null, pr, p, p, null));
+                Assert.Equal(r, HostArray("t", Buffers.Radii));
+                Assert.True(pos.SequenceEqual(HostArray("t", Buffers.U)) && pos.SequenceEqual(HostArray("t", Buffers.V)));
+
+                // parallelepipeds given U and V get W = U x V; new radii alone rescale U, V and W in the renderer
+                float[] u = { 2, 0, 0 }, v = { 0, 3, 0 }, w = { 0, 0, 6 }, half = { 0.5f };
+                fixed (float* p = pos, pu = u, pv = v, pw = w, ph = half)
+                {
+                    Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.Parallelepipeds, 0, "b", "diffuse", false, 1, p, null, null, null, pu, pv, null));
+                    Assert.True(u.SequenceEqual(HostArray("b", Buffers.U)) && w.SequenceEqual(HostArray("b", Buffers.W)));
+                    Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.ParallelepipedsConstSize, 0, "bc", "diffuse", false, 1, p, null, null, null, pu, pv, pw));
+                    foreach (var name in new[] { "b", "bc" })
+                    {
+                        Assert.NotEqual(0u, PyOptiX7.update_geometry_raw(name, 1, null, false, null, false, null, false, pu, false, pv, false, pw, false));
+                        Assert.NotEqual(0u, PyOptiX7.update_geometry(name, null, 1, null, null, null, ph, null, null, null));
+                        Assert.True(PyOptiX7.sync_geometry_data(name));
+                        Assert.Equal(new[] { 0, 0, 0.5f }, HostArray(name, Buffers.W));
+                    }
+                }
             }
             finally
             {
@@ -61,7 +83,7 @@ namespace DralaRia.SharpOptiX.Tests
         }
 
         [Fact]
-        public unsafe void MovedRotatedAndScaledParallelogramsReachTheRenderer()
+        public unsafe void MovedRotatedAndScaledPrimitivesReachTheRenderer()
         {
             Assert.True(PyOptiX7.create_empty_scene_ptr(32, 32, IntPtr.Zero, 0, 0));
             try
@@ -80,6 +102,21 @@ namespace DralaRia.SharpOptiX.Tests
                 float[] expectedPos = { 0, 4, 0, -2, 2, 0 }, expectedU = { 0, 2, 0, 0, 2, 0 };
                 Assert.Equal(expectedPos, HostArray("g", Buffers.Positions), new FloatComparer());
                 Assert.Equal(expectedU, HostArray("g", Buffers.U), new FloatComparer());
+
+                // a mesh vertex scaled about a point: the renderer's vertices, marked by a raw update, follow
+                float[] tri = { 0, 0, 0, 1, 0, 0, 0, 1, 0 };
+                int[] face = { 0, 1, 2 };
+                fixed (float* pt = tri)
+                fixed (int* pf = face)
+                {
+                    Assert.NotEqual(0u, PyOptiX7.setup_mesh("m", "diffuse", 3, 1, 0, 0, 0, pt, pf, null, null, null, null, null, null, false));
+                    Assert.NotEqual(0u, PyOptiX7.update_geometry_raw("m", 3, pt, false, null, false, null, false, null, false, null, false, null, false));
+                    Assert.True(PyOptiX7.scale_primitive_c("m", 1, 2, 0, 0, 0, true) && PyOptiX7.sync_geometry_data("m"));
+                    Assert.Equal(new float[] { 0, 0, 0, 2, 0, 0, 0, 1, 0 }, HostArray("m", Buffers.Positions));
+                    Assert.NotEqual(0u, PyOptiX7.update_geometry_raw("m", 3, pt, false, null, false, null, false, null, false, null, false, null, false));
+                    Assert.True(PyOptiX7.scale_primitive_xyz_c("m", 2, 1, 3, 1, 0, 0, 0, true) && PyOptiX7.sync_geometry_data("m"));
+                    Assert.Equal(new float[] { 0, 0, 0, 2, 0, 0, 0, 3, 0 }, HostArray("m", Buffers.Positions));
+                }
             }
             finally
             {

@@ -120,10 +120,12 @@ namespace DralaRia.SharpOptiX.Tests
                     Assert.NotEqual(0, Sphere("s", pos, 0.5f));
                     Assert.NotEqual(0, PyOptiX7.setup_parallelogram_light("p", &pos.X, &col.X, &u.X, &v.X, true));
                     Assert.True(PyOptiX7.setup_material("m", MaterialJson));
+                    Assert.True(PyOptiX7.set_noise_threshold(0.02f) && PyOptiX7.set_save_albedo(true));
                     json = PyOptiX7.save_scene_to_json();
                     Assert.True(PyOptiX7.save_scene_to_file(file));
                     Assert.True(PyOptiX7.load_scene_from_json(json));
                     Assert.Equal(json, PyOptiX7.save_scene_to_json());
+                    Assert.True(PyOptiX7.get_noise_threshold() == 0.02f && PyOptiX7.get_save_albedo() && BufferSizes()[4] > 0);
                     Assert.True(PyOptiX7.load_scene_from_file(file));
                     Assert.Equal(json, PyOptiX7.save_scene_to_json());
                 });
@@ -246,9 +248,30 @@ namespace DralaRia.SharpOptiX.Tests
                 Assert.True(PyOptiX7.set_miss_program(alg, alg % 2 == 0));
                 Assert.Equal(alg, PyOptiX7.get_miss_program());
             }
+            float[] data = { 0, 0, 0, 10, 20, 40 }, r = { 0.1f, 0.1f }; // with the margin, the box is (-1.12, -2.12, -4.12) - (11.12, 22.12, 44.12)
+            fixed (float* p = data, pr = r)
+                Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.ParticleSet, 0, "d", "diffuse", false, 2, p, null, null, pr, null, null, null));
             Assert.True(PyOptiX7.set_coordinates_geom(1, 2f)); // Coordinates.Box
             Assert.DoesNotContain("sys_coordinates", PyOptiX7.save_scene_to_json());
+            Assert.Equal(24, PyOptiX7.get_geometry_size("sys_coordinates"));
+            Assert.True(PyOptiX7.set_coordinates_geom(2, 2f)); // Coordinates.Axes: the box's edges from its min corner
+            float[] pos = GeometryTests.HostArray("sys_coordinates", Buffers.Positions);
+            float[] u = GeometryTests.HostArray("sys_coordinates", Buffers.U), v = GeometryTests.HostArray("sys_coordinates", Buffers.V);
+            var sides = new List<Vector3>();
+            for (int i = 0; i < pos.Length; i += 3)
+            {
+                Vector3 a = new Vector3(u[i], u[i + 1], u[i + 2]), b = new Vector3(v[i], v[i + 1], v[i + 2]);
+                sides.Add(Vector3.Abs(a.Length() > b.Length() ? a : b));
+                Near(new Vector3(-1.12f, -2.12f, pos[i + 2]), new Vector3(pos[i], pos[i + 1], pos[i + 2]));
+            }
+            sides.Sort((a, b) => a.Length().CompareTo(b.Length()));
+            Vector3[] expected = { new Vector3(12.24f, 0, 0), new Vector3(12.24f, 0, 0), new Vector3(0, 24.24f, 0), new Vector3(0, 24.24f, 0), new Vector3(0, 0, 48.24f), new Vector3(0, 0, 48.24f) };
+            Assert.Equal(6, sides.Count);
+            for (int i = 0; i < 6; i++)
+                Near(expected[i], sides[i]);
             Assert.True(PyOptiX7.set_coordinates_geom(0, 1f)); // Coordinates.Hidden
+            Assert.Equal(0, PyOptiX7.get_geometry_size("sys_coordinates"));
+            Assert.True(PyOptiX7.set_coordinates_geom(2, 2f) && PyOptiX7.get_geometry_size("sys_coordinates") == 6);
         });
 
         [Fact]
@@ -330,6 +353,13 @@ namespace DralaRia.SharpOptiX.Tests
             Assert.True(dolly.Z != 0 && dolly.X == 0 && dolly.Y == 0, $"{dolly}");
             Assert.True(PyOptiX7.rotate_light_in_view("p", 0f, 0f, MathF.PI / 2));
             Assert.Equal(2f, Read3(p => PyOptiX7.get_light_u_ptr("p", p)).Length(), 4);
+
+            // lights shown in the scene take their new colour there too
+            Vector3 col2 = new Vector3(6, 6, 5);
+            Assert.NotEqual(0, PyOptiX7.setup_spherical_light("k", &pos.X, &col.X, 0.5f, true));
+            Assert.True(PyOptiX7.update_light("k", null, &col2.X, -1f, null, null) && PyOptiX7.update_light("p", null, &col2.X, -1f, null, null));
+            Assert.Equal(new[] { 6f, 6, 5 }, GeometryTests.HostArray("sys_spherical_lights", Buffers.Colors));
+            Assert.Equal(new[] { 6f, 6, 5 }, GeometryTests.HostArray("sys_parallelogram_lights", Buffers.Colors));
 
             Assert.Equal((int)LightShading.Soft, PyOptiX7.get_light_shading());
             Assert.True(PyOptiX7.set_light_shading((int)LightShading.Hard) && PyOptiX7.get_light_shading() == (int)LightShading.Hard);

@@ -367,6 +367,9 @@ namespace DralaRia.SharpOptiX
                 if (_saveNormals)
                     Dll7.ApiSetSaveNormalsState(_context, true);
 
+                if (_noiseThreshold != 0)
+                    Dll7.ApiSetNoiseThreshold(_context, _noiseThreshold, log);
+
                 IsInitialized = true;
             }
             else
@@ -657,6 +660,8 @@ public unsafe bool GetGeoIdBufferPtr(out long addr, out uint size)
             get { return _saveAlbedo; }
             set
             {
+                if (_deserializing)
+                    _saveAlbedo = value;
                 if (!_deserializing && !IsDisposed && value != _saveAlbedo)
                 {
                     lock (_padlock)
@@ -678,6 +683,8 @@ public unsafe bool GetGeoIdBufferPtr(out long addr, out uint size)
             get { return _saveNormals; }
             set
             {
+                if (_deserializing)
+                    _saveNormals = value;
                 if (!_deserializing && !IsDisposed && value != _saveNormals)
                 {
                     lock (_padlock)
@@ -2511,11 +2518,13 @@ public unsafe bool GetGeoIdBufferPtr(out long addr, out uint size)
                             ParallelogramLightsGeometry.Positions[idx] = light.Position;
                             ParallelogramLightsGeometry.U[idx] = light.U;
                             ParallelogramLightsGeometry.V[idx] = light.V;
+                            ParallelogramLightsGeometry.Colors[idx] = light.Color;
                             ParallelogramLightsGeometry.TagOutdated(true);
                             break;
                         case LightType.Spherical:
                             SphericalLightsGeometry.Positions[idx] = light.Position;
                             SphericalLightsGeometry.Radii[idx] = light.Radius;
+                            SphericalLightsGeometry.Colors[idx] = light.Color;
                             SphericalLightsGeometry.TagOutdated(true);
                             break;
                     }
@@ -2659,6 +2668,12 @@ public unsafe bool GetGeoIdBufferPtr(out long addr, out uint size)
             {
                 if (IsDisposed)
                     return;
+
+                if (_deserializing)
+                {
+                    _noiseThreshold = value;
+                    return;
+                }
 
                 var log = new StringBuilder(2 << 12);
 

@@ -682,7 +682,7 @@ namespace DralaRia.SharpOptiX
                     var s1 = (*(b + i)).X*(*(c + i)).Y - (*(b + i)).Y*(*(c + i)).X;
                     var s2 = (*(c + i)).X*(*(b + i)).Z - (*(c + i)).Z*(*(b + i)).X;
                     var s3 = (*(b + i)).Y*(*(c + i)).Z - (*(b + i)).Z*(*(c + i)).Y;
-                    *(a + i) = new Vector3(s1, s2, s3);
+                    *(a + i) = new Vector3(s3, s2, s1);
                 }
             });
         }
@@ -704,9 +704,9 @@ namespace DralaRia.SharpOptiX
                 if (isUZero && isVZero) Complete2(pw, pu, pv, dralaria);
                 else if (isUZero && isWZero) Complete2(pv, pu, pw, dralaria);
                 else if (isVZero && isWZero) Complete2(pu, pv, pw, dralaria);
-                else if (isUZero) Complete1(pv, pw, pu);
-                else if (isVZero) Complete1(pu, pw, pv);
-                else if (isWZero) Complete1(pu, pv, pw);
+                else if (isUZero) Complete1(pu, pv, pw);
+                else if (isVZero) Complete1(pv, pw, pu);
+                else if (isWZero) Complete1(pw, pu, pv);
             }
         }
 

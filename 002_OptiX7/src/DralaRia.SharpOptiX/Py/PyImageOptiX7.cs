@@ -2132,7 +2132,7 @@ namespace DralaRia.SharpOptiX.Py
                             if (r != IntPtr.Zero)
                             {
                                 pzs.RescaleTo(r);
-                                mask |= (uint)(Buffers.U | Buffers.V);
+                                mask |= (uint)(Buffers.U | Buffers.V | Buffers.W);
                             }
                         }
                     }
@@ -2204,7 +2204,7 @@ namespace DralaRia.SharpOptiX.Py
                     if (r != IntPtr.Zero)
                     {
                         pzscs.RescaleTo(*(float*)r.ToPointer());
-                        mask |= (uint)(Buffers.U | Buffers.V);
+                        mask |= (uint)(Buffers.U | Buffers.V | Buffers.W);
                     }
                     pzscs.TagOutdated();
                     if (Scene.UpdateGeometry(pzscs.Name, mask))
@@ -4482,7 +4482,19 @@ namespace DralaRia.SharpOptiX.Py
 
         private UInt32 UpdateCoordinatesAxesGeometry(Vector3 min, Vector3 max, Vector3 c)
         {
-            return 0;
+            // the box's bars on the three edges that meet at its min corner: along x, y and z
+            UInt32 changeMask = UpdateCoordinatesBoxGeometry(min, max, c);
+            int[] axes = { 0, 16, 2, 10, 8, 18 };
+            Vector3[] pos = _coordinatesGeometry.Positions, u = _coordinatesGeometry.U, v = _coordinatesGeometry.V;
+            _coordinatesGeometry.Resize(axes.Length);
+            _coordinatesGeometry.SetColor(c);
+            for (int i = 0; i < axes.Length; i++)
+            {
+                _coordinatesGeometry.Positions[i] = pos[axes[i]];
+                _coordinatesGeometry.U[i] = u[axes[i]];
+                _coordinatesGeometry.V[i] = v[axes[i]];
+            }
+            return changeMask;
         }
 
         private UInt32 ClearCoordinatesGeometry()

@@ -2256,6 +2256,7 @@ namespace DralaRia.SharpOptiX
             if (Size > 0)
             {
                 Positions[idx] = c + s * (Positions[idx] - c);
+                IsUpToDate = false;
             }
         }
         public override void ScaleBy(Vector3 s, long idx)
@@ -2266,6 +2267,7 @@ namespace DralaRia.SharpOptiX
             if (Size > 0)
             {
                 Positions[idx] = c + s * (Positions[idx] - c);
+                IsUpToDate = false;
             }
         }
 

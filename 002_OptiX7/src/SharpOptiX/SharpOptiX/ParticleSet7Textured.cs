@@ -177,6 +177,36 @@ namespace DralaRia.SharpOptiX
             return success;
         }
 
+        protected override GCBuffer PinDataInternal(Buffers kind)
+        {
+            switch (kind)
+            {
+                case Buffers.Radii:
+                    return new GCBuffer
+                    {
+                        BufferHandle = GCHandle.Alloc(Radii, GCHandleType.Pinned),
+                        Shape = new uint[] { (uint)Radii.Length },
+                        Type = DataType.FloatType
+                    };
+                case Buffers.U:
+                    return new GCBuffer
+                    {
+                        BufferHandle = GCHandle.Alloc(U, GCHandleType.Pinned),
+                        Shape = new uint[] { 3, (uint)U.Length },
+                        Type = DataType.FloatType
+                    };
+                case Buffers.V:
+                    return new GCBuffer
+                    {
+                        BufferHandle = GCHandle.Alloc(V, GCHandleType.Pinned),
+                        Shape = new uint[] { 3, (uint)V.Length },
+                        Type = DataType.FloatType
+                    };
+                default:
+                    return base.PinDataInternal(kind);
+            }
+        }
+
         public override bool Upload() => UploadAll(SendBuffers);
 
         public override bool Update(uint mask, bool updateAccel) => UpdateMasked(mask, SendBuffers);
