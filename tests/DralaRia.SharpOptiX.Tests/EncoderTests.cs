@@ -84,6 +84,22 @@ namespace DralaRia.SharpOptiX.Tests
             {
                 PyOptiX7.destroy_scene();
             }
+
+            // the encoder itself: a start the native side refuses leaves it closed
+            using var encoder = new SharpEncoder.NvEncoder(0, SharpEncoder.NvEncBufferFormat.ARGB);
+            IntPtr frame = System.Runtime.InteropServices.Marshal.AllocHGlobal(FrameBytes);
+            try
+            {
+                Assert.Throws<ApplicationException>(() => encoder.Start(W, H, frame, Path.Combine(file, "no_dir", "video.mp4")));
+                Assert.False(encoder.IsOpen);
+                encoder.Start(W, H, frame, file);
+                Assert.True(encoder.IsOpen);
+                encoder.Stop();
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(frame);
+            }
         }
 
         [Fact]

@@ -75,6 +75,23 @@ namespace DralaRia.SharpOptiX.Tests
                         Assert.Equal(new[] { 0, 0, 0.5f }, HostArray(name, Buffers.W));
                     }
                 }
+
+                // vectors left out are completed from the one given, which stays
+                float[] x2 = Enumerable.Repeat(new[] { 2f, 0, 0 }, 16).SelectMany(a => a).ToArray();
+                fixed (float* px = x2)
+                {
+                    Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.Parallelograms, 0, "gu", "diffuse", false, 16, px, null, null, null, px, null, null));
+                    Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.Parallelepipeds, 0, "bu", "diffuse", false, 1, px, null, null, null, px, null, null));
+                    Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.Tetrahedrons, 0, "tu", "diffuse", false, 1, px, null, null, null, px, null, null));
+                    Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.ParticleSetTextured, 0, "tv", "diffuse", false, 1, px, null, null, px, null, px, null));
+                }
+                float[] gv = HostArray("gu", Buffers.V);
+                for (int i = 0; i < gv.Length; i += 3)
+                    Assert.True(gv[i] == 0 && gv[i + 1] * gv[i + 1] + gv[i + 2] * gv[i + 2] > 0, $"V {gv[i]}, {gv[i + 1]}, {gv[i + 2]}");
+                Assert.Equal(new[] { 2f, 0, 0 }, HostArray("bu", Buffers.U));
+                Assert.Equal(new[] { 0f, -2, 0, 0, 0, -2 }, HostArray("bu", Buffers.V).Concat(HostArray("bu", Buffers.W)));
+                Assert.Equal(new[] { 2f, 0, 0 }, HostArray("tu", Buffers.U));
+                Assert.DoesNotContain(HostArray("tv", Buffers.U).Concat(HostArray("tv", Buffers.V)), float.IsNaN);
             }
             finally
             {
@@ -117,6 +134,33 @@ namespace DralaRia.SharpOptiX.Tests
                     Assert.True(PyOptiX7.scale_primitive_xyz_c("m", 2, 1, 3, 1, 0, 0, 0, true) && PyOptiX7.sync_geometry_data("m"));
                     Assert.Equal(new float[] { 0, 0, 0, 2, 0, 0, 0, 3, 0 }, HostArray("m", Buffers.Positions));
                 }
+
+                // a tetrahedron scales about its centroid, base point plus a quarter of its edges
+                float[] zero = { 0, 0, 0 }, ex = { 4, 0, 0 }, ey = { 0, 4, 0 }, ez = { 0, 0, 4 };
+                fixed (float* p0 = zero, pu = ex, pv = ey, pw = ez)
+                    Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.Tetrahedrons, 0, "t", "diffuse", false, 1, p0, null, null, null, pu, pv, pw));
+                Assert.True(PyOptiX7.scale_primitive("t", 0, 2, true));
+                Assert.Equal(new float[] { -1, -1, -1 }, HostArray("t", Buffers.Positions), new FloatComparer());
+                Assert.True(PyOptiX7.scale_geometry("t", 0.5f, true));
+                Assert.Equal(zero, HostArray("t", Buffers.Positions), new FloatComparer());
+
+                // a textured particle turned about a point moves with its vectors
+                fixed (float* pu = ex, pv = ey)
+                    Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.ParticleSetTextured, 0, "x", "diffuse", false, 1, pu, null, null, pu, pu, pv, null));
+                Assert.True(PyOptiX7.rotate_primitive_about("x", 0, 0, 0, (float)Math.PI / 2, 0, 0, 0, true));
+                Assert.Equal(new float[] { 0, 4, 0, 0, 4, 0, -4, 0, 0 }, HostArray("x", Buffers.Positions).Concat(HostArray("x", Buffers.U)).Concat(HostArray("x", Buffers.V)), new FloatComparer());
+
+                // spheres scaled per axis take the mean factor: (2, 2, 2) doubles them, (1, 1, 1) keeps them
+                float[] five = Enumerable.Range(0, 15).Select(i => (float)i).ToArray(), half = Enumerable.Repeat(0.5f, 5).ToArray();
+                foreach (var type in new[] { GeometryType.ParticleSet, GeometryType.ParticleSetConstSize, GeometryType.ParticleSetTextured, GeometryType.BSplineCube })
+                {
+                    fixed (float* p = five, pr = half)
+                        Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)type, 0, "s" + type, "diffuse", false, 5, p, null, null, pr, null, null, null));
+                    Assert.True(PyOptiX7.scale_geometry_xyz("s" + type, 2, 2, 2, true));
+                    Assert.All(HostArray("s" + type, Buffers.Radii), r => Assert.Equal(1f, r, 5));
+                }
+                Assert.True(PyOptiX7.scale_primitive_xyz("sParticleSet", 0, 1, 1, 1, true) && PyOptiX7.scale_primitive_xyz_c("sParticleSet", 1, 3, 3, 3, 0, 0, 0, true));
+                Assert.Equal(new[] { 1f, 3, 1, 1, 1 }, HostArray("sParticleSet", Buffers.Radii), new FloatComparer());
             }
             finally
             {

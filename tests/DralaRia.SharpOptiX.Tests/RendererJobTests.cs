@@ -272,6 +272,8 @@ namespace DralaRia.SharpOptiX.Tests
             Assert.True(PyOptiX7.set_coordinates_geom(0, 1f)); // Coordinates.Hidden
             Assert.Equal(0, PyOptiX7.get_geometry_size("sys_coordinates"));
             Assert.True(PyOptiX7.set_coordinates_geom(2, 2f) && PyOptiX7.get_geometry_size("sys_coordinates") == 6);
+            Assert.True(PyOptiX7.load_scene_from_json(PyOptiX7.save_scene_to_json())); // the loaded scene has the axes too
+            Assert.Equal(6, PyOptiX7.get_geometry_size("sys_coordinates"));
         });
 
         [Fact]
@@ -304,7 +306,13 @@ namespace DralaRia.SharpOptiX.Tests
             Near(new Vector3(1, 2, 3), Read3(p => PyOptiX7.get_camera_target_ptr(0, p)));
             Assert.True(PyOptiX7.fit_camera(c1, "", 1f)); // no geometry: fits the box (-1, -1, -1) - (1, 1, 1)
             Near(Vector3.Zero, Read3(p => PyOptiX7.get_camera_target_ptr(0, p)));
-            Assert.True(Call3(eye, PyOptiX7.set_camera_eye_ptr));
+            Assert.Equal(Math.Sqrt(12) / (2 * Math.Tan(Math.PI * 40 / 360)), Read3(p => PyOptiX7.get_camera_eye_ptr(0, p)).Length(), 3); // the box diagonal fills the 40 degrees
+            float[] tetra = { 0, 0, 0, 4, 0, 0, -4, 4, 0, -4, 0, 4 }; // base, U, V, W: the box of its corners is (-4, 0, 0) - (4, 4, 4)
+            fixed (float* t = tetra)
+                Assert.NotEqual(0u, PyOptiX7.setup_geometry((int)GeometryType.Tetrahedrons, 0, "t", "diffuse", false, 1, t, null, null, null, t + 3, t + 6, t + 9));
+            Assert.True(PyOptiX7.fit_camera(c1, "t", 1f));
+            Near(new Vector3(0, 2, 2), Read3(p => PyOptiX7.get_camera_target_ptr(0, p)));
+            Assert.True(Call3(eye, PyOptiX7.set_camera_eye_ptr) && Call3(target, PyOptiX7.set_camera_target_ptr));
 
             // the eye turns about the target and the target about the eye: distances stay
             float dist = Read3(p => PyOptiX7.get_camera_eye_ptr(0, p)).Length();

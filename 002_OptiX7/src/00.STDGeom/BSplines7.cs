@@ -950,7 +950,7 @@ namespace DralaRia.SharpOptiX
         {
             var l2s = s.LengthSquared();
             if (l2s <= float.Epsilon) return;
-            this.Radii[idx] *= (float)Math.Sqrt(l2s);
+            this.Radii[idx] *= (float)Math.Sqrt(l2s / 3);
 
             IsUpToDate = false;
         }
@@ -969,7 +969,7 @@ namespace DralaRia.SharpOptiX
 
             if (Size == 0 || sr <= float.Epsilon) return;
 
-            sr = (float)Math.Sqrt(sr);
+            sr = (float)Math.Sqrt(sr / 3);
 
             var rangePartitioner = System.Collections.Concurrent.Partitioner.Create(0L, Size);
 
@@ -999,7 +999,7 @@ namespace DralaRia.SharpOptiX
             if (l2s <= float.Epsilon) return;
 
             Positions[idx] = c + s * (Positions[idx] - c);
-            this.Radii[idx] *= (float)Math.Sqrt(l2s);
+            this.Radii[idx] *= (float)Math.Sqrt(l2s / 3);
 
             IsUpToDate = false;
         }

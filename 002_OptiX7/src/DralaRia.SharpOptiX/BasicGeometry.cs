@@ -148,7 +148,7 @@ namespace DralaRia.SharpOptiX
             ret = Dll.SetGeometryTexture(Context, Handle, name, format, (byte*)data_ptr, (uint)width, (uint)height);
             if (ret)
             {
-                var size = width * height;
+                var size = (long)width * height;
                 if (!GeomTextures.TryGetValue(name, out var theTex) || theTex.Width != width || theTex.Height != height || theTex.Format != format)
                 {
                     if (keepHostCopy)

@@ -35,14 +35,14 @@ namespace DralaRia.SharpOptiX
 
         [JsonConstructor]
         protected Camera(string rayGeneration, Vector3 eye, Vector3 target, Vector3 up,
-                     float apertureRadius, float apertureFrac, float focalScale, float fov, float blur)
+                     float apertureRadius, float apertureFract, float focalScale, float fov, float blur)
         {
             RayGeneration = rayGeneration;
             Eye = eye;
             Target = target;
             Up = up;
             ApertureRadius = apertureRadius;
-            ApertureFract = apertureFrac;
+            ApertureFract = apertureFract;
             FocalScale = focalScale;
             FoV = fov;
             Blur = blur;

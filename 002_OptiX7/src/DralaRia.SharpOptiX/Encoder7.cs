@@ -94,7 +94,7 @@ namespace DralaRia.SharpOptiX
                 }
                 catch (Exception e)
                 {
-                    Fail(e); // NvEncoder stays open after a failed start
+                    Fail(e);
                     throw;
                 }
             }
@@ -109,7 +109,7 @@ namespace DralaRia.SharpOptiX
             {
                 try
                 {
-                    _encodeTask.Wait(_timeout);
+                    _encodeTask.Wait();
                     _encoder.Stop();
                 }
                 catch (Exception e)

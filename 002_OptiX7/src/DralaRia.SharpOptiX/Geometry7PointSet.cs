@@ -451,7 +451,7 @@ namespace DralaRia.SharpOptiX {
 
     public bool ShouldSerializeColorArray() => (Size > 0) && !IsConstantColor;
 
-    public bool ShouldSerializeConstColor() => IsConstantColor;
+    public bool ShouldSerializeConstantColor() => IsConstantColor;
 
     public unsafe void SetColor(Vector3 c) {
       if(IsConstantColor) {

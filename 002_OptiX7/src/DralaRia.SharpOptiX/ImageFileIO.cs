@@ -169,9 +169,9 @@ namespace DralaRia.SharpOptiX
 
         #region file access
 
-        private static bool IsTiff(string file)
+        internal static bool IsTiff(string file)
         {
-            string f = file.ToLower();
+            string f = file.ToLowerInvariant();
             return f.EndsWith(".tif") || f.EndsWith(".tiff");
         }
 

@@ -389,6 +389,8 @@ namespace DralaRia.SharpOptiX
                     ReadbackCudaPtr = new IntPtr(Dll7.ApiReadbackCudaPtr(_context, null));
                     _readbackMode = mode;
                 }
+                else
+                    return false;
             }
 
             return true;

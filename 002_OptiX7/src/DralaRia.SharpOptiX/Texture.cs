@@ -225,7 +225,7 @@ namespace DralaRia.SharpOptiX
 
                 int width, height;
                 float[] normalTiltMap;
-                if (Source.ToLower().EndsWith(".tif"))
+                if (ImageFileIO.IsTiff(Source))
                     normalTiltMap = ImageFileIO.ReadNormalizedTextureGrayTiff(Source, out width, out height, Prescale, Baseline, Exposure, Gamma);
                 else
                     normalTiltMap = ImageFileIO.ReadNormalizedTextureGray8bpp(Source, out width, out height, Prescale, Baseline, Exposure, Gamma);

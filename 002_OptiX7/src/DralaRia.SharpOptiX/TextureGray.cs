@@ -81,7 +81,7 @@ namespace DralaRia.SharpOptiX
                 }
 
                 int width, height;
-                if (Source.ToLower().EndsWith(".tif"))
+                if (ImageFileIO.IsTiff(Source))
                     Data = ImageFileIO.ReadNormalizedTextureGrayTiff(Source, out width, out height, Prescale, Baseline, Exposure, Gamma);
                 else
                     Data = ImageFileIO.ReadNormalizedTextureGray8bpp(Source, out width, out height, Prescale, Baseline, Exposure, Gamma);

@@ -544,7 +544,7 @@ namespace DralaRia.SharpOptiX
             var sSqr = s.LengthSquared();
             if (sSqr > float.Epsilon)
             {
-                Radii[idx] *= (float)Math.Sqrt(sSqr);
+                Radii[idx] *= (float)Math.Sqrt(sSqr / 3);
                 IsUpToDate = false;
             }
         }
@@ -561,7 +561,7 @@ namespace DralaRia.SharpOptiX
             {
                 return;
             }
-            sr = (float)Math.Sqrt(sr);
+            sr = (float)Math.Sqrt(sr / 3);
 
             var rangePartitioner = Partitioner.Create(0, Size);
             fixed (float* rPinned = Radii)
@@ -586,7 +586,7 @@ namespace DralaRia.SharpOptiX
             if (sr > float.Epsilon)
             {
                 Positions[idx] = c + s * (Positions[idx] - c);
-                Radii[idx] *= (float)Math.Sqrt(sr);
+                Radii[idx] *= (float)Math.Sqrt(sr / 3);
                 IsUpToDate = false;
             }
         }

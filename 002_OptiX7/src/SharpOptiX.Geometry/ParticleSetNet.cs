@@ -184,7 +184,7 @@ namespace DralaRia.SharpOptiX
                                 var cIdx = conn[j];
                                 var diff = posPtr[cIdx] - pos;
                                 var dl = Math.Min(diff.Length() - l0, lmax * l0);
-                                if (dl != 0)
+                                if (dl != 0 && diff != Vector3.Zero)
                                 {
                                     var dir = Vector3.Normalize(diff);
                                     velChange += dl * dir;
@@ -208,7 +208,7 @@ namespace DralaRia.SharpOptiX
                             var cIdx = conn[j];
                             var diff = posPtr[cIdx] - pos;
                             var dl = Math.Min(diff.Length() - l0, lmax * l0);
-                            if (dl != 0)
+                            if (dl != 0 && diff != Vector3.Zero)
                             {
                                 var dir = Vector3.Normalize(diff);
                                 velChange += dl * dir;

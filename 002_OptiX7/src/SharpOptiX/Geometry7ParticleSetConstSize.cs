@@ -483,7 +483,7 @@ namespace DralaRia.SharpOptiX
             {
                 return;
             }
-            ss = (float)Math.Sqrt(ss);
+            ss = (float)Math.Sqrt(ss / 3);
             Radii[0] *= ss;
         }
         public override void ScaleBy(Vector3 s, Vector3 c, long idx)

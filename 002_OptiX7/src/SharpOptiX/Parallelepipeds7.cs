@@ -628,7 +628,7 @@ namespace DralaRia.SharpOptiX
         }
 
         /// <summary>
-        /// Completes U vector using V and W.
+        /// Completes the zero vectors b and c: perpendicular to a and to each other, as long as a.
         /// </summary>
         private unsafe void Complete2(Vector3* a, Vector3* b, Vector3* c, bool dralaria)
         {
@@ -651,12 +651,14 @@ namespace DralaRia.SharpOptiX
                         var ax = 2 * (float)Math.PI * RandomGen.NextFloat();
                         var ay = 2 * (float)Math.PI * RandomGen.NextFloat();
                         var m = Matrix4x4.CreateFromYawPitchRoll(ax, az, ay);
-                        *(a + i) = ((float)Math.Sqrt(Vector3.Dot(*(b + i), *(b + i)) * Vector3.Dot(*(c + i), *(c + i))) * Vector3.Transform(v1, m));
+                        *(b + i) = Vector3.Cross(*(a + i), Vector3.Transform(v1, m));
                     }
                     else
                     {
-                        *(a + i) = ((float)Math.Sqrt(Vector3.Dot(*(b + i), *(b + i)) * Vector3.Dot(*(c + i), *(c + i))) * v1);
+                        *(b + i) = Vector3.Cross(*(a + i), (*(a + i)).X * (*(a + i)).X < (*(a + i)).Z * (*(a + i)).Z ? v1 : v3);
                     }
+                    *(b + i) = (*(a + i)).Length() * Vector3.Normalize(*(b + i));
+                    *(c + i) = Vector3.Cross(*(a + i), *(b + i)) / (*(a + i)).Length();
                 }
             });
 
@@ -702,7 +704,7 @@ namespace DralaRia.SharpOptiX
             fixed (Vector3* pu = U, pv = V, pw = W)
             {
                 if (isUZero && isVZero) Complete2(pw, pu, pv, dralaria);
-                else if (isUZero && isWZero) Complete2(pv, pu, pw, dralaria);
+                else if (isUZero && isWZero) Complete2(pv, pw, pu, dralaria);
                 else if (isVZero && isWZero) Complete2(pu, pv, pw, dralaria);
                 else if (isUZero) Complete1(pu, pv, pw);
                 else if (isVZero) Complete1(pv, pw, pu);

@@ -47,8 +47,7 @@ namespace DralaRia.SharpOptiX
             {
                 if (_simplexNoise == null)
                 {
-                    _seed = GetNextSeed();
-                    System.Threading.Interlocked.CompareExchange(ref _simplexNoise, new OpenSimplexNoise(_seed), null);
+                    System.Threading.Interlocked.CompareExchange(ref _simplexNoise, new OpenSimplexNoise(GetNextSeed()), null);
                 }
                 return _simplexNoise;
             }
@@ -151,6 +150,7 @@ namespace DralaRia.SharpOptiX
 
         public static void Rerandom(int seed)
         {
+            _seed = seed;
             _local = new Random(seed);
         }
     }

@@ -112,7 +112,6 @@ namespace DralaRia.SharpEncoder
             var err = new StringBuilder(256);
             lock (this._padlock) {
                 if (this.isOpen) return;
-                this.isOpen = true;
                 this.OutputName = outputFileName;
                 unsafe {
                     // -tuninginfo [quality|hq|lossless|uhq] Tune quality (by selecting NV encode H264 profile to high quality, high quality lossless or ultra high quality) for selected preset
@@ -121,6 +120,7 @@ namespace DralaRia.SharpEncoder
                         (uint)framesPerFile, userOptions, err);
                     if (ret != 0)
                         throw new ApplicationException(err.ToString());
+                    this.isOpen = true;
                 }
             }
         }
@@ -201,8 +201,10 @@ namespace DralaRia.SharpEncoder
         {
             if (this._isDisposed) return;
             this._isDisposed = true;
-            lock (this._padlock)
+            lock (this._padlock) {
+                this.isOpen = false;
                 Dll.DestroyEncoder(this._context);
+            }
         }
 
         #endregion

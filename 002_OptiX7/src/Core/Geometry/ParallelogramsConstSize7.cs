@@ -420,6 +420,7 @@ namespace DralaRia.SharpOptiX
         {
             U[0] = radii * Vector3.Normalize(U[0]);
             V[0] = radii * Vector3.Normalize(V[0]);
+            IsUpToDate = false;
         }
 
         #region Serialization helpers

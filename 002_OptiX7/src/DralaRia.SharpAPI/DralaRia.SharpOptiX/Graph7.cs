@@ -740,7 +740,7 @@ namespace DralaRia.SharpOptiX
             if (sr <= float.Epsilon)
                 return;
 
-            Radii[idx] *= (float)Math.Sqrt(sr);
+            Radii[idx] *= (float)Math.Sqrt(sr / 3);
             IsUpToDate = false;
         }
 
@@ -751,7 +751,7 @@ namespace DralaRia.SharpOptiX
                 return;
 
             Positions[idx] = c + s * (Positions[idx] - c);
-            Radii[idx] *= (float)Math.Sqrt(sr);
+            Radii[idx] *= (float)Math.Sqrt(sr / 3);
 
             IsUpToDate = false;
         }
@@ -765,7 +765,7 @@ namespace DralaRia.SharpOptiX
             float sr = s.LengthSquared();
             if (Size == 0 || sr <= float.Epsilon)
                 return;
-            sr = (float)Math.Sqrt(sr);
+            sr = (float)Math.Sqrt(sr / 3);
 
             var rangePartitioner = Partitioner.Create(0, Size);
 

@@ -311,7 +311,7 @@ namespace DralaRia.SharpOptiX
                         float l = d.Length() - l0;
                         float l1 = Math.Min(l, lmax*l0);
 
-                        if (l1 != 0)
+                        if (l1 != 0 && d != Vector3.Zero)
                         {
                             // normalize the connection vector
                             var n = Vector3.Normalize(d);

@@ -33,9 +33,9 @@ namespace DralaRia.SharpOptiX {
             Min = pset.Min;
             Max = pset.Max;
 
-            Kx = (long) Math.Ceiling((Max.X - Min.X) / BrickSize);
-            Ky = (long) Math.Ceiling((Max.Y - Min.Y) / BrickSize);
-            Kz = (long) Math.Ceiling((Max.Z - Min.Z) / BrickSize);
+            Kx = Math.Max(1, (long) Math.Ceiling((Max.X - Min.X) / BrickSize));
+            Ky = Math.Max(1, (long) Math.Ceiling((Max.Y - Min.Y) / BrickSize));
+            Kz = Math.Max(1, (long) Math.Ceiling((Max.Z - Min.Z) / BrickSize));
 
             _idx = new List<long>[Kx, Ky, Kz];
             for (long i = 0; i < Kx; i++) {

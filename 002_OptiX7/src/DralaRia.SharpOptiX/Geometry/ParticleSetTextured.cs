@@ -464,8 +464,11 @@ namespace DralaRia.SharpOptiX
 
         public override void RotateBy(Matrix4x4 m, Vector3 c, long idx)
         {
-            U[idx] = Vector3.Transform(U[idx], m);
-            V[idx] = Vector3.Transform(V[idx], m);
+            Vector3 pos = Positions[idx] - c;
+            Vector3 p = Vector3.Transform(pos, m);
+            U[idx] = Vector3.Transform(pos + U[idx], m) - p;
+            V[idx] = Vector3.Transform(pos + V[idx], m) - p;
+            Positions[idx] = p + c;
             IsUpToDate = false;
         }
 

@@ -331,6 +331,9 @@ namespace DralaRia.SharpOptiX.Py
         {
             bool timer = _timer.Enabled;
             _timer.Stop();
+            _closeRequest = true;
+            _timerEvent.WaitOne(RtTimeout);
+            _closeRequest = false;
 
             int width = Scene.Width;
             int height = Scene.Height;
@@ -339,6 +342,7 @@ namespace DralaRia.SharpOptiX.Py
             uint[] devices = Scene.GetDeviceList();
 
             Scene.Dispose();
+            _coordinatesGeometry = null;
 
             try
             {
@@ -346,7 +350,10 @@ namespace DralaRia.SharpOptiX.Py
                 _minAccumulationStep = Scene.MinAccumulationStep;
                 _maxAccumulationFrames = Scene.MaxAccumulationFrames;
                 PredefineVariables();
-                UpdateCoordinatesGeometry();
+                if (_coordinates != DralaRia.SharpOptiX.Py.Coordinates.Hidden)
+                {
+                    SetCoordinatesGeometry(_coordinates, _coordinatesGeomThickness);
+                }
                 if (timer)
                 {
                     _timer.Start();
@@ -377,7 +384,10 @@ namespace DralaRia.SharpOptiX.Py
                 throw new ApplicationException(message);
             }
 
-            UpdateCoordinatesGeometry();
+            if (_coordinates != DralaRia.SharpOptiX.Py.Coordinates.Hidden)
+            {
+                SetCoordinatesGeometry(_coordinates, _coordinatesGeomThickness);
+            }
             if (timer)
             {
                 _timer.Start();
@@ -389,6 +399,9 @@ namespace DralaRia.SharpOptiX.Py
         {
             bool timer = _timer.Enabled;
             _timer.Stop();
+            _closeRequest = true;
+            _timerEvent.WaitOne(RtTimeout);
+            _closeRequest = false;
 
             int width = Scene.Width;
             int height = Scene.Height;
@@ -398,6 +411,7 @@ namespace DralaRia.SharpOptiX.Py
             uint[] devices = Scene.GetDeviceList();
 
             Scene.Dispose();
+            _coordinatesGeometry = null;
 
             try
             {
@@ -407,7 +421,7 @@ namespace DralaRia.SharpOptiX.Py
                 PredefineVariables();
                 if (_coordinates != DralaRia.SharpOptiX.Py.Coordinates.Hidden)
                 {
-                    UpdateCoordinatesGeometry();
+                    SetCoordinatesGeometry(_coordinates, _coordinatesGeomThickness);
                 }
                 if (timer)
                 {
@@ -439,7 +453,10 @@ namespace DralaRia.SharpOptiX.Py
                 throw new ApplicationException(message);
             }
             
-            UpdateCoordinatesGeometry();
+            if (_coordinates != DralaRia.SharpOptiX.Py.Coordinates.Hidden)
+            {
+                SetCoordinatesGeometry(_coordinates, _coordinatesGeomThickness);
+            }
             if (timer)
             {
                 _timer.Start();
@@ -489,7 +506,7 @@ namespace DralaRia.SharpOptiX.Py
                         return false;
                     });
 
-                    GDIDrawer.Bitmap img = new GDIDrawer.Bitmap(
+                    using GDIDrawer.Bitmap img = new GDIDrawer.Bitmap(
                         Scene.Width, Scene.Height, 4 * Scene.Width,
                         System.Drawing.Imaging.PixelFormat.Format32bppPArgb,
                         new IntPtr(rgb));
@@ -788,7 +805,7 @@ namespace DralaRia.SharpOptiX.Py
 
             Vector3 t = 0.5f * (min + max);
             double d = scale * (max - min).Length() /
-                (2 * Math.Tan(Math.PI * cam.FoV / 180.0));
+                (2 * Math.Tan(Math.PI * cam.FoV / 360.0));
             Vector3 e = t - (float)d * Vector3.Normalize(t - cam.Eye);
 
             Scene.SetCameraTarget(cam, t);

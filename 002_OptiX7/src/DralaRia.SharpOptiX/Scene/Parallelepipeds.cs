@@ -526,7 +526,7 @@ namespace DralaRia.SharpOptiX
             {
                 for (long i = rng.Item1; i < rng.Item2; i++)
                 {
-                    *(b + i) = Vector3.Cross(*(a + i), *(c + i));
+                    *(c + i) = Vector3.Cross(*(a + i), *(b + i));
                 }
             });
         }
@@ -559,7 +559,7 @@ namespace DralaRia.SharpOptiX
                 }
                 else if (vx)
                 {
-                    Complete1(pu, pw, pv);
+                    Complete1(pw, pu, pv);
                 }
                 else if (wx)
                 {

@@ -202,10 +202,15 @@ namespace DralaRia.SharpOptiX
 
                 _rtSyncedTask = a = _rtSyncedTask.ContinueWith(t =>
                 {
-                    if (t.Result == RecomputeState.WorldUpdated)
-                        OnRtFinished();
-
-                    IsUpdating = false;
+                    try
+                    {
+                        if (t.Result == RecomputeState.WorldUpdated)
+                            OnRtFinished();
+                    }
+                    finally
+                    {
+                        IsUpdating = false;
+                    }
                     
                     return RecomputeState.UploadDone;
                 });

@@ -548,6 +548,7 @@ namespace DralaRia.SharpOptiX
             U[0] = radii * Vector3.Normalize(U[0]);
             V[0] = radii * Vector3.Normalize(V[0]);
             W[0] = radii * Vector3.Normalize(W[0]);
+            IsUpToDate = false;
         }
 
         /// <inheritdoc />

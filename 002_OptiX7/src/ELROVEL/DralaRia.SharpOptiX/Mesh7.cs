@@ -309,7 +309,7 @@ namespace DralaRia.SharpOptiX
                             Vector2 t10 = TextureMap[t00];
                             Vector2 t11 = TextureMap[t01];
                             mt = 0.5f * (t10 + t11);
-                            t03 = (uint)Size;
+                            t03 = (uint)TextureMap.Length;
                             TextureMapIndexes[i + 1] = t03;
                             texIdx.Add(t03);
                             texIdx.Add(t01);
@@ -331,13 +331,13 @@ namespace DralaRia.SharpOptiX
                                     var e = Edges[j];
                                     if (e.X == i0 && e.Y == i1)
                                     {
-                                        e.Y = i01;
+                                        Edges[j].Y = i01;
                                         loopState.Break();
                                         return;
                                     }
                                     else if (e.X == i1 && e.Y == i0)
                                     {
-                                        e.X = i01;
+                                        Edges[j].X = i01;
                                         loopState.Break();
                                         return;
                                     }
@@ -515,7 +515,7 @@ namespace DralaRia.SharpOptiX
                             Vector2 t10 = TextureMap[t00];
                             Vector2 t11 = TextureMap[t02];
                             mt = 0.5f * (t10 + t11);
-                            t03 = (uint)Size;
+                            t03 = (uint)TextureMap.Length;
                             TextureMapIndexes[i + 2] = t03;
                             texIdx.Add(t03);
                             texIdx.Add(t01);
@@ -537,14 +537,14 @@ namespace DralaRia.SharpOptiX
                                     var e = Edges[j];
                                     if (e.X == i0 && e.Y == i2)
                                     {
-                                        e.Y = i02;
+                                        Edges[j].Y = i02;
                                         loopState.Break();
                                         return;
                                     }
 
                                     if (e.X == i2 && e.Y == i0)
                                     {
-                                        e.X = i02;
+                                        Edges[j].X = i02;
                                         loopState.Break();
                                         return;
                                     }
@@ -728,7 +728,7 @@ namespace DralaRia.SharpOptiX
                             Vector2 t10 = TextureMap[t01];
                             Vector2 t11 = TextureMap[t02];
                             mt = 0.5f * (t10 + t11);
-                            t03 = (uint)Size;
+                            t03 = (uint)TextureMap.Length;
                             TextureMapIndexes[i + 2] = t03;
                             texIdx.Add(t00);
                             texIdx.Add(t03);
@@ -750,14 +750,14 @@ namespace DralaRia.SharpOptiX
                                     var e = Edges[j];
                                     if (e.X == i1 && e.Y == i2)
                                     {
-                                        e.Y = i12;
+                                        Edges[j].Y = i12;
                                         loopState.Break();
                                         return;
                                     }
 
                                     if (e.X == i2 && e.Y == i1)
                                     {
-                                        e.X = i12;
+                                        Edges[j].X = i12;
                                         loopState.Break();
                                         return;
                                     }
@@ -952,9 +952,9 @@ namespace DralaRia.SharpOptiX
                     nidx.CopyTo(Indexes, id.Length);
                     if (HasTexture)
                     {
-                        ResizeTextureMap(Size);
+                        ResizeTextureMap(t0.Length + 1);
                         t0.CopyTo(TextureMap, 0);
-                        TextureMap[Size - 1] = mt;
+                        TextureMap[t0.Length] = mt;
                         uint[] tti = texIdx.ToArray();
                         ti0.CopyTo(TextureMapIndexes, 0);
                         tti.CopyTo(TextureMapIndexes, ti0.Length);

@@ -189,14 +189,16 @@ namespace DralaRia.SharpOptiX
         // Don't change fixed endpoints.
         if (!FixedStart[i])
         {
-          var n0 = Vector3.Normalize(t0 * dot - t3);
-          F[i] += (ftrans * fWeight) * n0 - Fa * t0;
+          var n0 = t0 * dot - t3;
+          n0.NormalizeSafe();
+          lock (F) F[i] += (ftrans * fWeight) * n0 - Fa * t0;
         }
         // (-Fa*t3) + (Ft*n*fWeight)
         if (!FixedEnd[i])
         {
-          var n3 = Vector3.Normalize(t3 * dot - t0);
-          F[i + 1] += (ftrans * fWeight) * n3 - Fa * t3;
+          var n3 = t3 * dot - t0;
+          n3.NormalizeSafe();
+          lock (F) F[i + 1] += (ftrans * fWeight) * n3 - Fa * t3;
         }
       });
 

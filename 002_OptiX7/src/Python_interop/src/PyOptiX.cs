@@ -2813,8 +2813,8 @@ namespace DralaRia.SharpOptiX.Py
                         _image.Scene.UploadGeometry(mesh.Name);
                         if (i > 0)
                             objects = objects + ", ";
-                        objects += string.Format("\"{0}\": {{ \"Handle\": {1}, \"Size\": {2}, \"Type\": {3} }}",
-                            mesh.Name, mesh.Handle, mesh.Size, (int)mesh.Type);
+                        objects += string.Format("{0}: {{ \"Handle\": {1}, \"Size\": {2}, \"Type\": {3} }}",
+                            JsonConvert.ToString(mesh.Name), mesh.Handle, mesh.Size, (int)mesh.Type);
                         i++;
                     }
                     objects += "}";
@@ -2836,8 +2836,8 @@ namespace DralaRia.SharpOptiX.Py
                         for (int i = 1; i < meshes.Length; i++)
                             _image.Scene.DeleteGeometry(meshes[i].Name);
 
-                        return string.Format("{{ \"{0}\": {{ \"Handle\": {1}, \"Size\": {2}, \"Type\": {3} }} }}",
-                            meshName, first.Handle, first.Size, (int)first.Type);
+                        return string.Format("{{ {0}: {{ \"Handle\": {1}, \"Size\": {2}, \"Type\": {3} }} }}",
+                            JsonConvert.ToString(meshName), first.Handle, first.Size, (int)first.Type);
                     }
                     return "{}";
                 }
@@ -2896,8 +2896,8 @@ namespace DralaRia.SharpOptiX.Py
                     _image.Scene.UploadGeometry(mesh.Name);
                     if (i > 0)
                         objects = objects + ", ";
-                    objects += string.Format("\"{0}\": {{ \"Handle\": {1}, \"Size\": {2}, \"Type\": {3} }}",
-                        mesh.Name, mesh.Handle, mesh.Size, (int)mesh.Type);
+                    objects += string.Format("{0}: {{ \"Handle\": {1}, \"Size\": {2}, \"Type\": {3} }}",
+                        JsonConvert.ToString(mesh.Name), mesh.Handle, mesh.Size, (int)mesh.Type);
                     i++;
                 }
                 objects += "}";
@@ -3444,7 +3444,7 @@ namespace DralaRia.SharpOptiX.Py
 
         public static unsafe bool get_object_at_ptr(int x, int y, IntPtr handle, IntPtr index, IntPtr prim)
         {
-            if (_image == null || handle == IntPtr.Zero || index == IntPtr.Zero)
+            if (_image == null || handle == IntPtr.Zero || index == IntPtr.Zero || prim == IntPtr.Zero)
             {
                 return false;
             }
@@ -5092,7 +5092,7 @@ namespace DralaRia.SharpOptiX.Py
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
-                System.Drawing.Graphics g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
+                using System.Drawing.Graphics g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
                 IntPtr desktop = g.GetHdc();
                 int logicalScreenHeight = GetDeviceCaps(desktop, (int)DeviceCap.VERTRES);
                 int physicalScreenHeight = GetDeviceCaps(desktop, (int)DeviceCap.DESKTOPVERTRES);

@@ -145,7 +145,7 @@ namespace DralaRia.SharpOptiX
 
 				int m; // width
 				int n; // height
-				if (Source.ToLower().EndsWith(".tif"))
+				if (ImageFileIO.IsTiff(Source))
 					Data = ImageFileIO.ReadNormalizedTextureGrayTiff(Source, out m, out n, Prescale, Baseline, Exposure, Gamma);
 				else
 					Data = ImageFileIO.ReadNormalizedTextureGray8bpp(Source, out m, out n, Prescale, Baseline, Exposure, Gamma);
@@ -439,7 +439,7 @@ namespace DralaRia.SharpOptiX
 				int m; // width
 				int n; // height
 				float[] texData;
-				if (Source.ToLower().EndsWith(".tif"))
+				if (ImageFileIO.IsTiff(Source))
 					texData = ImageFileIO.ReadNormalizedTextureGrayTiff(Source, out m, out n, Prescale, Baseline, Exposure, Gamma);
 				else
 					texData = ImageFileIO.ReadNormalizedTextureGray8bpp(Source, out m, out n, Prescale, Baseline, Exposure, Gamma);
@@ -659,7 +659,7 @@ namespace DralaRia.SharpOptiX
 				}
 				int m; // width
 				int n; // height
-				if (Source.ToLower().EndsWith(".tif"))
+				if (ImageFileIO.IsTiff(Source))
 					Data = ImageFileIO.ReadNormalizedTextureRgbTiff(Source, out m, out n, Prescale, Baseline, Exposure, Gamma);
 				else
 					Data = ImageFileIO.ReadNormalizedTextureRgb24bpp(Source, out m, out n, Prescale, Baseline, Exposure, Gamma);

@@ -156,7 +156,7 @@ namespace DralaRia.SharpOptiX
 				}
 				int m; // width
 				int n; // height
-				if (Source.ToLower().EndsWith(".tif"))
+				if (ImageFileIO.IsTiff(Source))
 					Data = ImageFileIO.ReadByteTextureGrayTiff(Source, out m, out n, Prescale, Baseline, Exposure, Gamma);
 				else
 					Data = ImageFileIO.ReadByteTextureGray8bpp(Source, out m, out n, Prescale, Baseline, Exposure, Gamma);
@@ -481,7 +481,7 @@ namespace DralaRia.SharpOptiX
 				}
 				int m; // width
 				int n; // height
-				if (Source.ToLower().EndsWith(".tif"))
+				if (ImageFileIO.IsTiff(Source))
 					Data = ImageFileIO.ReadByteTextureRgbTiff(Source, out m, out n, Prescale, Baseline, Exposure, Gamma);
 				else
 					Data = ImageFileIO.ReadByteTextureRgb24bpp(Source, out m, out n, Prescale, Baseline, Exposure, Gamma);

@@ -151,7 +151,7 @@ namespace DralaRia.SharpOptiX
     }
     public static Vector2 Uv(Vector3 normal)
     {
-      float v = (float)(0.5 - Math.Asin(normal.X) / Math.PI);
+      float v = (float)(0.5 - Math.Asin(normal.Y) / Math.PI);
       float u = (float)(0.5 + Math.Atan2(normal.Z, normal.X) / (2.0 * Math.PI));
       return new Vector2(u, v);
     }

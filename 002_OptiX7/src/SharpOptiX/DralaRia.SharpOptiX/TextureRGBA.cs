@@ -90,7 +90,7 @@ namespace DralaRia.SharpOptiX
         }
         int texWidth;
         int texHeight;
-        if (this.Source.ToLower().EndsWith(".tif"))
+        if (ImageFileIO.IsTiff(this.Source))
           this.Data = ImageFileIO.ReadNormalizedTextureRgbTiff(this.Source, out texWidth, out texHeight
             , this.Prescale, this.Baseline, this.Exposure, this.Gamma);
         else

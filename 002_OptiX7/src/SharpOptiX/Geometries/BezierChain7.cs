@@ -146,13 +146,15 @@ namespace DralaRia.SharpOptiX
 
                 if (!FixedStart[i])
                 {
-                    Vector3 tangential0 = Vector3.Normalize(n0 * cosv0v1 - n1);
-                    fdir_tangential[i] += ftrans * sin_2 * tangential0 - fpull * n0;
+                    Vector3 tangential0 = n0 * cosv0v1 - n1;
+                    tangential0.NormalizeSafe();
+                    lock (fdir_tangential) fdir_tangential[i] += ftrans * sin_2 * tangential0 - fpull * n0;
                 }
                 if (!FixedEnd[i])
                 {
-                    Vector3 tangential1 = Vector3.Normalize(n1 * cosv0v1 - n0);
-                    fdir_tangential[i + 1] += ftrans * sin_2 * tangential1 - fpull * n1;
+                    Vector3 tangential1 = n1 * cosv0v1 - n0;
+                    tangential1.NormalizeSafe();
+                    lock (fdir_tangential) fdir_tangential[i + 1] += ftrans * sin_2 * tangential1 - fpull * n1;
                 }
             });
             var dvdt = dt / m;

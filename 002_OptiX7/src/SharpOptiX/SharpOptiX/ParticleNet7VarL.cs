@@ -173,7 +173,7 @@ namespace DralaRia.SharpOptiX
                                 Vector3 d = *(posPtr + j) - pos;
                                 float l0 = l0List[(int)k];
                                 float l = Math.Min(d.Length() - l0, lmax * l0); // cap for strongly compressed connections
-                                if (l != 0)
+                                if (l != 0 && d != Vector3.Zero)
                                 {
                                     Vector3 v = Vector3.Normalize(d);
                                     stretch += l * v;
@@ -202,7 +202,7 @@ namespace DralaRia.SharpOptiX
                             Vector3 d = *(posPtr + j) - pos;
                             float l0 = l0List[(int)k];
                             float l = Math.Min(d.Length() - l0, lmax * l0); // cap for strongly compressed connections
-                            if (l != 0)
+                            if (l != 0 && d != Vector3.Zero)
                             {
                                 Vector3 v = Vector3.Normalize(d);
                                 stretch += l * v;

@@ -368,11 +368,11 @@ namespace DralaRia.SharpOptiX
                 // tangential vectors are complementary: either they need to be computed all or none
                 if (eu)
                 {
-                    Complete1(v, u);
+                    Complete1(u, v);
                 }
                 else if (ev)
                 {
-                    Complete1(u, v);
+                    Complete1(v, u);
                 }
                 // else do nothing
             }
@@ -499,8 +499,11 @@ namespace DralaRia.SharpOptiX
 
         public override void RotateBy(Matrix4x4 m, Vector3 c, long idx)
         {
-            U[idx] = Vector3.Transform(U[idx], m);
-            V[idx] = Vector3.Transform(V[idx], m);
+            Vector3 pos = Positions[idx] - c;
+            Vector3 p = Vector3.Transform(pos, m);
+            U[idx] = Vector3.Transform(pos + U[idx], m) - p;
+            V[idx] = Vector3.Transform(pos + V[idx], m) - p;
+            Positions[idx] = p + c;
             IsUpToDate = false;
         }
 
@@ -551,7 +554,7 @@ namespace DralaRia.SharpOptiX
             float sl = s.LengthSquared();
             if (sl > float.Epsilon)
             {
-                Radii[idx] *= (float)Math.Sqrt(sl);
+                Radii[idx] *= (float)Math.Sqrt(sl / 3);
                 IsUpToDate = false;
             }
         }
@@ -560,7 +563,7 @@ namespace DralaRia.SharpOptiX
         {
             float sl = s.LengthSquared();
             if (Size == 0 || sl <= float.Epsilon) return;
-            sl = (float)Math.Sqrt(sl);
+            sl = (float)Math.Sqrt(sl / 3);
             OrderablePartitioner<Tuple<long, long>> rangePartitioner = Partitioner.Create(0, Size);
             fixed (Vector3* positions = Positions)
             {
@@ -587,7 +590,7 @@ namespace DralaRia.SharpOptiX
             if (sl > float.Epsilon)
             {
                 Positions[idx] = c + s * (Positions[idx] - c);
-                Radii[idx] *= (float)Math.Sqrt(sl);
+                Radii[idx] *= (float)Math.Sqrt(sl / 3);
                 IsUpToDate = false;
             }
         }

@@ -172,14 +172,9 @@ namespace DralaRia.SharpOptiX
                             Vector3 p1 = p0 + (*(pV1 + i));
                             Vector3 p2 = p0 + (*(pV2 + i));
                             Vector3 p3 = p0 + (*(pV3 + i));
-                            Vector3 p12 = p1 + (*(pV2 + i));
-                            Vector3 p13 = p1 + (*(pV3 + i));
-                            Vector3 p23 = p3 + (*(pV2 + i));
-                            Vector3 p123 = p12 + (*(pV3 + i));
 
                             min = Vector3.Min(min,
-                                Vector3.Min(Vector3.Min(Vector3.Min(p0, p3), Vector3.Min(p1, p13)),
-                                Vector3.Min(Vector3.Min(p2, p23), Vector3.Min(p12, p123))));
+                                Vector3.Min(Vector3.Min(p0, p1), Vector3.Min(p2, p3)));
                         }
                     }
                 }
@@ -242,7 +237,7 @@ namespace DralaRia.SharpOptiX
                     {
                         for (long i = 0; i < Size; ++i)
                         {
-                            center += ((*(pV0 + i)) + 0.33333334f * ((*(pV1 + i)) + (*(pV2 + i)) + (*(pV3 + i))));
+                            center += ((*(pV0 + i)) + 0.25f * ((*(pV1 + i)) + (*(pV2 + i)) + (*(pV3 + i))));
                         }
                     }
                 }
@@ -257,7 +252,7 @@ namespace DralaRia.SharpOptiX
         /// <returns></returns>
         public override Vector3 GetCenter(long idx)
         {
-            return Positions[idx] + 0.33333334f * (U[idx] + V[idx] + W[idx]);
+            return Positions[idx] + 0.25f * (U[idx] + V[idx] + W[idx]);
         }
         /// <summary>
         /// Rotate points by a transformation matrix with respect ot the 'Center'
@@ -305,7 +300,7 @@ namespace DralaRia.SharpOptiX
 
         public override void RotateBy(Matrix4x4 m, long idx)
         {
-            Vector3 c = Positions[idx] + 0.33333334f * (U[idx] + V[idx] + W[idx]);
+            Vector3 c = Positions[idx] + 0.25f * (U[idx] + V[idx] + W[idx]);
 
             Vector3 ro = Positions[idx] - c;
             Vector3 pU = ro + U[idx];
@@ -430,7 +425,7 @@ namespace DralaRia.SharpOptiX
         {
             if (s > 0f)
             {
-                Vector3 c = Positions[idx] + 0.5f * (U[idx] + V[idx]);
+                Vector3 c = Positions[idx] + 0.25f * (U[idx] + V[idx] + W[idx]);
 
                 Positions[idx] = c + s * (Positions[idx] - c);
                 U[idx] *= s;
@@ -453,6 +448,7 @@ namespace DralaRia.SharpOptiX
                 {
                     for (long i = range.Item1; i < range.Item2; ++i)
                     {
+                        float l = (*(a + i)).Length();
                         if (dralaria)
                         {
                             const float C = (float)(2 * Math.PI);
@@ -460,15 +456,15 @@ namespace DralaRia.SharpOptiX
                             float p = C * RandomGen.NextFloat();
                             float z = C * RandomGen.NextFloat();
                             var transf = Matrix4x4.CreateFromYawPitchRoll(p, r, z);
-                            *(a + i) = *(a + i) * Vector3.Transform(v1, transf);
-                            *(b + i) = *(a + i) * Vector3.Transform(v2, transf);
-                            *(c + i) = *(a + i) * Vector3.Transform(v3, transf);
+                            *(a + i) = l * Vector3.Transform(v1, transf);
+                            *(b + i) = l * Vector3.Transform(v2, transf);
+                            *(c + i) = l * Vector3.Transform(v3, transf);
                         }
                         else
                         {
-                            *(a + i) = *(a + i) * v1;
-                            *(b + i) = *(a + i) * v2;
-                            *(c + i) = *(a + i) * v3;
+                            *(a + i) = l * v1;
+                            *(b + i) = l * v2;
+                            *(c + i) = l * v3;
                         }
                     }
                 });
@@ -480,7 +476,7 @@ namespace DralaRia.SharpOptiX
                     for (long i = range.Item1; i < range.Item2; ++i)
                     {
                         *(b + i) = Vector3.Normalize(Vector3.Cross(*(a + i),
-                            Vector3.Normalize(Vector3.Cross(*(a + i), *(c + i))))) * (*(a + i)).Length();
+                            Vector3.Normalize(Vector3.Cross(*(a + i), *(b + i))))) * (*(a + i)).Length();
 
                         *(c + i) = Vector3.Normalize(Vector3.Cross(*(a + i), *(b + i))) * (*(a + i)).Length();
                     }

@@ -533,7 +533,7 @@ namespace DralaRia.SharpOptiX
                 {
                     Vector3 dir = RandomGen.NextUnit3D();
                     float t = 1f; ;
-                    if (dir.X * dir.X < dir.Z * dir.Z)
+                    if (a[i].X * a[i].X < a[i].Z * a[i].Z)
                     {
                         Vector3 u = Vector3.Normalize(a[i]);
                         Vector3 v = Vector3.Normalize(Vector3.Cross(u, new Vector3(1f, 0f, 0f)));

@@ -449,7 +449,7 @@ namespace DralaRia.SharpOptiX
             if (Size == 0 || r2 <= float.Epsilon)
                 return;
 
-            r2 = (float)Math.Sqrt(r2);
+            r2 = (float)Math.Sqrt(r2 / 3);
 
             var partitioner = Partitioner.Create(0, Size);
 
@@ -483,7 +483,7 @@ namespace DralaRia.SharpOptiX
                 V1[idx] = c + s * (V1[idx] - c);
                 V2[idx] = c + s * (V2[idx] - c);
                 V3[idx] = c + s * (V3[idx] - c);
-                Radii[idx] *= (float)Math.Sqrt(r2);
+                Radii[idx] *= (float)Math.Sqrt(r2 / 3);
 
                 IsUpToDate = false;
             }
@@ -589,14 +589,16 @@ namespace DralaRia.SharpOptiX
 
                 if (!FixedStart[i])
                 {
-                    Vector3 ortho = Vector3.Normalize(tangentStart * pTot - tangentEnd);
+                    Vector3 ortho = tangentStart * pTot - tangentEnd;
+                    ortho.NormalizeSafe();
 
                     var u0 = ftrans * pTotClamp * ortho - stretch * tangentStart;
                     VelocitiesStart[i] = Vector3.Clamp(vStart + invm * u0, -MaxVelocity, MaxVelocity);
                 }
                 if (!FixedEnd[i])
                 {
-                    Vector3 ortho = Vector3.Normalize(tangentEnd * pTot - tangentStart);
+                    Vector3 ortho = tangentEnd * pTot - tangentStart;
+                    ortho.NormalizeSafe();
 
                     var u1 = ftrans * pTotClamp * ortho - stretch * tangentEnd;
                     VelocitiesEnd[i] = Vector3.Clamp(vEnd + invm * u1, -MaxVelocity, MaxVelocity);
@@ -605,7 +607,7 @@ namespace DralaRia.SharpOptiX
         }
 
         /// <summary>
-        /// Apply constant force to the control points (both endpoints are moved). If this method will work
+        /// Apply constant force to the control points (the velocities of both endpoints change). If this method will work
         /// depends on the type of curve endpoint primitive which is used.
         /// </summary>
         /// <param name="f"></param>
@@ -620,11 +622,11 @@ namespace DralaRia.SharpOptiX
                 Vector3 u = invm * f;
                 if (!FixedStart[i])
                 {
-                    V0[i] = Vector3.Clamp(V0[i] + u, -MaxVelocity, MaxVelocity);
+                    VelocitiesStart[i] = Vector3.Clamp(VelocitiesStart[i] + u, -MaxVelocity, MaxVelocity);
                 }
                 if (!FixedEnd[i])
                 {
-                    V3[i] = Vector3.Clamp(V3[i] + u, -MaxVelocity, MaxVelocity);
+                    VelocitiesEnd[i] = Vector3.Clamp(VelocitiesEnd[i] + u, -MaxVelocity, MaxVelocity);
                 }
             });
 
@@ -779,7 +781,7 @@ namespace DralaRia.SharpOptiX
         public float[] V3Array { get => SerializeHelper.ToArray(V3, false); set => V3 = SerializeHelper.Vector3FromArray(value, 0); }
 
         [JsonIgnore] public bool IsConstantColor => _colors0 == null && _colors1 == null;
-        public bool ShouldSerializeConstColor() => IsConstantColor;
+        public bool ShouldSerializeConstantColor() => IsConstantColor;
 
         // colors arrays are allocated only if needed
         Vector3[] _colors0; Vector3[] _colors1;
@@ -891,6 +893,9 @@ namespace DralaRia.SharpOptiX
 
             if (FixedEnd == null)
                 FixedEnd = new bool[Size];
+
+            if (L == null)
+                L = new float[Size];
         }
 
 

@@ -116,12 +116,12 @@ namespace DralaRia.SharpOptiX
 
             if (Handle == 0)
             {
-                Dll.SetGeometryInt(Context, Handle, "n_primitives", (int)Size, 0);
                 string message = "BezierCurve construction failed.";
                 if (log.Length > 1)
                     message = message + Environment.NewLine + log.ToString();
                 throw new ApplicationException(message);
             }
+            Dll.SetGeometryInt(Context, Handle, "n_primitives", (int)Size, 0);
             return true;
         }
 
@@ -456,14 +456,16 @@ namespace DralaRia.SharpOptiX
 
                 if (!FixedStart[i])
                 {
-                    Vector3 dxt = Vector3.Normalize(A0 * c - A1);
+                    Vector3 dxt = A0 * c - A1;
+                    dxt.NormalizeSafe();
                     Vector3 fs = (ftrans * k) * dxt - dl * A0;
                     VelocitiesStart[i] = Vector3.Clamp(Vs + dtm * fs, -MaxVelocity, MaxVelocity);
                 }
 
                 if (!FixedEnd[i])
                 {
-                    Vector3 dxt = Vector3.Normalize(A1 * c - A0);
+                    Vector3 dxt = A1 * c - A0;
+                    dxt.NormalizeSafe();
                     Vector3 fe = (ftrans * k) * dxt - dl * A1;
                     VelocitiesEnd[i] = Vector3.Clamp(Ve + dtm * fe, -MaxVelocity, MaxVelocity);
                 }
@@ -478,13 +480,13 @@ namespace DralaRia.SharpOptiX
                 Vector3 F = dtm * f;
                 if (!FixedStart[i])
                 {
-                    var r = V0[i] + F;
-                    V0[i] = Vector3.Clamp(r, -MaxVelocity, MaxVelocity);
+                    var r = VelocitiesStart[i] + F;
+                    VelocitiesStart[i] = Vector3.Clamp(r, -MaxVelocity, MaxVelocity);
                 }
                 if (!FixedEnd[i])
                 {
-                    var r = V3[i] + F;
-                    V3[i] = Vector3.Clamp(r, -MaxVelocity, MaxVelocity);
+                    var r = VelocitiesEnd[i] + F;
+                    VelocitiesEnd[i] = Vector3.Clamp(r, -MaxVelocity, MaxVelocity);
                 }
             });
             IsUpToDate = false;
@@ -738,6 +740,7 @@ namespace DralaRia.SharpOptiX
             if (VelocitiesEnd == null) VelocitiesEnd = new Vector3[Size];
             if (FixedStart == null) FixedStart = new bool[Size];
             if (FixedEnd == null) FixedEnd = new bool[Size];
+            if (L == null) L = new float[Size];
         }
 
         protected override bool Validate(out string message)

@@ -314,7 +314,7 @@ namespace DralaRia.SharpOptiX
             Buffers Modified = (Buffers)GpuDataModified;
             StringBuilder log = new StringBuilder(256);
             bool success = true;
-            if (Modified.HasFlag(Buffers.Positions | Buffers.U | Buffers.V | Buffers.W))
+            if (Modified.HasAnyFlag(Buffers.Positions | Buffers.U | Buffers.V | Buffers.W))
             {
                 unsafe
                 {
@@ -462,11 +462,7 @@ namespace DralaRia.SharpOptiX
                             var p1 = p0 + uu[i];
                             var p2 = p0 + vv[i];
                             var p3 = p0 + ww[i];
-                            var p12 = p1 + vv[i];
-                            var p13 = p1 + ww[i];
-                            var p23 = p2 + ww[i];
-                            var p123 = p12 + ww[i];
-                            min = Vector3.Min(min, Vector3.Min(Vector3.Min(Vector3.Min(p0, p23), Vector3.Min(p1, p13)), Vector3.Min(Vector3.Min(p2, p12), Vector3.Min(p3, p123))));
+                            min = Vector3.Min(min, Vector3.Min(Vector3.Min(p0, p1), Vector3.Min(p2, p3)));
                         }
                     }
                 }
@@ -516,7 +512,7 @@ namespace DralaRia.SharpOptiX
                     {
                         for (long i = 0; i < Size; i++)
                         {
-                            c += pos[i] + 0.33333334f * (uu[i] + vv[i] + ww[i]);
+                            c += pos[i] + 0.25f * (uu[i] + vv[i] + ww[i]);
                         }
                     }
                 }
@@ -528,7 +524,7 @@ namespace DralaRia.SharpOptiX
 
         public override Vector3 GetPrimitiveCenter(long idx)
         {
-            return Positions[idx] + 0.33333334f * (U[idx] + V[idx] + W[idx]);
+            return Positions[idx] + 0.25f * (U[idx] + V[idx] + W[idx]);
         }
 
         #region Transform
@@ -750,9 +746,9 @@ namespace DralaRia.SharpOptiX
                         vptr = V,
                         wptr = W)
                 {
-                    if (setu && setv) Complete2(wptr, uptr, vptr, dralaria);
-                    else if (setu && setw) Complete2(vptr, uptr, wptr, dralaria);
-                    else if (setv && setw) Complete2(uptr, vptr, wptr, dralaria);
+                    if (setu && setv) Complete1(wptr, uptr, vptr);
+                    else if (setu && setw) Complete1(vptr, uptr, wptr);
+                    else if (setv && setw) Complete1(uptr, vptr, wptr);
                     else if (setu) Complete1(vptr, wptr, uptr);
                     else if (setv) Complete1(uptr, wptr, vptr);
                     else if (setw) Complete1(uptr, vptr, wptr);

@@ -253,7 +253,7 @@ namespace DralaRia.SharpOptiX
 				);
 			}
 
-			return true;
+			return Handle != 0;
 		}
 
 		/// <summary>

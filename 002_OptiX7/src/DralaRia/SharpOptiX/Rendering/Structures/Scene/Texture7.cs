@@ -367,6 +367,8 @@ namespace DralaRia.SharpOptiX
 			{
 				if(ptr != IntPtr.Zero)
 				{ 
+					if (is_gpu)
+						return OS.CopyFromDevice(ptr, data, (ulong)(length * PixelSize));
 					OS.MemCpy(ptr, data, length * PixelSize);
 				}
 				return true;
@@ -419,6 +421,8 @@ namespace DralaRia.SharpOptiX
 			{
 				if (ptr != IntPtr.Zero)
 				{
+					if (is_gpu)
+						return OS.CopyFromDevice(ptr, data, (ulong)(width * height * PixelSize));
 					OS.MemCpy(ptr, data, width * height * PixelSize);
 				}
 				return true;
@@ -534,6 +538,8 @@ namespace DralaRia.SharpOptiX
 			{
 				if (ptr != IntPtr.Zero)
 				{
+					if (is_gpu)
+						return OS.CopyFromDevice(ptr, data, (ulong)(length * PixelSize));
 					OS.MemCpy(ptr, data, length * PixelSize);
 				}
 				return true;
@@ -581,6 +587,8 @@ namespace DralaRia.SharpOptiX
 			{
 				if (ptr != IntPtr.Zero)
 				{
+					if (is_gpu)
+						return OS.CopyFromDevice(ptr, data, (ulong)(width * height * PixelSize));
 					OS.MemCpy(ptr, data, width * height * PixelSize);
 				}
 				return true;
