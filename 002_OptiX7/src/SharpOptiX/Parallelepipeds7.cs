@@ -645,20 +645,21 @@ namespace DralaRia.SharpOptiX
 
                 for (long i = range.Item1; i < range.Item2; i++)
                 {
+                    var a0 = *(a + i);
                     if (dralaria)
                     {
                         var az = 2 * (float)Math.PI * RandomGen.NextFloat();
                         var ax = 2 * (float)Math.PI * RandomGen.NextFloat();
                         var ay = 2 * (float)Math.PI * RandomGen.NextFloat();
                         var m = Matrix4x4.CreateFromYawPitchRoll(ax, az, ay);
-                        *(b + i) = Vector3.Cross(*(a + i), Vector3.Transform(v1, m));
+                        *(b + i) = Vector3.Cross(a0, Vector3.Transform(v1, m));
                     }
                     else
                     {
-                        *(b + i) = Vector3.Cross(*(a + i), (*(a + i)).X * (*(a + i)).X < (*(a + i)).Z * (*(a + i)).Z ? v1 : v3);
+                        *(b + i) = Vector3.Cross(a0, a0.X * a0.X < a0.Z * a0.Z ? v1 : v3);
                     }
-                    *(b + i) = (*(a + i)).Length() * Vector3.Normalize(*(b + i));
-                    *(c + i) = Vector3.Cross(*(a + i), *(b + i)) / (*(a + i)).Length();
+                    *(b + i) = a0.Length() * Vector3.Normalize(*(b + i));
+                    *(c + i) = Vector3.Cross(a0, *(b + i)) / a0.Length();
                 }
             });
 

@@ -558,7 +558,6 @@ namespace DralaRia.SharpOptiX.Py
                     {
                         return false;
                     }
-                    img.Dispose();
                 }
             }
             return true;
