@@ -347,7 +347,7 @@ namespace DralaRia.SharpOptiX
             {
                 { Buffers.Positions, GeometryBufferIndex.Positions },
                 { Buffers.VertexIdx, GeometryBufferIndex.Indices },
-                { Buffers.Radii, GeometryBufferIndex.NormalsIdx},
+                { Buffers.Radii, GeometryBufferIndex.R},
                 { Buffers.Colors, GeometryBufferIndex.Colors }
             };
         /// <summary>
@@ -582,7 +582,7 @@ namespace DralaRia.SharpOptiX
             {
                 fixed (Vector3* posPtr = Positions)
                 {
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, 0, posPtr, sb) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Positions, posPtr, sb) == 1;
                 }
             }
 
@@ -590,7 +590,7 @@ namespace DralaRia.SharpOptiX
             {
                 fixed (float* attrPtr = Radii)
                 {
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, 4, attrPtr, sb) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.R, attrPtr, sb) == 1;
                 }
             }
 
@@ -598,7 +598,7 @@ namespace DralaRia.SharpOptiX
             {
                 fixed (Vector3* colorPtr = Colors)
                 {
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, 1, colorPtr, sb) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Colors, colorPtr, sb) == 1;
                 }
             }
 

@@ -154,8 +154,8 @@ namespace DralaRia.SharpOptiX
             if (!IsUploaded)
                 return Upload();
 
-            string[] names = new string[7];
-            void*[] ptrs = new void*[7];
+            string[] names = new string[bufferCount];
+            void*[] ptrs = new void*[bufferCount];
 
             fixed (Vector3* pv0 = V0, pv1 = V1, pv2 = V2, pv3 = V3)
             fixed (Vector3* pc0 = Colors0, pc1 = Colors1)

@@ -80,7 +80,7 @@ namespace DralaRia.SharpOptiX
                     ISecProgram,                            // intersection program
                     pBufTypes,                              // buffer types
                     pBufSizes,                              // buffer sizes
-                    7,                                  // amount of buffers created
+                    bufferCount,                        // amount of buffers created
                     rayTypeMaterial,
                     fbComments);                            // feedback/error output
 

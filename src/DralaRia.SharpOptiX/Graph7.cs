@@ -290,19 +290,19 @@ namespace DralaRia.SharpOptiX
                 if (buffers.HasFlag(Buffers.Positions))
                     fixed (Vector3* vb = Positions)
                     {
-                        r &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, 0u, vb, log) == 1;
+                        r &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Positions, vb, log) == 1;
                     }
 
                 if (buffers.HasFlag(Buffers.Radii))
                     fixed (float* vb = Radii)
                     {
-                        r &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, 4u, vb, log) == 1;
+                        r &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.R, vb, log) == 1;
                     }
 
                 if (buffers.HasFlag(Buffers.Colors))
                     fixed (Vector3* vb = Colors)
                     {
-                        r &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, 1u, vb, log) == 1;
+                        r &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Colors, vb, log) == 1;
                     }
             }
 

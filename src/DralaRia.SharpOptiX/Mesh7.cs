@@ -27,7 +27,7 @@ namespace DralaRia.SharpOptiX
         private static readonly Dictionary<Buffers, GeometryBufferIndex> bufferIndexMap = new Dictionary<Buffers, GeometryBufferIndex>
         {
             {Buffers.Positions, GeometryBufferIndex.Positions },
-            {Buffers.Vectors, GeometryBufferIndex.Edges },
+            {Buffers.Vectors, GeometryBufferIndex.Normals },
             {Buffers.Colors, GeometryBufferIndex.Colors }
         };
 
@@ -72,7 +72,7 @@ namespace DralaRia.SharpOptiX
 
             fixed (uint* tptr = bufferTypes, sptr = bufferSizes)
             {
-                int result = Dll7.ApiSetupTrianglesGeometry(context, 10, 0, tptr, sptr, bufferCount, (uint)material, null);
+                int result = Dll7.ApiSetupTrianglesGeometry(context, (uint)GeometryType.Mesh, 0, tptr, sptr, bufferCount, (uint)material, null);
                 if (result > 0)
                 {
                     Handle = (uint)result;
@@ -1584,8 +1584,8 @@ namespace DralaRia.SharpOptiX
             }
             else
             {
-                success &= Dll7.ApiFreeGeometryBuffer(Context, Handle, 5) == 1;
-                success &= Dll7.ApiFreeGeometryBuffer(Context, Handle, 6) == 1;
+                success &= Dll7.ApiFreeGeometryBuffer(Context, Handle, (uint)GeometryBufferIndex.TexCoords) == 1;
+                success &= Dll7.ApiFreeGeometryBuffer(Context, Handle, (uint)GeometryBufferIndex.TexCoordsIdx) == 1;
             }
 
             if (HasNormals)
@@ -1602,8 +1602,8 @@ namespace DralaRia.SharpOptiX
             }
             else
             {
-                success &= Dll7.ApiFreeGeometryBuffer(Context, Handle, 3) == 1;
-                success &= Dll7.ApiFreeGeometryBuffer(Context, Handle, 4) == 1;
+                success &= Dll7.ApiFreeGeometryBuffer(Context, Handle, (uint)GeometryBufferIndex.Normals) == 1;
+                success &= Dll7.ApiFreeGeometryBuffer(Context, Handle, (uint)GeometryBufferIndex.NormalsIdx) == 1;
             }
 
             ApplyTransformation();
@@ -1626,7 +1626,7 @@ namespace DralaRia.SharpOptiX
                 fixed (Vector3* colorPtr = Colors)
                 {
                     void*[] sources = new void*[] { colorPtr };
-                    uint[] uses = new uint[] { 1 };
+                    uint[] uses = new uint[] { (uint)GeometryBufferIndex.Colors };
                     fixed (uint* usesPtr = uses)
                     {
                         fixed (void** sourcesPtr = sources)
@@ -1705,7 +1705,7 @@ namespace DralaRia.SharpOptiX
                     fixed (Vector3* colorPtr = Colors)
                     {
                         void*[] sources = new void*[] { colorPtr };
-                        uint[] uses = new uint[] { 1 };
+                        uint[] uses = new uint[] { (uint)GeometryBufferIndex.Colors };
                         fixed (uint* usesPtr = uses)
                         {
                             fixed (void** sourcesPtr = sources)
@@ -1737,7 +1737,7 @@ namespace DralaRia.SharpOptiX
                 fixed (Vector3* pos = Positions)
                 {
                     success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle,
-                                               (uint)Positions.Length, 0, pos, log) == 1;
+                                               (uint)Positions.Length, (uint)GeometryBufferIndex.Positions, pos, log) == 1;
                 }
             }
             if (buffers.HasFlag(Buffers.Vectors))
@@ -1746,7 +1746,7 @@ namespace DralaRia.SharpOptiX
                 fixed (Vector3* na = Normals)
                 {
                     success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle,
-                                               (uint)Normals.Length, 3, na, log) == 1;
+                                               (uint)Normals.Length, (uint)GeometryBufferIndex.Normals, na, log) == 1;
                 }
             }
             if (buffers.HasFlag(Buffers.Colors))
@@ -1755,7 +1755,7 @@ namespace DralaRia.SharpOptiX
                 fixed (Vector3* c = Colors)
                 {
                     success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle,
-                                               (uint)Size, 1, c, log) == 1;
+                                               (uint)Size, (uint)GeometryBufferIndex.Colors, c, log) == 1;
                 }
             }
             GpuDataModified = 0;

@@ -22,16 +22,16 @@ namespace DralaRia.SharpOptiX
         public static readonly string DefaultISecProgram = "isec7_parallelepipeds.cu::__intersection__parallelepipeds";
 
         private const uint bufferCount = 5;
-        private static readonly uint[] bufferTypes = new uint[] { (uint)GeometryBufferIndex.Positions, (uint)GeometryBufferIndex.Indices, (uint)GeometryBufferIndex.Edges, (uint)GeometryBufferIndex.NormalsIdx, (uint)GeometryBufferIndex.Colors };
+        private static readonly uint[] bufferTypes = new uint[] { (uint)GeometryBufferIndex.Positions, (uint)GeometryBufferIndex.U, (uint)GeometryBufferIndex.V, (uint)GeometryBufferIndex.W, (uint)GeometryBufferIndex.Colors };
         private static readonly uint[] bufferSizes = new uint[] { sizeof(float) * 3, sizeof(float) * 3, sizeof(float) * 3, sizeof(float) * 3, sizeof(int) * 3, };
 
         private static readonly Dictionary<Buffers, GeometryBufferIndex> bufferIndexMap = new Dictionary<Buffers, GeometryBufferIndex>
         {
             {Buffers.Positions,  GeometryBufferIndex.Positions},
             {Buffers.Colors,  GeometryBufferIndex.Colors},
-            {Buffers.U,  GeometryBufferIndex.Indices},
-            {Buffers.V,  GeometryBufferIndex.Edges},
-            {Buffers.W,  GeometryBufferIndex.NormalsIdx},
+            {Buffers.U,  GeometryBufferIndex.U},
+            {Buffers.V,  GeometryBufferIndex.V},
+            {Buffers.W,  GeometryBufferIndex.W},
         };
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace DralaRia.SharpOptiX
                     fixed (uint* pBufferSizes = bufferSizes)
                     {
                         var handle = Dll7.ApiSetupPrimitivesGeometry(
-                            context, 8,
+                            context, (uint)GeometryType.Parallelepipeds,
                             0, ISecProgram,
                             pBufferTypes, pBufferSizes,
                             bufferCount,
@@ -237,21 +237,21 @@ namespace DralaRia.SharpOptiX
             {
                 fixed (Vector3* p = U)
                 {
-                    ret &= 1 == Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Indices, p, log);
+                    ret &= 1 == Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.U, p, log);
                 }
             }
             if (b.HasFlag(Buffers.V))
             {
                 fixed (Vector3* p = V)
                 {
-                    ret &= 1 == Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Edges, p, log);
+                    ret &= 1 == Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.V, p, log);
                 }
             }
             if (b.HasFlag(Buffers.W))
             {
                 fixed (Vector3* p = W)
                 {
-                    ret &= 1 == Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.NormalsIdx, p, log);
+                    ret &= 1 == Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.W, p, log);
                 }
             }
             if (b.HasFlag(Buffers.Colors))

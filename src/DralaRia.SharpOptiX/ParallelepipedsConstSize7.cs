@@ -37,9 +37,9 @@ namespace DralaRia.SharpOptiX
         {
             { Buffers.Positions, GeometryBufferIndex.Positions },
             { Buffers.Colors, GeometryBufferIndex.Colors },
-            { Buffers.U, GeometryBufferIndex.Indices },
-            { Buffers.V, GeometryBufferIndex.Edges },
-            { Buffers.W, GeometryBufferIndex.NormalsIdx },
+            { Buffers.U, GeometryBufferIndex.U },
+            { Buffers.V, GeometryBufferIndex.V },
+            { Buffers.W, GeometryBufferIndex.W },
         };
 
         /// <summary>
@@ -147,8 +147,8 @@ namespace DralaRia.SharpOptiX
             fixed (UInt32* pTypes = bufferTypes, pSizes = bufferSizes) {
                 int ret = Dll7.ApiSetupPrimitivesGeometry(
                     context,                    // OptiX context
-                    (int)GeometryType.ParallelepipedsConstSize, // primitive type
-                    128u * 1024u,               // default buffer limit
+                    (uint)GeometryType.ParallelepipedsConstSize, // primitive type
+                    (uint)GeometryFlags.FLAG_CONST_SIZE, // geometry flags
                     this.ISecProgram,           // default program filename
                     pTypes,        // GPU upload buffer types
                     pSizes,        // GPU upload buffer sizes
@@ -228,7 +228,7 @@ namespace DralaRia.SharpOptiX
             // do not proceed if we were not uploaded
             if (!IsUploaded) { return true; }
             // get a reference to the geometry handles
-            UInt32 geomClass = Context, geomHandle = Handle;
+            UInt32 context = Context, geomHandle = Handle;
             // what are we doing
             Buffers mode = (Buffers)GpuDataModified;
             StringBuilder message = new StringBuilder(256);
@@ -236,7 +236,7 @@ namespace DralaRia.SharpOptiX
             // do the positions first
             if (mode.HasFlag(Buffers.Positions)) {
                 fixed (Vector3* ptr = Positions) {
-                    success &= Dll7.ApiDownloadGeometryBuffer(geomClass, geomHandle, (UInt32)this.Size, 0u, ptr, message) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(context, geomHandle, (UInt32)this.Size, (uint)GeometryBufferIndex.Positions, ptr, message) == 1;
                 }
             }                         
             // pass the parallelepipeds directions -> they are not sized with the <see cref="Size"/> so YMMV
@@ -244,27 +244,27 @@ namespace DralaRia.SharpOptiX
             {
                 fixed (Vector3* ptr = U)
                 {
-                    success &= Dll7.ApiDownloadGeometryBuffer(geomClass, geomHandle, 1, 2u, ptr, message) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(context, geomHandle, 1, (uint)GeometryBufferIndex.U, ptr, message) == 1;
                 }
             }
             if (mode.HasFlag(Buffers.V))
             {
                 fixed (Vector3* ptr = V)
                 {
-                    success &= Dll7.ApiDownloadGeometryBuffer(geomClass, geomHandle, 1, 3u, ptr, message) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(context, geomHandle, 1, (uint)GeometryBufferIndex.V, ptr, message) == 1;
                 }
             }
             if (mode.HasFlag(Buffers.W))
             {
                 fixed (Vector3* ptr = W)
                 {
-                    success &= Dll7.ApiDownloadGeometryBuffer(geomClass, geomHandle, 1, 4u, ptr, message) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(context, geomHandle, 1, (uint)GeometryBufferIndex.W, ptr, message) == 1;
                 }
             }
             // lastly pass the new colors
             if (mode.HasFlag(Buffers.Colors)) {
                 fixed (Vector3* ptr = Colors) {
-                    success &= Dll7.ApiDownloadGeometryBuffer(geomClass, geomHandle, (UInt32)this.Size, 1u, ptr, message) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(context, geomHandle, (UInt32)this.Size, (uint)GeometryBufferIndex.Colors, ptr, message) == 1;
                 }
             }
             GpuDataModified = 0u;

@@ -20,7 +20,7 @@ namespace DralaRia.SharpOptiX
         private static readonly uint[] bufferTypes = new uint[] { 0, 2, 3, 1 };
         private static readonly uint[] bufferSizes = new uint[] { 12, 12, 12, 12 };
 
-        private static readonly Dictionary<Buffers, GeometryBufferIndex> bufferIndexMap = new Dictionary<Buffers, GeometryBufferIndex>() { { Buffers.Positions, GeometryBufferIndex.Positions }, { Buffers.Colors, GeometryBufferIndex.Colors }, { Buffers.U, GeometryBufferIndex.Indices }, { Buffers.V, GeometryBufferIndex.Edges } };
+        private static readonly Dictionary<Buffers, GeometryBufferIndex> bufferIndexMap = new Dictionary<Buffers, GeometryBufferIndex>() { { Buffers.Positions, GeometryBufferIndex.Positions }, { Buffers.Colors, GeometryBufferIndex.Colors }, { Buffers.U, GeometryBufferIndex.U }, { Buffers.V, GeometryBufferIndex.V } };
 
         public static readonly string DefaultISecProgram = "isec7_parallelograms.cu::__intersection__parallelograms";
         public static readonly string FrontISecProgram = "isec7_parallelograms_front.cu::__intersection__parallelograms_front";
@@ -191,14 +191,14 @@ namespace DralaRia.SharpOptiX
                 {
                     fixed (Vector3* uPtr = U)
                     {
-                        result &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Indices, uPtr, errorMessage) == 1;
+                        result &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.U, uPtr, errorMessage) == 1;
                     }
                 }
                 if (modified.HasFlag(Buffers.V))
                 {
                     fixed (Vector3* vPtr = V)
                     {
-                        result &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Edges, vPtr, errorMessage) == 1;
+                        result &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.V, vPtr, errorMessage) == 1;
                     }
                 }
                 if (modified.HasFlag(Buffers.Colors))

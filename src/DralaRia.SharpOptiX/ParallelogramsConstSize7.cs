@@ -20,8 +20,8 @@ namespace DralaRia.SharpOptiX
         {
             {Buffers.Positions, GeometryBufferIndex.Positions},
             {Buffers.Colors, GeometryBufferIndex.Colors},
-            {Buffers.U, GeometryBufferIndex.Indices},
-            {Buffers.V, GeometryBufferIndex.Edges}
+            {Buffers.U, GeometryBufferIndex.U},
+            {Buffers.V, GeometryBufferIndex.V}
         };
         
         public override GeometryBufferIndex BufferIndex(Buffers b) { return bufferIndexMap[b]; }
@@ -85,8 +85,8 @@ namespace DralaRia.SharpOptiX
                 {
                     int geom = Dll7.ApiSetupPrimitivesGeometry(
                         context,
-                        19,
-                        0x20000,
+                        (uint)GeometryType.ParallelogramsConstSize,
+                        (uint)GeometryFlags.FLAG_CONST_SIZE,
                         ISecProgram,
                         pbTypes,
                         pbSizes,
@@ -148,28 +148,28 @@ namespace DralaRia.SharpOptiX
             {
                 fixed (Vector3* p = Positions)
                 {
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, 0, p, error) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Positions, p, error) == 1;
                 }
             }
             if (gpuDataDirtyFlags.HasFlag(Buffers.U))
             {
                 fixed (Vector3* p = U)
                 {
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, 1, 2, p, error) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, 1, (uint)GeometryBufferIndex.U, p, error) == 1;
                 }
             }
             if (gpuDataDirtyFlags.HasFlag(Buffers.V))
             {
                 fixed (Vector3* p = V)
                 {
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, 1, 3, p, error) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, 1, (uint)GeometryBufferIndex.V, p, error) == 1;
                 }
             }
             if (gpuDataDirtyFlags.HasFlag(Buffers.Colors))
             {
                 fixed (Vector3* p = Colors)
                 {
-                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, 1, p, error) == 1;
+                    success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Colors, p, error) == 1;
                 }
             }
             GpuDataModified = 0;

@@ -21,7 +21,7 @@ namespace DralaRia.SharpOptiX
     /// </summary>
     public class ParticleSet7 : Geometry7PointSet
     {
-        private static readonly uint[] bufferTypes = { 0, 4, 1 };
+        private static readonly uint[] bufferTypes = { (uint)GeometryBufferIndex.Positions, (uint)GeometryBufferIndex.R, (uint)GeometryBufferIndex.Colors };
         private static readonly uint[] bufferSizes = { 12, 4, 12 };
         private const uint bufferCount = 3;
 
@@ -31,7 +31,7 @@ namespace DralaRia.SharpOptiX
         private static readonly Dictionary<Buffers, GeometryBufferIndex> bufferIndexMap = new Dictionary<Buffers, GeometryBufferIndex>
         { 
             { Buffers.Positions , GeometryBufferIndex.Positions },
-            { Buffers.Radii     , GeometryBufferIndex.NormalsIdx },
+            { Buffers.Radii     , GeometryBufferIndex.R },
             { Buffers.Colors    , GeometryBufferIndex.Colors }
         };
 
@@ -86,7 +86,7 @@ namespace DralaRia.SharpOptiX
             var buf = new StringBuilder(8192);
             fixed (uint* types = bufferTypes, sizes = bufferSizes)
             {
-                var res = Dll7.ApiSetupPrimitivesGeometry(context, 1, 0, ISecProgram,
+                var res = Dll7.ApiSetupPrimitivesGeometry(context, (uint)GeometryType.ParticleSet, 0, ISecProgram,
                                                              types, sizes, bufferCount, (uint)material,
                                                              buf);
                 if (res > 0)
@@ -167,7 +167,7 @@ namespace DralaRia.SharpOptiX
             {
                 fixed (Vector3* positions = Positions)
                 {
-                    isOk &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, 0,
+                    isOk &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Positions,
                                                            positions, buf) == 1;
                 }
             }
@@ -176,7 +176,7 @@ namespace DralaRia.SharpOptiX
             {
                 fixed (float* radii = Radii)
                 {
-                    isOk &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, 4,
+                    isOk &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.R,
                                                            radii, buf) == 1;
                 }
             }
@@ -185,7 +185,7 @@ namespace DralaRia.SharpOptiX
             {
                 fixed (Vector3* colors = Colors)
                 {
-                    isOk &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, 1,
+                    isOk &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Colors,
                                                            colors, buf) == 1;
                 }
             }

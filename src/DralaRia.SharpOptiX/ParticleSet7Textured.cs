@@ -17,7 +17,7 @@ namespace DralaRia.SharpOptiX
         const uint bufferCount = 5;
 
         private static readonly uint[] bufferTypes = new uint[]
-          { 0, 1, 2, 3, 4 };
+          { (uint)GeometryBufferIndex.Positions, (uint)GeometryBufferIndex.Colors, (uint)GeometryBufferIndex.U, (uint)GeometryBufferIndex.V, (uint)GeometryBufferIndex.R };
         private static readonly uint[] bufferSizes = new uint[]
         { 3 * sizeof(float), 3 * sizeof(float), 3 * sizeof(float), 3 * sizeof(float), sizeof(float) };
 
@@ -25,10 +25,10 @@ namespace DralaRia.SharpOptiX
             new Dictionary<Buffers, GeometryBufferIndex>()
         {
             { Buffers.Positions,GeometryBufferIndex.Positions},
-            { Buffers.Radii,    GeometryBufferIndex.NormalsIdx},
+            { Buffers.Radii,    GeometryBufferIndex.R},
             { Buffers.Colors,   GeometryBufferIndex.Colors},
-            { Buffers.U,        GeometryBufferIndex.Indices},
-            { Buffers.V,        GeometryBufferIndex.Edges}
+            { Buffers.U,        GeometryBufferIndex.U},
+            { Buffers.V,        GeometryBufferIndex.V}
         };
 
         public override GeometryBufferIndex BufferIndex(Buffers b)
@@ -137,7 +137,7 @@ namespace DralaRia.SharpOptiX
                     fixed (Vector3* buf = Positions)
                     {
                         success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size,
-                          0u, buf, message) == 1;
+                          (uint)GeometryBufferIndex.Positions, buf, message) == 1;
                     }
                 }
                 if (buffers.HasFlag(Buffers.U))
@@ -145,7 +145,7 @@ namespace DralaRia.SharpOptiX
                     fixed (Vector3* buf = U)
                     {
                         success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size,
-                          2u, buf, message) == 1;
+                          (uint)GeometryBufferIndex.U, buf, message) == 1;
                     }
                 }
                 if (buffers.HasFlag(Buffers.V))
@@ -153,7 +153,7 @@ namespace DralaRia.SharpOptiX
                     fixed (Vector3* buf = V)
                     {
                         success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size,
-                          3u, buf, message) == 1;
+                          (uint)GeometryBufferIndex.V, buf, message) == 1;
                     }
                 }
                 if (buffers.HasFlag(Buffers.Radii))
@@ -161,7 +161,7 @@ namespace DralaRia.SharpOptiX
                     fixed (float* buf = Radii)
                     {
                         success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size,
-                          4u, buf, message) == 1;
+                          (uint)GeometryBufferIndex.R, buf, message) == 1;
                     }
                 }
                 if (buffers.HasFlag(Buffers.Colors))
@@ -169,7 +169,7 @@ namespace DralaRia.SharpOptiX
                     fixed (Vector3* buf = Colors)
                     {
                         success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size,
-                          1u, buf, message) == 1;
+                          (uint)GeometryBufferIndex.Colors, buf, message) == 1;
                     }
                 }
             }

@@ -21,7 +21,7 @@ namespace DralaRia.SharpOptiX
 
         private const uint bufferCount = 3;
 
-        private static readonly uint[] bufferTypes = { 0, 4, 1 };
+        private static readonly uint[] bufferTypes = { (uint)GeometryBufferIndex.Positions, (uint)GeometryBufferIndex.R, (uint)GeometryBufferIndex.Colors };
 
         private static readonly uint[] bufferSizes = { 12, 4, 12 };
 
@@ -29,7 +29,7 @@ namespace DralaRia.SharpOptiX
             = new Dictionary<Buffers, GeometryBufferIndex>()
             {
                 { Buffers.Positions,  GeometryBufferIndex.Positions},
-                { Buffers.Radii,      GeometryBufferIndex.NormalsIdx },
+                { Buffers.Radii,      GeometryBufferIndex.R },
                 { Buffers.Colors,     GeometryBufferIndex.Colors },
             };
         public override GeometryBufferIndex BufferIndex(Buffers b)
@@ -112,7 +112,7 @@ namespace DralaRia.SharpOptiX
 
             fixed (uint* ftype = bufferTypes, fsize = bufferSizes)
             {
-                int hgeom = Dll7.ApiSetupPrimitivesGeometry(context, 18, 131072u, ISecProgram, ftype, fsize, bufferCount, (uint)material, sb);
+                int hgeom = Dll7.ApiSetupPrimitivesGeometry(context, (uint)GeometryType.ParticleSetConstSize, (uint)GeometryFlags.FLAG_CONST_SIZE, ISecProgram, ftype, fsize, bufferCount, (uint)material, sb);
 
                 if (hgeom > 0)
                 {
@@ -152,7 +152,7 @@ namespace DralaRia.SharpOptiX
                 fixed (Vector3* data = Positions)
                 {
                     success &= (Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size,
-                        0u, (void*)data, error) == 1);
+                        (uint)GeometryBufferIndex.Positions, (void*)data, error) == 1);
                 }
             }
             if (modified.HasFlag(Buffers.Radii))
@@ -160,7 +160,7 @@ namespace DralaRia.SharpOptiX
                 fixed (float* data = Radii)
                 {
                     success &= (Dll7.ApiDownloadGeometryBuffer(Context, Handle, 1,
-                        4u, (void*)data, error) == 1);
+                        (uint)GeometryBufferIndex.R, (void*)data, error) == 1);
                 }
             }
 
@@ -169,7 +169,7 @@ namespace DralaRia.SharpOptiX
                 fixed (Vector3* data = Colors)
                 {
                     success &= (Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size,
-                        1u, (void*)data, error) == 1);
+                        (uint)GeometryBufferIndex.Colors, (void*)data, error) == 1);
                 }
             }
             GpuDataModified = 0;

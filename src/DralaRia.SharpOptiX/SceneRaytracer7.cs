@@ -14,7 +14,7 @@ namespace DralaRia.SharpOptiX
 {
     public class SceneRaytracer7 : IDisposable
     {
-        const int _initialSize = (int)16;
+        const int _initialSize = 16;
 
         // scene data object container
         [JsonIgnore] public int Width { get; private set; } = _initialSize;
@@ -3287,7 +3287,7 @@ public unsafe bool GetGeoIdBufferPtr(out long addr, out uint size)
         [OnDeserialized]
         internal void OnDeserialized(StreamingContext context)
         {
-            Initialize(16, 16);
+            Initialize(_initialSize, _initialSize);
 
             // Register textures.
             foreach (var kv in Textures)

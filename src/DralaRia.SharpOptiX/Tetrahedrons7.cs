@@ -208,7 +208,7 @@ namespace DralaRia.SharpOptiX
                         fixed (Vector3* col = Colors)
                         {
                             void*[] p_in = { col };
-                            uint[] elements = { 1 };
+                            uint[] elements = { (uint)GeometryBufferIndex.Colors };
                             fixed (uint* e = elements)
                             fixed (void** p = p_in)
                                 success &= Dll7.ApiUploadGeometryBuffers(Context, Handle, (uint)Size, e, p, (uint)elements.Length, log) == 1;
@@ -290,7 +290,7 @@ namespace DralaRia.SharpOptiX
                             fixed (Vector3* col = Colors)
                             {
                                 void*[] p_in = { col };
-                                uint[] elements = { 1 };
+                                uint[] elements = { (uint)GeometryBufferIndex.Colors };
                                 fixed (uint* e = elements)
                                 fixed (void** p = p_in)
                                     success &= Dll7.ApiUploadGeometryBuffers(Context, Handle, (uint)Size, e, p, (uint)elements.Length, log) == 1;
@@ -329,7 +329,7 @@ namespace DralaRia.SharpOptiX
                         Vector3* v = pV;
                         Vector3* w = pW;
                         Vector3* vtx = pVtx;
-                        success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Vertices.Length, 0u, vtx, log) == 1;
+                        success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Vertices.Length, (uint)GeometryBufferIndex.Positions, vtx, log) == 1;
                         var rangePartitioner = Partitioner.Create(0, Size);
                         Parallel.ForEach(rangePartitioner, (range) =>
                         {
@@ -352,7 +352,7 @@ namespace DralaRia.SharpOptiX
                 {
                     fixed (Vector3* col = Colors)
                     {
-                        success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, 1U, col, log) == 1;
+                        success &= Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size, (uint)GeometryBufferIndex.Colors, col, log) == 1;
                     }
                 }
 

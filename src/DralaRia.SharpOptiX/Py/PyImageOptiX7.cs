@@ -162,8 +162,8 @@ namespace DralaRia.SharpOptiX.Py
         /// <param name="src"></param>
         public PyImageOptiX7(string str, int width, int height, uint[] devices, SceneSource src)
         {
-            if (width < 1) width = 1;
-            if (height < 1) height = 1;
+            if (width < minPixelSize) width = minPixelSize;
+            if (height < minPixelSize) height = minPixelSize;
 
             switch (src)
             {
@@ -258,7 +258,7 @@ namespace DralaRia.SharpOptiX.Py
                 if (Scene.SetupMaterial("diffuse_pri",
                     RadianceClosestHitProgram7.PriDiffuse,
                     ShadowClosestHitProgram7.PriDefault,
-                    new Dictionary<string, uint> { { "flags", 2u } },
+                    new Dictionary<string, uint> { { "flags", (uint)MaterialFlags.FLAG_DIFFUSE } },
                     default, default, default, default, default, default, default
                     ) == null)
                 {
@@ -270,7 +270,7 @@ namespace DralaRia.SharpOptiX.Py
                 if (Scene.SetupMaterial("diffuse_mesh",
                     RadianceClosestHitProgram7.MeshDiffuse,
                     ShadowClosestHitProgram7.MeshDefault,
-                    new Dictionary<string, uint> { { "flags", 2u } },
+                    new Dictionary<string, uint> { { "flags", (uint)MaterialFlags.FLAG_DIFFUSE } },
                     default, default, default, default, default, default, default
                     ) == null)
                 {
@@ -282,7 +282,7 @@ namespace DralaRia.SharpOptiX.Py
                 if (Scene.SetupMaterial("diffuse_curve",
                     RadianceClosestHitProgram7.CurveDiffuse,
                     ShadowClosestHitProgram7.CurveDefault,
-                    new Dictionary<string, uint> { { "flags", 2u } },
+                    new Dictionary<string, uint> { { "flags", (uint)MaterialFlags.FLAG_DIFFUSE } },
                     default, default, default, default, default, default, default
                     ) == null)
                 {
@@ -826,7 +826,7 @@ namespace DralaRia.SharpOptiX.Py
             var cdd = cam.Target + (float)Math.Sin(verticalRot) * vUp + (float)Math.Cos(verticalRot) * c;
             var ld = cam.Target + distScale * r * Vector3.Normalize(cdd - cam.Target);
             lig.Position = ld;
-            if (lig.Type == 0)
+            if (lig.Type == LightType.Parallelogram)
             {
                 var qUp = System.Numerics.Quaternion.CreateFromAxisAngle(Vector3.Normalize(cam.Up), horizontalRot);
                 var qRight = System.Numerics.Quaternion.CreateFromAxisAngle(Vector3.Normalize(Vector3.Cross(cam.Target - cd, cam.Up)), -verticalRot);
@@ -2355,7 +2355,7 @@ namespace DralaRia.SharpOptiX.Py
                     if (pos != IntPtr.Zero)
                     {
                         bc.SetVertices((Vector3*)pos.ToPointer(), (long)nPrimitives);
-                        mask |= 3840u;
+                        mask |= (uint)Buffers.VNodes;
                     }
                     if (cConst.HasValue)
                     {

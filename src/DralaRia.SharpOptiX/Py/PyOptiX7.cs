@@ -132,15 +132,15 @@ namespace DralaRia.SharpOptiX.Py
             
             string currentProg = _image.Scene.MissPrograms[0];
             if (currentProg == Miss7Program.DefaultRadiance)
-                return 0;
+                return (int)MissProgramAlgorithm.Default;
             if (currentProg == Miss7Program.AmbientRadiance)
-                return 1;
+                return (int)MissProgramAlgorithm.AmbientLight;
             if (currentProg == Miss7Program.VolumeRadiance)
-                return 2;
+                return (int)MissProgramAlgorithm.AmbientAndVolume;
             if (currentProg == Miss7Program.TextureFixedRadiance)
-                return 3;
+                return (int)MissProgramAlgorithm.TextureFixed;
             if (currentProg == Miss7Program.TextureEnvRadiance)
-                return 4;
+                return (int)MissProgramAlgorithm.TextureEnvironment;
 
             return -1;
         }
