@@ -198,10 +198,10 @@ namespace DralaRia.SharpOptiX
                     names[ni] = bufferNames[6];
                     ptrs[ni++] = pr0;
                 }
-                uint cna = updateAccel ? 1u : 0u;
+                uint updateAccelFlag = updateAccel ? 1u : 0u;
                 fixed (void** vptrs = ptrs)
                 {
-                    IsUpToDate = Dll.UpdateGeometryBuffers(Context, Handle, (uint)Size, names, vptrs, ni, cna);
+                    IsUpToDate = Dll.UpdateGeometryBuffers(Context, Handle, (uint)Size, names, vptrs, ni, updateAccelFlag);
                     IsUpToDate &= Dll.SetGeometryInt(Context, Handle, "n_primitives", (int)Size, 0);
                 }
             }

@@ -312,10 +312,10 @@ namespace DralaRia.SharpOptiX
 		public bool MoveByLocal(Vector3 shift, bool update = true)
 		{
 			Vector3 viewDir = Vector3.Normalize(Eye - Target);
-			Vector3 camHor = Vector3.Normalize(Up);
-			Vector3 camVert = Vector3.Normalize(Vector3.Cross(camHor, viewDir));
+			Vector3 camUp = Vector3.Normalize(Up);
+			Vector3 camRight = Vector3.Normalize(Vector3.Cross(camUp, viewDir));
 
-			shift = (shift.X * camVert + shift.Y * camHor + shift.Z * viewDir);
+			shift = (shift.X * camRight + shift.Y * camUp + shift.Z * viewDir);
 
 			return MoveBy(shift, update);
 		}
@@ -328,13 +328,13 @@ namespace DralaRia.SharpOptiX
 		private Matrix4x4 GetYawPitchRoll(Vector3 rot)
 		{
 			Vector3 viewDir = Vector3.Normalize(Eye - Target);
-			Vector3 camHor = Vector3.Normalize(Up);
+			Vector3 camUp = Vector3.Normalize(Up);
 			
 			Matrix4x4 rotX = Matrix4x4.CreateFromAxisAngle(
-				Vector3.Normalize(Vector3.Cross(camHor, viewDir)),
+				Vector3.Normalize(Vector3.Cross(camUp, viewDir)),
 				rot.X
 			);
-			Matrix4x4 rotY = Matrix4x4.CreateFromAxisAngle(camHor, rot.Y);
+			Matrix4x4 rotY = Matrix4x4.CreateFromAxisAngle(camUp, rot.Y);
 			return 
 				Matrix4x4.CreateFromAxisAngle(viewDir, rot.Z) * rotX * rotY;
 		}

@@ -243,19 +243,19 @@ namespace DralaRia.SharpOptiX {
             Parallel.ForEach(rangePartitioner, (range, loopState) => {
               for(long i = range.Item1; i < range.Item2; ++i) {
                 if(fixedPtr[i] == false) {
-                  Vector3 target = velPtr[i];
-                  Vector3 displacement = dt * target;
+                  Vector3 velocity = velPtr[i];
+                  Vector3 displacement = dt * velocity;
                   Vector3 position = posPtr[i] + displacement;
-                  Vector3 friction_decay = Vector3.Clamp(friction * displacement, new Vector3(0.0f), target);
-                  target = Vector3.Clamp(target - friction_decay, -MaxVelocity, MaxVelocity);
+                  Vector3 friction_decay = Vector3.Clamp(friction * displacement, new Vector3(0.0f), velocity);
+                  velocity = Vector3.Clamp(velocity - friction_decay, -MaxVelocity, MaxVelocity);
                   if(position.LengthSquared() > rmax2) {
                     Vector3 n = Vector3.Normalize(position);
                     position = WorldRadius * n;
-                    target = Vector3.Reflect(target, -n);
+                    velocity = Vector3.Reflect(velocity, -n);
                   }
 
                   posPtr[i] = position;
-                  velPtr[i] = target;
+                  velPtr[i] = velocity;
                 }
               }
             });
@@ -263,19 +263,19 @@ namespace DralaRia.SharpOptiX {
         } else {
           Parallel.ForEach(rangePartitioner, (range, loopState) => {
             for(long i = range.Item1; i < range.Item2; ++i) {
-              Vector3 target = velPtr[i];
-              Vector3 displacement = dt * target;
+              Vector3 velocity = velPtr[i];
+              Vector3 displacement = dt * velocity;
               Vector3 position = posPtr[i] + displacement;
-              Vector3 friction_decay = Vector3.Clamp(friction * displacement, new Vector3(0.0f), target);
-              target = Vector3.Clamp(target - friction_decay, -MaxVelocity, MaxVelocity);
+              Vector3 friction_decay = Vector3.Clamp(friction * displacement, new Vector3(0.0f), velocity);
+              velocity = Vector3.Clamp(velocity - friction_decay, -MaxVelocity, MaxVelocity);
               if(position.LengthSquared() > rmax2) {
                 Vector3 n = Vector3.Normalize(position);
                 position = WorldRadius * n;
-                target = Vector3.Reflect(target, -n);
+                velocity = Vector3.Reflect(velocity, -n);
               }
 
               posPtr[i] = position;
-              velPtr[i] = target;
+              velPtr[i] = velocity;
             }
           });
         }

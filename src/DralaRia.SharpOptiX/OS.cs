@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using gs = System.Numerics;
 
 namespace DralaRia.SharpOptiX
 {

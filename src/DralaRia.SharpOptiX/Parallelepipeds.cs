@@ -121,7 +121,7 @@ namespace DralaRia.SharpOptiX
             if (!IsUploaded)
                 return Upload();
 
-            uint u = updateAccel ? 1u : 0u;
+            uint updateAccelFlag = updateAccel ? 1u : 0u;
             var names = new string[bufferCount];
             var optrs = new void*[bufferCount];
 
@@ -162,7 +162,7 @@ namespace DralaRia.SharpOptiX
 
                 fixed (void** ptrs = optrs)
                 {
-                    IsUpToDate = Dll.UpdateGeometryBuffers(Context, Handle, (uint)Size, names, ptrs, nb, u);
+                    IsUpToDate = Dll.UpdateGeometryBuffers(Context, Handle, (uint)Size, names, ptrs, nb, updateAccelFlag);
                 }
             }
 
@@ -503,7 +503,7 @@ namespace DralaRia.SharpOptiX
             }
         }
 
-        unsafe private void Complete2(Vector3* a, Vector3* b, Vector3* c, bool dralaria)
+        unsafe private void Complete2(Vector3* a, Vector3* b, Vector3* c, bool rnd)
         {
             var range = Partitioner.Create(0, Size);
             var v2 = new Vector3(0, 1, 0);
@@ -512,8 +512,8 @@ namespace DralaRia.SharpOptiX
             {
                 for (long i = rng.Item1; i < rng.Item2; i++)
                 {
-                    *(a + i) = dralaria ? v2 * RandomGen.NextVector3() : v2;
-                    *(b + i) = dralaria ? v3 * RandomGen.NextVector3() : v3;
+                    *(a + i) = rnd ? v2 * RandomGen.NextVector3() : v2;
+                    *(b + i) = rnd ? v3 * RandomGen.NextVector3() : v3;
                     *(c + i) = Vector3.Cross(*(a + i), *(b + i));
                 }
             });
@@ -531,7 +531,7 @@ namespace DralaRia.SharpOptiX
             });
         }
 
-        public unsafe void CompleteUVW(bool dralaria)
+        public unsafe void CompleteUVW(bool rnd)
         {
             bool ux = U[0].LengthSquared() == 0;
             bool vx = V[0].LengthSquared() == 0;
@@ -543,15 +543,15 @@ namespace DralaRia.SharpOptiX
             {
                 if (ux && vx)
                 {
-                    Complete2(pw, pu, pv, dralaria);
+                    Complete2(pw, pu, pv, rnd);
                 }
                 else if (ux && wx)
                 {
-                    Complete2(pv, pu, pw, dralaria);
+                    Complete2(pv, pu, pw, rnd);
                 }
                 else if (vx && wx)
                 {
-                    Complete2(pu, pv, pw, dralaria);
+                    Complete2(pu, pv, pw, rnd);
                 }
                 else if (ux)
                 {
@@ -569,7 +569,7 @@ namespace DralaRia.SharpOptiX
             }
         }
 
-        public unsafe void CompleteUVW(IntPtr radii, bool dralaria)
+        public unsafe void CompleteUVW(IntPtr radii, bool rnd)
         {
             var v1 = new Vector3(1, 0, 0);
             var v2 = new Vector3(0, 1, 0);
@@ -589,7 +589,7 @@ namespace DralaRia.SharpOptiX
                 {
                     for (long i = rng.Item1; i < rng.Item2; i++)
                     {
-                        if (dralaria)
+                        if (rnd)
                         {
                             var alpha = 2 * (float)Math.PI * RandomGen.NextFloat();
                             var beta = 2 * (float)Math.PI * RandomGen.NextFloat();

@@ -630,7 +630,7 @@ namespace DralaRia.SharpOptiX
         /// <summary>
         /// Completes the zero vectors b and c: perpendicular to a and to each other, as long as a.
         /// </summary>
-        private unsafe void Complete2(Vector3* a, Vector3* b, Vector3* c, bool dralaria)
+        private unsafe void Complete2(Vector3* a, Vector3* b, Vector3* c, bool rnd)
         {
             if (0 == Size) return;
 
@@ -646,7 +646,7 @@ namespace DralaRia.SharpOptiX
                 for (long i = range.Item1; i < range.Item2; i++)
                 {
                     var a0 = *(a + i);
-                    if (dralaria)
+                    if (rnd)
                     {
                         var az = 2 * (float)Math.PI * RandomGen.NextFloat();
                         var ax = 2 * (float)Math.PI * RandomGen.NextFloat();
@@ -693,8 +693,8 @@ namespace DralaRia.SharpOptiX
         /// <summary>
         /// Completes U, V or W vectors keeping them orthogonal to other two.
         /// </summary>
-        /// <param name="dralaria"></param>
-        public unsafe void CompleteUVW(bool dralaria)
+        /// <param name="rnd"></param>
+        public unsafe void CompleteUVW(bool rnd)
         {
             if (0 == Size) return;
 
@@ -704,9 +704,9 @@ namespace DralaRia.SharpOptiX
 
             fixed (Vector3* pu = U, pv = V, pw = W)
             {
-                if (isUZero && isVZero) Complete2(pw, pu, pv, dralaria);
-                else if (isUZero && isWZero) Complete2(pv, pw, pu, dralaria);
-                else if (isVZero && isWZero) Complete2(pu, pv, pw, dralaria);
+                if (isUZero && isVZero) Complete2(pw, pu, pv, rnd);
+                else if (isUZero && isWZero) Complete2(pv, pw, pu, rnd);
+                else if (isVZero && isWZero) Complete2(pu, pv, pw, rnd);
                 else if (isUZero) Complete1(pu, pv, pw);
                 else if (isVZero) Complete1(pv, pw, pu);
                 else if (isWZero) Complete1(pw, pu, pv);
@@ -718,7 +718,7 @@ namespace DralaRia.SharpOptiX
         /// Keeps new vectors having radii length too.
         /// </summary>
         /// <param name="radii">Array of radii of floating point numbers.</param>
-        public unsafe void CompleteUVW(IntPtr radii, bool dralaria)
+        public unsafe void CompleteUVW(IntPtr radii, bool rnd)
         {
             Vector3* pu, pv, pw;
             if (0 == Size) return;
@@ -740,7 +740,7 @@ namespace DralaRia.SharpOptiX
                 {
                     for (long i = range.Item1; i < range.Item2; i++)
                     {
-                        if (dralaria)
+                        if (rnd)
                         {
                             var az = 2 * (float)Math.PI * RandomGen.NextFloat();
                             var ax = 2 * (float)Math.PI * RandomGen.NextFloat();

@@ -558,7 +558,7 @@ namespace DralaRia.SharpOptiX
         /// <summary>
         /// If U, or V array is all zero, randomly computes their values to be perpendicular to each other. Useful for non Emissive methods.
         /// </summary>
-        public void CompleteUV(bool dralaria)
+        public void CompleteUV(bool rnd)
         {
             bool hasZeroU = U[0].LengthSquared() == 0f;
             bool hasZeroV = V[0].LengthSquared() == 0f;
@@ -581,7 +581,7 @@ namespace DralaRia.SharpOptiX
         /// If U, or V array is all zero, computes their values to be perpendicular to each other according the radii
         /// Useful for non Emissive methods.
         /// </summary>
-        unsafe public void CompleteUV(IntPtr radii, bool dralaria)
+        unsafe public void CompleteUV(IntPtr radii, bool rnd)
         {
             if (Size == 0)
             {
@@ -600,7 +600,7 @@ namespace DralaRia.SharpOptiX
                 {
                     for (long i = range.Item1; i < range.Item2; i++)
                     {
-                        if (dralaria)
+                        if (rnd)
                         {
                             float angleX = 2f * ((float)Math.PI * RandomGen.NextFloat());
                             float angleY = 2f * ((float)Math.PI * RandomGen.NextFloat());

@@ -358,7 +358,7 @@ namespace DralaRia.SharpOptiX
         }
 
 
-        public unsafe void CompleteUV(bool dralaria)
+        public unsafe void CompleteUV(bool rnd)
         {
             if (Size == 0) return;
             bool eu = U[0].LengthSquared() == 0;
@@ -382,7 +382,7 @@ namespace DralaRia.SharpOptiX
         /// Update the U and V vectors based on radius by: carefully ignoring existing
         /// U and V vectors and computing new ones that are orthogonal.
         /// </summary>
-        unsafe public void CompleteUV(IntPtr radii, bool dralaria)
+        unsafe public void CompleteUV(IntPtr radii, bool rnd)
         {
             if (Size == 0) return;
             Vector3 xp = new Vector3(0, 1, 0);
@@ -397,7 +397,7 @@ namespace DralaRia.SharpOptiX
                 {
                     for (long i = range.Item1; i < range.Item2; i++)
                     {
-                        if (dralaria) // random orientation about radial axis
+                        if (rnd) // random orientation about radial axis
                         {
                             float x = 2.0f * (float)Math.PI * RandomGen.NextFloat();
                             float y = 2.0f * (float)Math.PI * RandomGen.NextFloat();

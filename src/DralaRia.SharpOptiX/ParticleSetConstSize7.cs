@@ -351,16 +351,16 @@ namespace DralaRia.SharpOptiX
                                     Vector3 vdir = Vector3.Normalize(direction);
                                     float rsum = (r0 + mr);
                                     float rsum2 = rsum * rsum;
-                                    float rsum3;
+                                    float rdist;
                                     if (d > rsum2)
                                     {
-                                        rsum3 = d;
+                                        rdist = d;
                                     }
                                     else
                                     {
-                                        rsum3 = rsum2;
+                                        rdist = rsum2;
                                     }
-                                    acceleration += vdir / (rscale * rsum3);
+                                    acceleration += vdir / (rscale * rdist);
                                 }
                             }
                             *(ivelPtr + i) = Vector3.Clamp(vi_vel + dt * fconst * (acceleration) * minv, -MaxVelocity, MaxVelocity);
@@ -387,16 +387,16 @@ namespace DralaRia.SharpOptiX
                                 Vector3 vdir = Vector3.Normalize(direction);
                                 float rsum = (r0 + mr);
                                 float rsum2 = rsum * rsum;
-                                float rsum3;
+                                float rdist;
                                 if (d > rsum2)
                                 {
-                                    rsum3 = d;
+                                    rdist = d;
                                 }
                                 else
                                 {
-                                    rsum3 = rsum2;
+                                    rdist = rsum2;
                                 }
-                                acceleration += vdir / (rscale * rsum3);
+                                acceleration += vdir / (rscale * rdist);
                             }
                         }
                         *(ivelPtr + i) = Vector3.Clamp(vi_vel + dt * fconst * (acceleration) * minv, -MaxVelocity, MaxVelocity);

@@ -301,8 +301,8 @@ namespace DralaRia.SharpOptiX
                             Vector3 accel = new Vector3(0);
                             for (long j = 0; j < pset.Size; j++)
                             {
-                                Vector3 v2 = jposPtr[j];
-                                Vector3 dp = v2 - p1;
+                                Vector3 p2 = jposPtr[j];
+                                Vector3 dp = p2 - p1;
                                 float sr = dp.LengthSquared();
                                 if (sr > 0)
                                 {
@@ -333,7 +333,7 @@ namespace DralaRia.SharpOptiX
             });
         }
 
-        public unsafe void CompleteUV(bool dralaria)
+        public unsafe void CompleteUV(bool rnd)
         {
             bool Ug = U[0].LengthSquared() == 0.0f;
             bool Vg = V[0].LengthSquared() == 0.0f;
@@ -347,10 +347,10 @@ namespace DralaRia.SharpOptiX
             }
         }
         
-        public unsafe void CompleteUV(IntPtr radii, bool dralaria)
+        public unsafe void CompleteUV(IntPtr radii, bool rnd)
         {
-            Vector3 zero = new Vector3(0.0f, 1.0f, 0.0f);
-            Vector3 nx = new Vector3(0.0f, 0.0f, 1.0f);
+            Vector3 uAxis = new Vector3(0.0f, 1.0f, 0.0f);
+            Vector3 vAxis = new Vector3(0.0f, 0.0f, 1.0f);
             OrderablePartitioner<Tuple<long, long>> rangePartitioner = Partitioner.Create(0, Size);
             float* r = (float*)radii.ToPointer();
             fixed (Vector3* u = U, v = V)
@@ -360,19 +360,19 @@ namespace DralaRia.SharpOptiX
                 {
                     for (long i = range.Item1; i < range.Item2; i++)
                     {
-                        if (dralaria)
+                        if (rnd)
                         {
                             float rotatePitch = (float)Math.PI * 2 * RandomGen.NextFloat();
                             float rotateYaw = (float)Math.PI * 2 * RandomGen.NextFloat();
                             float rotateRoll = (float)Math.PI * 2 * RandomGen.NextFloat();
                             Matrix4x4 rmat = Matrix4x4.CreateFromYawPitchRoll(rotateYaw, rotatePitch, rotateRoll);
-                            pu[i] = r[i] * Vector3.Transform(zero, rmat);
-                            pv[i] = r[i] * Vector3.Transform(nx, rmat);
+                            pu[i] = r[i] * Vector3.Transform(uAxis, rmat);
+                            pv[i] = r[i] * Vector3.Transform(vAxis, rmat);
                         }
                         else
                         {
-                            pu[i] = r[i] * zero;
-                            pv[i] = r[i] * nx;
+                            pu[i] = r[i] * uAxis;
+                            pv[i] = r[i] * vAxis;
                         }
                     }
                 });

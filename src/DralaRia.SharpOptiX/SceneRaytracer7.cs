@@ -322,7 +322,7 @@ namespace DralaRia.SharpOptiX
             StringBuilder log = new StringBuilder(2 << 12);
             fixed (int* vI = varIntV)
             fixed (uint* vU = varUIntV, dev = _devices)
-            fixed (UIntVector2* vI2 = varUInt2V)
+            fixed (UIntVector2* vU2 = varUInt2V)
             fixed (float* vF = varFloatV)
             fixed (Vector2* vF2 = varFloat2V)
             fixed (Vector3* vF3 = varFloat3V)
@@ -331,7 +331,7 @@ namespace DralaRia.SharpOptiX
                 width, height, (uint)_readbackMode,
                 varIntN, vI, (uint)varIntV.Length,
                 varUIntN, vU, (uint)varUIntV.Length,
-                varUInt2N, vI2, (uint)varUInt2V.Length,
+                varUInt2N, vU2, (uint)varUInt2V.Length,
                 varFloatN, vF, (uint)varFloatV.Length,
                 varFloat2N, vF2, (uint)varFloat2V.Length,
                 varFloat3N, vF3, (uint)varFloat3V.Length,
@@ -1218,33 +1218,33 @@ public unsafe bool GetGeoIdBufferPtr(out long addr, out uint size)
                                 throw new ArgumentException(string.Format("Data does not match the texture format {0}.", texture.Format.ToString()));
                             break;
                         case RTformat.RT_FORMAT_FLOAT2:
-                            if (texture is Texture7UV t_it)
-                                t_it.SetData(new Vector2[length]);
+                            if (texture is Texture7UV t_uv)
+                                t_uv.SetData(new Vector2[length]);
                             else
                                 throw new ArgumentException(string.Format("Data does not match the texture format {0}.", texture.Format.ToString()));
                             break;
                         case RTformat.RT_FORMAT_FLOAT4:
-                            if (texture is Texture7RGBA t_er)
-                                t_er.SetData(new Vector4[length]);
+                            if (texture is Texture7RGBA t_rgba)
+                                t_rgba.SetData(new Vector4[length]);
                             else
                                 throw new ArgumentException(string.Format("Data does not match the texture format {0}.", texture.Format.ToString()));
                             break;
 
                         case RTformat.RT_FORMAT_UNSIGNED_BYTE:
-                            if (texture is Texture7Gray8 t_cd)
-                                t_cd.SetData(new byte[length]);
+                            if (texture is Texture7Gray8 t_gray8)
+                                t_gray8.SetData(new byte[length]);
                             else
                                 throw new ArgumentException(string.Format("Data does not match the texture format {0}.", texture.Format.ToString()));
                             break;
                         case RTformat.RT_FORMAT_UNSIGNED_BYTE2:
-                            if (texture is Texture7UV8 t_ed)
-                                t_ed.SetData(new UByteVector2[length]);
+                            if (texture is Texture7UV8 t_uv8)
+                                t_uv8.SetData(new UByteVector2[length]);
                             else
                                 throw new ArgumentException(string.Format("Data does not match the texture format {0}.", texture.Format.ToString()));
                             break;
                         case RTformat.RT_FORMAT_UNSIGNED_BYTE4:
-                            if (texture is Texture7RGBA8 t_fd)
-                                t_fd.SetData(new UByteVector4[length]);
+                            if (texture is Texture7RGBA8 t_rgba8)
+                                t_rgba8.SetData(new UByteVector4[length]);
                             else
                                 throw new ArgumentException(string.Format("Data does not match the texture format {0}.", texture.Format.ToString()));
                             break;
@@ -1349,33 +1349,33 @@ public unsafe bool GetGeoIdBufferPtr(out long addr, out uint size)
                                 throw new ArgumentException(string.Format("Data does not match the texture format {0}.", texture.Format.ToString()));
                             break;
                         case RTformat.RT_FORMAT_FLOAT2:
-                            if (texture is Texture7UV t_it)
-                                t_it.SetData(new Vector2[size], width, height);
+                            if (texture is Texture7UV t_uv)
+                                t_uv.SetData(new Vector2[size], width, height);
                             else
                                 throw new ArgumentException(string.Format("Data does not match the texture format {0}.", texture.Format.ToString()));
                             break;
                         case RTformat.RT_FORMAT_FLOAT4:
-                            if (texture is Texture7RGBA t_er)
-                                t_er.SetData(new Vector4[size], width, height);
+                            if (texture is Texture7RGBA t_rgba)
+                                t_rgba.SetData(new Vector4[size], width, height);
                             else
                                 throw new ArgumentException(string.Format("Data does not match the texture format {0}.", texture.Format.ToString()));
                             break;
 
                         case RTformat.RT_FORMAT_UNSIGNED_BYTE:
-                            if (texture is Texture7Gray8 t_cd)
-                                t_cd.SetData(new byte[size], width, height);
+                            if (texture is Texture7Gray8 t_gray8)
+                                t_gray8.SetData(new byte[size], width, height);
                             else
                                 throw new ArgumentException(string.Format("Data does not match the texture format {0}.", texture.Format.ToString()));
                             break;
                         case RTformat.RT_FORMAT_UNSIGNED_BYTE2:
-                            if (texture is Texture7UV8 t_ed)
-                                t_ed.SetData(new UByteVector2[size], width, height);
+                            if (texture is Texture7UV8 t_uv8)
+                                t_uv8.SetData(new UByteVector2[size], width, height);
                             else
                                 throw new ArgumentException(string.Format("Data does not match the texture format {0}.", texture.Format.ToString()));
                             break;
                         case RTformat.RT_FORMAT_UNSIGNED_BYTE4:
-                            if (texture is Texture7RGBA8 t_fd)
-                                t_fd.SetData(new UByteVector4[size], width, height);
+                            if (texture is Texture7RGBA8 t_rgba8)
+                                t_rgba8.SetData(new UByteVector4[size], width, height);
                             else
                                 throw new ArgumentException(string.Format("Data does not match the texture format {0}.", texture.Format.ToString()));
                             break;
@@ -2283,16 +2283,16 @@ public unsafe bool GetGeoIdBufferPtr(out long addr, out uint size)
                 if (!GeometryObjects.TryGetValue(name, out var g))
                     return false;
 
-                var ga = true;
+                var ok = true;
 
                 if (!g.IsUpToDate | forced)
-                    ga &= g.Update(mask, updateAccel);
+                    ok &= g.Update(mask, updateAccel);
 
                 foreach (var child in g.Children)
                     if (!child.IsUpToDate)
-                        ga &= child.Update(mask, updateAccel);
+                        ok &= child.Update(mask, updateAccel);
 
-                return ga;
+                return ok;
             }
         }
 

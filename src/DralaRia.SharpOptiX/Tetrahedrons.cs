@@ -436,7 +436,7 @@ namespace DralaRia.SharpOptiX
             }
         }
 
-        private unsafe void Complete2(Vector3* a, Vector3* b, Vector3* c, bool dralaria)
+        private unsafe void Complete2(Vector3* a, Vector3* b, Vector3* c, bool rnd)
         {
             float s = 1f / (float)Math.Sqrt(2.0);
             Vector3 vin = new Vector3(-1, 0, -s);
@@ -449,7 +449,7 @@ namespace DralaRia.SharpOptiX
                     for (long i = range.Item1; i < range.Item2; ++i)
                     {
                         float l = (*(a + i)).Length();
-                        if (dralaria)
+                        if (rnd)
                         {
                             const float C = (float)(2 * Math.PI);
                             float r = C * RandomGen.NextFloat();
@@ -482,23 +482,23 @@ namespace DralaRia.SharpOptiX
                     }
                 });
         } 
-        public unsafe void CompleteUVW(bool dralaria)
+        public unsafe void CompleteUVW(bool rnd)
         {
             bool cU = U[0].LengthSquared() == 0 ? true : false;
             bool cV = V[0].LengthSquared() == 0 ? true : false;
             bool cW = W[0].LengthSquared() == 0 ? true : false;
             fixed (Vector3 *pU = U, pV = V, pW = W)
             {
-                if (cU && cV) { Complete2(pW, pU, pV, dralaria); } 
-                else if(cU && cW) { Complete2(pV, pU, pW, dralaria); }
-                else if (cV && cW) { Complete2(pU, pV, pW, dralaria); }
+                if (cU && cV) { Complete2(pW, pU, pV, rnd); } 
+                else if(cU && cW) { Complete2(pV, pU, pW, rnd); }
+                else if (cV && cW) { Complete2(pU, pV, pW, rnd); }
                 else if (cU) { Complete1(pV, pW, pU); }
                 else if (cV) { Complete1(pU, pW, pV); }
                 else if (cW) { Complete1(pU, pV, pW); }
             }
         }
 
-        public unsafe void CompleteUVW(System.IntPtr radii, bool dralaria)
+        public unsafe void CompleteUVW(System.IntPtr radii, bool rnd)
         {
             float s = 1f / (float)Math.Sqrt(2.0);
             Vector3 vin = new Vector3(-1, 0, -s);
@@ -514,7 +514,7 @@ namespace DralaRia.SharpOptiX
                     {
                         for (long i = range.Item1; i < range.Item2; ++i)
                         {
-                            if (dralaria)
+                            if (rnd)
                             {
                                 const float C = (float)(2 * Math.PI);
                                 float r = C * RandomGen.NextFloat();

@@ -675,7 +675,7 @@ namespace DralaRia.SharpOptiX
 
         #region RandomUVW
 
-        private unsafe void Complete2(Vector3* a, Vector3* b, Vector3* c, bool dralaria)
+        private unsafe void Complete2(Vector3* a, Vector3* b, Vector3* c, bool rnd)
         {
             if (Size == 0) return;
             float wz = 1 / (float)Math.Sqrt(2);
@@ -686,7 +686,7 @@ namespace DralaRia.SharpOptiX
             var pParams = Partitioner.Create(0, Size);
             Parallel.ForEach(pParams, (range) =>
             {
-                if (dralaria)
+                if (rnd)
                 {
                     for (long i = range.Item1; i < range.Item2; ++i)
                     {
@@ -734,7 +734,7 @@ namespace DralaRia.SharpOptiX
             });
         }
 
-        public void CompleteUVW(bool dralaria)
+        public void CompleteUVW(bool rnd)
         {
             if (Size == 0) return;
             bool setu = U[0].LengthSquared() == 0;
@@ -756,7 +756,7 @@ namespace DralaRia.SharpOptiX
             }
         }
 
-        public void CompleteUVW(IntPtr radii, bool dralaria)
+        public void CompleteUVW(IntPtr radii, bool rnd)
         {
             if (Size == 0) return;
             var wz = 1 / (float)Math.Sqrt(2);
@@ -778,7 +778,7 @@ namespace DralaRia.SharpOptiX
                     Vector3* wptr = pW;
                     Parallel.ForEach(pParams, (range) =>
                     {
-                        if (dralaria)
+                        if (rnd)
                             for (long i = range.Item1; i < range.Item2; ++i)
                             {
                                 var alpha1 = (float)(2 * Math.PI * RandomGen.NextFloat());

@@ -7,10 +7,10 @@ namespace DralaRia.SharpOptiX
   {
     protected override Texture Create(Type objectType, Newtonsoft.Json.Linq.JObject jObject)
     {
-      var target = jObject["Format"];
-      if (target == null)
+      var formatToken = jObject["Format"];
+      if (formatToken == null)
         throw new FormatException("Texture format not specified.");
-      RTformat format = (RTformat)target.Value<Int32>();
+      RTformat format = (RTformat)formatToken.Value<Int32>();
       switch (format)
       {
         case RTformat.RT_FORMAT_FLOAT: return new TextureGray();

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Numerics;
-using GDIDrawer = System.Drawing;
+using Drawing = System.Drawing;
 using System.Linq;
 using System.Timers;
 using DralaRia.SharpEncoder;
@@ -464,9 +464,9 @@ namespace DralaRia.SharpOptiX.Py
             return false;
         }
 
-        private static GDIDrawer.Imaging.ImageCodecInfo GetEncoderInfo(String mimeType)
+        private static Drawing.Imaging.ImageCodecInfo GetEncoderInfo(String mimeType)
         {
-            GDIDrawer.Imaging.ImageCodecInfo[] encoders = GDIDrawer.Imaging.ImageCodecInfo.GetImageEncoders();
+            Drawing.Imaging.ImageCodecInfo[] encoders = Drawing.Imaging.ImageCodecInfo.GetImageEncoders();
 
             for (int j = 0; j < encoders.Length; ++j)
             {
@@ -506,7 +506,7 @@ namespace DralaRia.SharpOptiX.Py
                         return false;
                     });
 
-                    using GDIDrawer.Bitmap img = new GDIDrawer.Bitmap(
+                    using Drawing.Bitmap img = new Drawing.Bitmap(
                         Scene.Width, Scene.Height, 4 * Scene.Width,
                         System.Drawing.Imaging.PixelFormat.Format32bppPArgb,
                         new IntPtr(rgb));
@@ -583,7 +583,7 @@ namespace DralaRia.SharpOptiX.Py
                                 *(bgr + i) = unchecked((ushort)65535);
                             }
                         }
-                        GDIDrawer.Bitmap img = new GDIDrawer.Bitmap(
+                        Drawing.Bitmap img = new Drawing.Bitmap(
                             Scene.Width, Scene.Height, 8 * Scene.Width,
                             System.Drawing.Imaging.PixelFormat.Format64bppPArgb,
                             ptr);
@@ -866,7 +866,7 @@ namespace DralaRia.SharpOptiX.Py
             throw new ApplicationException("Use Resize(), external buffer is required.");
         }
 
-        public bool Reize(int width, int height,
+        public bool Resize(int width, int height,
             out long imgAddr, out uint imgSize, out long rawAddr, out uint rawSize,
             out long hitAddr, out uint hitSize, out long geoAddr, out uint geoSize,
             out long albedoAddr, out uint albedoSize, out long normalAddr, out uint normalSize)
@@ -2442,7 +2442,7 @@ namespace DralaRia.SharpOptiX.Py
             }
         }
 
-        public UInt32 SetupGeometry(int geomType, int attrProg, string name, string material, bool dralariaMissing, int nPrimitives,
+        public UInt32 SetupGeometry(int geomType, int attrProg, string name, string material, bool rndMissing, int nPrimitives,
             Vector3 cConst, IntPtr pos, IntPtr c, IntPtr r, IntPtr u, IntPtr v, IntPtr w)
         {
             GeometryType type = (GeometryType)geomType;
@@ -2557,7 +2557,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             if (r != IntPtr.Zero)
                             {
-                                pst.CompleteUV(r, dralariaMissing);
+                                pst.CompleteUV(r, rndMissing);
                             }
                             else
                             {
@@ -2566,7 +2566,7 @@ namespace DralaRia.SharpOptiX.Py
                         }
                         else if (completeU || completeV)
                         {
-                            pst.CompleteUV(dralariaMissing);
+                            pst.CompleteUV(rndMissing);
                         }
                         if (Scene.UploadGeometry(pst.Name))
                         {
@@ -2666,7 +2666,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             if (r != IntPtr.Zero)
                             {
-                                pars.CompleteUV(r, dralariaMissing);
+                                pars.CompleteUV(r, rndMissing);
                             }
                             else
                             {
@@ -2675,7 +2675,7 @@ namespace DralaRia.SharpOptiX.Py
                         }
                         else if (completeU || completeV)
                         {
-                            pars.CompleteUV(dralariaMissing);
+                            pars.CompleteUV(rndMissing);
                         }
                         if (Scene.UploadGeometry(pars.Name))
                         {
@@ -2792,7 +2792,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             if (r != IntPtr.Zero)
                             {
-                                pzs.CompleteUVW(r, dralariaMissing);
+                                pzs.CompleteUVW(r, rndMissing);
                             }
                             else
                             {
@@ -2801,7 +2801,7 @@ namespace DralaRia.SharpOptiX.Py
                         }
                         else if (completeU || completeV || completeW)
                         {
-                            pzs.CompleteUVW(dralariaMissing);
+                            pzs.CompleteUVW(rndMissing);
                         }
                         if (Scene.UploadGeometry(pzs.Name))
                         {
@@ -2924,7 +2924,7 @@ namespace DralaRia.SharpOptiX.Py
                         {
                             if (r != IntPtr.Zero)
                             {
-                                ts.CompleteUVW(r, dralariaMissing);
+                                ts.CompleteUVW(r, rndMissing);
                             }
                             else
                             {
@@ -2933,7 +2933,7 @@ namespace DralaRia.SharpOptiX.Py
                         }
                         else if (completeU || completeV || completeW)
                         {
-                            ts.CompleteUVW(dralariaMissing);
+                            ts.CompleteUVW(rndMissing);
                         }
                         if (Scene.UploadGeometry(ts.Name))
                         {
@@ -3912,7 +3912,7 @@ namespace DralaRia.SharpOptiX.Py
                 Scene.SetGeometryMaterial(mesh.Name, material + "_mesh");
             }
             UInt32 mask = 0;
-            bool wantNormalize = mesh.HasNormals && (nNormals == 0) && ((nVertices > 0) || (nTriangles > 0));
+            bool makeNormals = mesh.HasNormals && (nNormals == 0) && ((nVertices > 0) || (nTriangles > 0));
             if (vPos != IntPtr.Zero)
             {
                 if ((nVertices > 0) && (nVertices != mesh.Size))
@@ -3983,7 +3983,7 @@ namespace DralaRia.SharpOptiX.Py
                     mask |= (uint)Buffers.NormalIdx;
                 }
             }
-            if (wantNormalize)
+            if (makeNormals)
             {
                 mesh.MakeNormals();
             }

@@ -602,7 +602,7 @@ namespace DralaRia.SharpOptiX.Py
             }
             try
             {
-                bool res = _image.Reize(width, height,
+                bool res = _image.Resize(width, height,
                     out long image_handle, out uint image_size,
                     out long raw_handle, out uint raw_buf_size,
                     out long hit_handle, out uint hit_buf_size,
@@ -3127,7 +3127,7 @@ namespace DralaRia.SharpOptiX.Py
             }
         }
 
-        private static Matrix4x4 GetRotarionInView(float x, float y, float z)
+        private static Matrix4x4 GetRotationInView(float x, float y, float z)
         {
             // Get camera axes in absolute coordinates.
             Vector3 dy = Vector3.Normalize(_image.Scene.CurrentCamera.Up);
@@ -3150,7 +3150,7 @@ namespace DralaRia.SharpOptiX.Py
             }
             try
             {
-                Matrix4x4 rot = GetRotarionInView(x, y, z);
+                Matrix4x4 rot = GetRotationInView(x, y, z);
                 _image.RotateGeometryBy(name, rot, update);
                 if (update)
                     _image.UpdateCoordinatesGeometry();
@@ -3172,7 +3172,7 @@ namespace DralaRia.SharpOptiX.Py
             }
             try
             {
-                Matrix4x4 rot = GetRotarionInView(x, y, z);
+                Matrix4x4 rot = GetRotationInView(x, y, z);
                 _image.RotateGeometryBy(name, rot, idx, update);
                 if (update)
                     _image.UpdateCoordinatesGeometry();
@@ -4862,7 +4862,7 @@ namespace DralaRia.SharpOptiX.Py
             }
             try
             {
-                Matrix4x4 rot = GetRotarionInView(x, y, z);
+                Matrix4x4 rot = GetRotationInView(x, y, z);
                 _image.RotateLightBy(name, rot);
                 return true;
             }
