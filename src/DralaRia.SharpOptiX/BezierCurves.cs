@@ -54,7 +54,7 @@ namespace DralaRia.SharpOptiX
         public BezierCurves(string name, long size, string bboxProgram, string isecProgram) : base(name, bboxProgram, isecProgram)
         {
             Type = GeometryType.BezierCurves;
-            Size = (long)size;
+            Size = size;
         }
 
         public static BezierCurves Create(uint context, string name, Dictionary<string, Material> materials, string bboxProgram, string isecProgram)
@@ -144,7 +144,7 @@ namespace DralaRia.SharpOptiX
             VelocitiesEnd = new Vector3[size];
             FixedStart = new bool[size];
             FixedEnd = new bool[size];
-            Size = (long)size;
+            Size = size;
             IsUploaded = false;
         }
 

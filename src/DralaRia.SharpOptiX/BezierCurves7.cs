@@ -39,8 +39,7 @@ namespace DralaRia.SharpOptiX
 
         public static BezierCurves7 Create(uint context, string name, string material, string isecProgram, Dictionary<string, Material7> materials, Dictionary<string, Texture7> textures)
         {
-            var p = new BezierCurves7(context, name, material, null, isecProgram, materials, textures);
-            return p;
+            return new BezierCurves7(context, name, material, null, isecProgram, materials, textures);
         }
 
         public static BezierCurves7 CreateOne(uint context, string name, string material, string isecProgram, Dictionary<string, Material7> materials, Dictionary<string, Texture7> textures)
@@ -500,7 +499,7 @@ namespace DralaRia.SharpOptiX
         /// <param name="dt"></param>
         public virtual void MoveForward(float dt, float worldFriction = 0.0f)
         {
-            float rmax2 = (float)(WorldRadius * WorldRadius);
+            float rmax2 = WorldRadius * WorldRadius;
 
             Parallel.For(0, Size, i =>
             {

@@ -73,7 +73,7 @@ namespace DralaRia.SharpOptiX
             {
                 fixed (uint* buffer_types = bufferTypes, buffer_sizes = bufferSizes)
                 {
-                    int result = (int)Dll7.ApiSetupBSplinesGeometry(
+                    int result = Dll7.ApiSetupBSplinesGeometry(
                         context,
                         (int)Type,
                         0,

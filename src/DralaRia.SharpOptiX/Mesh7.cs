@@ -988,7 +988,7 @@ namespace DralaRia.SharpOptiX
         {
             var ranges = Partitioner.Create(0L, Indexes.Length / 3);
 
-            Dictionary<long, UIntVector2> dict = new Dictionary<long, UIntVector2>((int)(Indexes.Length / 3));
+            Dictionary<long, UIntVector2> dict = new Dictionary<long, UIntVector2>(Indexes.Length / 3);
             long cap0 = Math.Max(16, Indexes.Length / (3 * Environment.ProcessorCount));
             fixed (uint* idx = Indexes)
             {
@@ -1336,7 +1336,7 @@ namespace DralaRia.SharpOptiX
                             List<Token> tokn = new List<Token>(4);
                             for (int j = 1; j < el.Length; j++)
                             {
-                                var f = ParseFaceToken(el[j], (uint)posC, texVtxC, normC);
+                                var f = ParseFaceToken(el[j], posC, texVtxC, normC);
 
                                 if (!f.vtx.HasValue)
                                 {

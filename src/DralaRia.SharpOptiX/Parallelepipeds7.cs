@@ -57,8 +57,7 @@ namespace DralaRia.SharpOptiX
         public static Parallelepipeds7 Create(uint context, string name, string material,
             string isecProgram, Dictionary<string, Material7> materials, Dictionary<string, Texture7> textures)
         {
-            var tmp = new Parallelepipeds7(context, name, material, null, isecProgram, materials, textures);
-            return tmp;
+            return new Parallelepipeds7(context, name, material, null, isecProgram, materials, textures);
         }
 
         /// <summary>

@@ -82,9 +82,7 @@ namespace DralaRia.SharpOptiX
         /// <returns>The created parallelepipeds7 geometry.</returns>
         public static ParallelepipedsConstSize7 Create(UInt32 context, string name, string material, string isecProgram, Dictionary<string, Material7> materials, Dictionary<string, Texture7> textures) {
             // construct the geometry from the factory
-            var geom = new ParallelepipedsConstSize7(context, name, material, null, isecProgram, materials, textures);
-            // return the constructed geometry
-            return geom;
+            return new ParallelepipedsConstSize7(context, name, material, null, isecProgram, materials, textures);
         }
 
         /// <summary>

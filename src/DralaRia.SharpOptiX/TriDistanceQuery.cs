@@ -235,9 +235,9 @@ namespace DralaRia.SharpOptiX
 
             Distance = (float)Math.Sqrt(SqrDistance);
 
-            barycentric.X = (float)(1 - s - t);
-            barycentric.Y = (float)s;
-            barycentric.Z = (float)t;
+            barycentric.X = 1 - s - t;
+            barycentric.Y = s;
+            barycentric.Z = t;
         }
 
         public void UseConjugateGradient(System.Numerics.Vector3 point, System.Numerics.Vector3 tri0, System.Numerics.Vector3 tri1, System.Numerics.Vector3 tri2)
@@ -395,8 +395,8 @@ namespace DralaRia.SharpOptiX
             Distance = (float)Math.Sqrt(SqrDistance);
 
             barycentric.X = 1f - afMin[0] - afMin[1];
-            barycentric.Y = (float)afMin[0];
-            barycentric.Z = (float)afMin[1];
+            barycentric.Y = afMin[0];
+            barycentric.Z = afMin[1];
         }
         private float[] GetMinEdge02(float a11, float b1)
         {
