@@ -228,31 +228,31 @@ namespace DralaRia.SharpOptiX
             // get a reference to the geometry handles
             UInt32 context = Context, geomHandle = Handle;
             // what are we doing
-            Buffers mode = (Buffers)GpuDataModified;
+            Buffers modified = (Buffers)GpuDataModified;
             StringBuilder message = new StringBuilder(256);
             bool success = true;
             // do the positions first
-            if (mode.HasFlag(Buffers.Positions)) {
+            if (modified.HasFlag(Buffers.Positions)) {
                 fixed (Vector3* ptr = Positions) {
                     success &= Dll7.ApiDownloadGeometryBuffer(context, geomHandle, (UInt32)this.Size, (uint)GeometryBufferIndex.Positions, ptr, message) == 1;
                 }
             }                         
             // pass the parallelepipeds directions -> they are not sized with the <see cref="Size"/> so YMMV
-            if (mode.HasFlag(Buffers.U))
+            if (modified.HasFlag(Buffers.U))
             {
                 fixed (Vector3* ptr = U)
                 {
                     success &= Dll7.ApiDownloadGeometryBuffer(context, geomHandle, 1, (uint)GeometryBufferIndex.U, ptr, message) == 1;
                 }
             }
-            if (mode.HasFlag(Buffers.V))
+            if (modified.HasFlag(Buffers.V))
             {
                 fixed (Vector3* ptr = V)
                 {
                     success &= Dll7.ApiDownloadGeometryBuffer(context, geomHandle, 1, (uint)GeometryBufferIndex.V, ptr, message) == 1;
                 }
             }
-            if (mode.HasFlag(Buffers.W))
+            if (modified.HasFlag(Buffers.W))
             {
                 fixed (Vector3* ptr = W)
                 {
@@ -260,7 +260,7 @@ namespace DralaRia.SharpOptiX
                 }
             }
             // lastly pass the new colors
-            if (mode.HasFlag(Buffers.Colors)) {
+            if (modified.HasFlag(Buffers.Colors)) {
                 fixed (Vector3* ptr = Colors) {
                     success &= Dll7.ApiDownloadGeometryBuffer(context, geomHandle, (UInt32)this.Size, (uint)GeometryBufferIndex.Colors, ptr, message) == 1;
                 }

@@ -159,11 +159,11 @@ namespace DralaRia.SharpOptiX
                 return true;
             }
 
-            var cat = (Buffers)GpuDataModified;
+            var modified = (Buffers)GpuDataModified;
             var buf = new StringBuilder(256);
             var isOk = true;
 
-            if (cat.HasFlag(Buffers.Positions))
+            if (modified.HasFlag(Buffers.Positions))
             {
                 fixed (Vector3* positions = Positions)
                 {
@@ -172,7 +172,7 @@ namespace DralaRia.SharpOptiX
                 }
             }
 
-            if (cat.HasFlag(Buffers.Radii))
+            if (modified.HasFlag(Buffers.Radii))
             {
                 fixed (float* radii = Radii)
                 {
@@ -181,7 +181,7 @@ namespace DralaRia.SharpOptiX
                 }
             }
 
-            if (cat.HasFlag(Buffers.Colors))
+            if (modified.HasFlag(Buffers.Colors))
             {
                 fixed (Vector3* colors = Colors)
                 {

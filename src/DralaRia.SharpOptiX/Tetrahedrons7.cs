@@ -311,10 +311,10 @@ namespace DralaRia.SharpOptiX
         public override bool SyncToGpuData()
         {
             if (!IsUploaded) return true;
-            Buffers Modified = (Buffers)GpuDataModified;
+            Buffers modified = (Buffers)GpuDataModified;
             StringBuilder log = new StringBuilder(256);
             bool success = true;
-            if (Modified.HasAnyFlag(Buffers.Positions | Buffers.U | Buffers.V | Buffers.W))
+            if (modified.HasAnyFlag(Buffers.Positions | Buffers.U | Buffers.V | Buffers.W))
             {
                 unsafe
                 {
@@ -346,7 +346,7 @@ namespace DralaRia.SharpOptiX
                     }
                 }
             }
-            if (Modified.HasFlag(Buffers.Colors))
+            if (modified.HasFlag(Buffers.Colors))
             {
                 unsafe
                 {
