@@ -152,7 +152,7 @@ namespace DralaRia.SharpOptiX
                 fixed (Vector3* data = Positions)
                 {
                     success &= (Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size,
-                        (uint)GeometryBufferIndex.Positions, (void*)data, error) == 1);
+                        (uint)GeometryBufferIndex.Positions, data, error) == 1);
                 }
             }
             if (modified.HasFlag(Buffers.Radii))
@@ -160,7 +160,7 @@ namespace DralaRia.SharpOptiX
                 fixed (float* data = Radii)
                 {
                     success &= (Dll7.ApiDownloadGeometryBuffer(Context, Handle, 1,
-                        (uint)GeometryBufferIndex.R, (void*)data, error) == 1);
+                        (uint)GeometryBufferIndex.R, data, error) == 1);
                 }
             }
 
@@ -169,7 +169,7 @@ namespace DralaRia.SharpOptiX
                 fixed (Vector3* data = Colors)
                 {
                     success &= (Dll7.ApiDownloadGeometryBuffer(Context, Handle, (uint)Size,
-                        (uint)GeometryBufferIndex.Colors, (void*)data, error) == 1);
+                        (uint)GeometryBufferIndex.Colors, data, error) == 1);
                 }
             }
             GpuDataModified = 0;

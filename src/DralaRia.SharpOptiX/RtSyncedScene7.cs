@@ -258,7 +258,7 @@ namespace DralaRia.SharpOptiX
             if (_encoder == null)
                 return;
 
-            ((IOptix7Output) OptixOutput).SetRtPixelSize((uint) width, (uint) height);
+            OptixOutput.SetRtPixelSize((uint) width, (uint) height);
             _encoder.Start(outputName);
         }
 
